@@ -1,0 +1,13 @@
+using Lorvitor.Datastore.Contexts;
+using Lorvitor.Datastore.Repository;
+using Serilog;
+
+namespace Lorvitor.Datastore.Logic
+{
+    /// <summary>
+    /// Empty; the implementation contributes no members.
+    /// </summary>
+    public class Logic : ILogic
+    {
+    }
+}

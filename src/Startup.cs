@@ -10,6 +10,7 @@ using Lorvitor.Datastore.Entities;
 using Lorvitor.Datastore.Logic;
 using Lorvitor.Datastore.Services;
 using System;
+using ConfigurationManager = System.Configuration.ConfigurationManager;
 using System.Configuration;
 using System.Threading.Tasks;
 

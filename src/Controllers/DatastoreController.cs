@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Mvc;
 using Lorvitor.Datastore.Entities;
 using Lorvitor.Datastore.Services;
 using Lorvitor.Datastore.ViewModels;
-using Lorvitor.Datastore.ViewModels.Reports;
 using Serilog;
 using System;
 using System.Collections.Generic;

@@ -59,13 +59,13 @@ namespace Lorvitor.Datastore.DBHelper
             if (model.Rows != 0)
                 offsetStr = string.Format("OFFSET {0} ROWS", model.Offset.ToString());
 
-            helper.AddParameter("@Offset", "");
+            helper.AddParameter("@Offset", offsetStr);
 
             var rowStr = "";
             if (model.Rows != 0)
                 rowStr = string.Format("FETCH NEXT {0} ROWS ONLY", model.Rows.ToString());
 
-            helper.AddParameter("@Limit", "");
+            helper.AddParameter("@Limit", rowStr);
 
             if (model.SortColumn != null && model.SortColumn.Id != 0 && model.SortColumn.Desc == true)
             {

@@ -1,5 +1,3 @@
-using Lorvitor.Datastore.Contexts;
-using Lorvitor.Datastore.Repository;
 using Serilog;
 
 namespace Lorvitor.Datastore.Logic

@@ -1,4 +1,3 @@
-using Lorvitor.Datastore.Context;
 using Lorvitor.Datastore.Models;
 using Lorvitor.Datastore.Types;
 using System.Timers;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using Microsoft.VisualBasic;
-using Lorvitor.Context;
 using Lorvitor.Datastore.Models;
 using Lorvitor.Datastore.Types;
 
@@ -379,9 +378,7 @@ namespace Lorvitor.Datastore.Logic
                         dateTime = DateTime.ParseExact(dateValue, "MM/dd/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture);
                         break;
                     case ParameterTypes.DATE_WITH_COLON_BETWEEN:
-                        // This expects year first, but the matching regex requires the year last,
-                        // so such values throw and return "".
-                        dateTime = DateTime.ParseExact(dateValue,"yyyy-MM-dd HH:mm",System.Globalization.CultureInfo.InvariantCulture);
+                        dateTime = DateTime.ParseExact(dateValue,"dd-MM-yyyy HH:mm",System.Globalization.CultureInfo.InvariantCulture);
                         break;
                     // Types carrying a time with AM/PM are not handled here and always give "".
                     default:

@@ -249,7 +249,7 @@ namespace Lorvitor.Datastore.Services
         {
             // A missing value or the unreplaced template token both mean no connection has been
             // configured yet.
-            string value = _configuration.GetConnectionString("belronia");
+            string value = _configuration.GetConnectionString("productionDB");
             return value == null || value == "{{ConnectionStringProduction}}";
         }
         /// <summary>

@@ -102,6 +102,9 @@ namespace Lorvitor.Datastore.Logic
 
                 // 12-second limit; a locked study is expected to end up here and map to code 6010.
                 bool exit = exeProcess.WaitForExit(12000);
+                // Once the process has exited, this wait also lets the output handler take the
+                // last lines.
+                if (exit) exeProcess.WaitForExit();
 
                 if (!exit && !exeProcess.HasExited)
                 {
@@ -136,6 +139,7 @@ namespace Lorvitor.Datastore.Logic
             catch (Exception e)
             {
                 Log.Error(e.Message);
+                taskCompletionSource.TrySetResult(new Tuple<RecordProgress, List<String>>(RecordProgress.Failed, new List<String> { e.Message }));
             }
             finally
             {
@@ -144,7 +148,6 @@ namespace Lorvitor.Datastore.Logic
                 exeProcess.Dispose();
                 exeProcess = null;
             }
-            // If Start throws, the completion source is never set and this await never completes.
             var data = await taskCompletionSource.Task;
             return data;
         }

@@ -291,6 +291,9 @@ namespace Lorvitor.Datastore.Logic
                 // WaitForExit returns true when the process exited in time, so false means the
                 // timeout elapsed.
                 var timedOut = _exeProcess.WaitForExit(_timeOutInMilliSeconds);
+                // Once the process has exited, this wait also lets the output handlers take the
+                // last lines before the process is disposed.
+                if (timedOut) _exeProcess.WaitForExit();
                 
                 if (!timedOut)
                 {

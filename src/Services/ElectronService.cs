@@ -468,7 +468,7 @@ public sealed class ElectronService : IElectronService, IDisposable
                     {
                         filePath = $"{filePath}.{dialog.Ext}";
                     }
-                    using (var fs = System.IO.File.OpenWrite(filePath))
+                    using (var fs = System.IO.File.Create(filePath))
                     {
                         // The front end sends the file content as a base64 string, which is
                         // decoded to raw bytes here.

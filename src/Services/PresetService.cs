@@ -108,9 +108,7 @@ namespace Lorvitor.Datastore.Services
             string jsonString = JsonSerializer.Serialize(presetModel);
             byte[] data = Encoding.UTF8.GetBytes(jsonString);
 
-            // OpenWrite does not truncate, so writing over a longer existing file leaves its
-            // trailing bytes after the new JSON.
-            using (FileStream sourceStream = File.OpenWrite(model.Path))
+            using (FileStream sourceStream = File.Create(model.Path))
             {
                 sourceStream.Write(data, 0, data.Length);
             };

@@ -113,8 +113,8 @@ namespace Lorvitor.Datastore.Services
 
 
             if (viewModel.ConnectionStatus != "Connection Success") model.Error = model.Error |= ProcessCheckErrorType.DatabaseConnectionError;
-            // Sets the permission flag when the user can read and write but is not an admin.
-            if ((viewModel.HasReadPermission ?? false) && (viewModel.HasWritePermission ?? false) && !(viewModel.IsAdmin ?? false)) model.Error = model.Error |= ProcessCheckErrorType.HasNotPermissionToDatabasee;
+            // Sets the permission flag when the user cannot both read and write and is not an admin.
+            if (!((viewModel.HasReadPermission ?? false) && (viewModel.HasWritePermission ?? false)) && !(viewModel.IsAdmin ?? false)) model.Error = model.Error |= ProcessCheckErrorType.HasNotPermissionToDatabasee;
             // An empty server name counts as a permission problem, while a null one does not.
             if (viewModel.ServerName != null && viewModel.ServerName.Length == 0) model.Error = model.Error |= ProcessCheckErrorType.HasNotPermissionToDatabasee;
             model.Database = viewModel;

@@ -33,6 +33,8 @@ options (env var in brackets):
   --quiet            don't pass the program's own output through ([app] lines)
   --verbose          print every bridge event
   --layout-only      lay out the working folder, print it and stop
+  --attach           start no program: print the bridge port and answer a program started
+                     elsewhere with /electronPort=<port> (e.g. by the tests); its exit is only printed
 The first argument that is not an option, and all after it, are the shell's command line that the
 program reads with App.CommandLine (e.g. --arg1=sync).
 
@@ -57,7 +59,7 @@ function parseOptions(argv) {
     settings: [], timeout: 60, switches: new Map(), plainArgs: [],
   };
   const withValue = { '--program': 'program', '--workdir': 'workdir', '--default-data': 'defaultData', '--timeout': 'timeout' };
-  const flags = { '--reset': 'reset', '--sqlserver': 'sqlserver', '--quiet': 'quiet', '--verbose': 'verbose', '--layout-only': 'layoutOnly' };
+  const flags = { '--reset': 'reset', '--sqlserver': 'sqlserver', '--quiet': 'quiet', '--verbose': 'verbose', '--layout-only': 'layoutOnly', '--attach': 'attach' };
   let i = 0;
   for (; i < argv.length; i++) {
     const [name, inline] = argv[i].split(/=(.*)/s);
@@ -343,6 +345,7 @@ const on = {
 function appEnds(what, code) {
   if (shuttingDown) return;   // e.g. the program's Dispose asking again while it stops
   say(what);
+  if (opt.attach) return;
   exitCode = code;
   shutdown('the program asked to exit');
 }
@@ -631,7 +634,8 @@ function readCommands() {
     }
     busy = false;
   };
-  readline.createInterface({ input: process.stdin }).on('line', (l) => { queue.push(l); pump(); });
+  readline.createInterface({ input: process.stdin }).on('line', (l) => { queue.push(l); pump(); })
+    .on('close', () => { if (opt.attach) shutdown('input closed'); });
 }
 
 // ---------------------------------------------------------------- start and stop
@@ -651,6 +655,12 @@ async function shutdown(reason) {
 }
 
 async function main() {
+  if (opt.attach) {
+    bridgeServer = await startBridge();
+    say(`bridge listening on port ${bridgeServer.port}`);
+    readCommands();
+    return;
+  }
   const workdir = path.resolve(opt.workdir || fs.mkdtempSync(path.join(os.tmpdir(), 'lorvitor-shell-')));
   if (!opt.layoutOnly && !fs.existsSync(opt.program)) fail(`no program at ${opt.program} (build it: dotnet build src)`);
   fs.mkdirSync(workdir, { recursive: true });

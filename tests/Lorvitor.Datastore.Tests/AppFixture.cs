@@ -1,18 +1,19 @@
-using System.Net.Http.Json;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json.Linq;
+using Serilog;
 using Xunit;
 
 namespace Lorvitor.Datastore.Tests
 {
     /// <summary>
-    /// The program as its start runs it: a working folder laid out as the installer would (the
-    /// Shared settings, the registry file, c:\, the default data), the SQL Server stand-in, and
-    /// the program's own host on a free loopback port.
+    /// The program as the desktop shell starts it: a working folder laid out as the installer
+    /// would (the Shared settings, the registry file, c:\, the default data), the SQL Server
+    /// stand-in, the shell stand-in, and the program's own host joined to that shell.
     /// </summary>
     public sealed class AppFixture : IDisposable
     {
@@ -47,20 +48,73 @@ namespace Lorvitor.Datastore.Tests
             Directory.CreateDirectory(defaultData);
             File.Copy(Path.Combine(Root, "stubs", "lorvitorcmd", "parameter-list", "night1.txt"), Path.Combine(defaultData, "night1.txt"));
 
+            Log.Logger = new LoggerConfiguration().WriteTo.File(Path.Combine(Work, "app.log")).CreateLogger();
             Sql = new SqlServerStandIn.SqlServer(0, Path.Combine(Work, "sql"), AdminPassword);
             Sql.Start();
 
-            File.Copy(Path.Combine(AppContext.BaseDirectory, "appsettings.json"), Path.Combine(Work, "appsettings.json"));
-            var settings = JObject.Parse(File.ReadAllText(Path.Combine(Work, "appsettings.json")));
+            var settings = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json")));
             settings["ConnectionStrings"]["productionDB"] = ConnectionString("BelroNia", "sa", AdminPassword);
             settings["FirstRun"] = "false";
             Directory.CreateDirectory(Path.GetDirectoryName(SharedSettings));
             File.WriteAllText(SharedSettings, settings.ToString());
 
-            Host = Program.CreateHostBuilder(new[] { "--urls", "http://127.0.0.1:0" }).Build();
+            Shell = Process.Start(new ProcessStartInfo("node", $"\"{Path.Combine(Root, "stubs", "electron", "main.js")}\" --attach")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                UseShellExecute = false,
+            });
+            Shell.OutputDataReceived += (sender, args) =>
+            {
+                lock (_shellLines)
+                {
+                    _shellLines.Add(args.Data ?? "");
+                }
+            };
+            Shell.BeginOutputReadLine();
+            var bridgePort = WaitForShell("bridge listening on port").Split(' ').Last();
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var webPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+
+            Host = Program.CreateHostBuilder(new[] { $"/electronPort={bridgePort}", $"/electronWebPort={webPort}" }).Build();
             Host.Start();
-            var address = Host.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
-            Client = new HttpClient { BaseAddress = new Uri(address), Timeout = TimeSpan.FromMinutes(2) };
+            Client = new HttpClient { BaseAddress = new Uri($"http://localhost:{webPort}"), Timeout = TimeSpan.FromMinutes(2) };
+        }
+
+        public Process Shell { get; }
+        private readonly List<string> _shellLines = new List<string>();
+        private int _shellSeen;
+
+        /// <summary>
+        /// Sends a line to the shell stand-in, as the user at the window would.
+        /// </summary>
+        public void SendToShell(string line)
+        {
+            Shell.StandardInput.WriteLine(line);
+            Shell.StandardInput.Flush();
+        }
+
+        /// <summary>
+        /// The next line the shell prints, after the last one waited for, that holds the text.
+        /// </summary>
+        public string WaitForShell(string text)
+        {
+            for (var i = 0; i < 600; i++)
+            {
+                lock (_shellLines)
+                {
+                    var index = _shellLines.FindIndex(_shellSeen, m => m.Contains(text));
+                    if (index != -1)
+                    {
+                        _shellSeen = index + 1;
+                        return _shellLines[index];
+                    }
+                }
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException(text);
         }
 
         public string ConnectionString(string database, string user, string password)
@@ -106,6 +160,8 @@ namespace Lorvitor.Datastore.Tests
             Client.Dispose();
             Host.StopAsync().Wait(TimeSpan.FromSeconds(10));
             Sql.Dispose();
+            Shell.StandardInput.Close();
+            Shell.WaitForExit(10000);
         }
     }
 

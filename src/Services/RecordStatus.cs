@@ -59,15 +59,8 @@ namespace Lorvitor.Datastore.Services
     /// <summary>
     /// The dataset state queued with a record for the result queue.
     /// </summary>
-    public class DatasetStatus
+    public class DatasetStatus : StatusModel
     {
-        public string Id { get; set; }
-        public int Total { get; set; }
-        public int Success { get; set; }
-        public int Failed { get; set; }
-        public DatasetProgress Status { get; set; }
-        public string ErrorMessage { get; set; }
-
         public void AddStatusModel(StatusModel model)
         {
             Id = model.Id;

@@ -951,9 +951,13 @@ namespace Lorvitor.Datastore.Logic
 						ErrorStatus = recordSatus.ErrorStatus,
 					};
 
-					// A known RecordId makes this an update of the existing row instead of an
-					// insert.
-					if (recordSatus.RecordId.HasValue)
+					// A known RecordId (the first night's row) makes this an update of the existing
+					// row instead of an insert; a later night updates the row stored under its name.
+					if (recordSatus.XMLReportNumber > 1)
+					{
+						newRecord.Id = recService.GetAllRecords().FirstOrDefault(m => m.FullPath == newRecord.FullPath && m.RecordUniqueName == recordUniqueName)?.Id ?? 0;
+					}
+					else if (recordSatus.RecordId.HasValue)
 					{
 						newRecord.Id = recordSatus.RecordId.Value;
 					}

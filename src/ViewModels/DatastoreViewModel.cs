@@ -44,8 +44,8 @@ namespace Lorvitor.Datastore.ViewModels
         }
 
         /// <summary>
-        /// Id must be a GUID string, otherwise this throws FormatException. NewCount, Process,
-        /// Success, Done and IsFolderDeleted are not copied back.
+        /// Id must be a GUID string, otherwise this throws FormatException. NewCount, Process, Done
+        /// and IsFolderDeleted are not copied back.
         /// </summary>
         public DataSet ToDataSet()
         {
@@ -58,6 +58,7 @@ namespace Lorvitor.Datastore.ViewModels
             dataSet.Count = Count;
             dataSet.Status = Status;
             dataSet.Failed = Failed;
+            dataSet.Success = Success;
             dataSet.NewParameter = NewParameter;
             dataSet.ErrorMessage = ErrorMessage;
             return dataSet;

@@ -5,6 +5,7 @@ using Lorvitor.Datastore.ViewModels;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
+using Record = Lorvitor.Datastore.Entities.Record;
 
 namespace Lorvitor.Datastore.Tests
 {
@@ -16,6 +17,8 @@ namespace Lorvitor.Datastore.Tests
         public SyncTests(AppFixture app)
         {
             _app = app;
+            // Progress goes to the main window, so syncs start once the shell shows it.
+            _app.Until(() => _app.Client.GetFromJsonAsync<bool>("api/Settings/BelroNiaWindowLoaded/"), m => m).Wait();
         }
 
         [Fact]
@@ -39,6 +42,152 @@ namespace Lorvitor.Datastore.Tests
             Assert.Equal(600, records[0].ErrorStatus);
             Assert.All(records.Skip(1), m => Assert.NotEmpty(m.ParametersValues));
             Assert.Contains("NoRecording, Error: Directory does not contain recording files", dataset.ErrorMessage);
+        }
+
+        [Fact]
+        public async Task Get_ListsCountsErrorsAndFoldersThatAreGone()
+        {
+            var folder = Folder(_app, "PSG-0002", "NoRecording");
+            var gone = Folder(_app, "PSG-0001");
+            var dataset = await Add(_app, folder);
+            Assert.Equal((2, 0, 0, 2, false), (dataset.Count, dataset.Done, dataset.Failed, dataset.NewCount, dataset.IsFolderDeleted));
+            await Add(_app, gone);
+            Directory.Delete(gone, true);
+
+            dataset = await Sync(_app, dataset, 1, m => m.Status == 3 && m.Done == 2);
+
+            Assert.Equal((2, 2, 1, 2, 1), (dataset.Count, dataset.Done, dataset.Failed, dataset.NewCount, dataset.Success));
+            Assert.Equal($"NoRecording-{Path.GetFileName(folder)}, Error: Directory does not contain recording files", dataset.ErrorMessage);
+            var goneSet = await Find(_app, gone);
+            Assert.Equal((true, 0, 0), (goneSet.IsFolderDeleted, goneSet.Count, goneSet.Done));
+        }
+
+        [Fact]
+        public async Task FolderSync_RunPartOfCollectionRunsOnlyUnsyncedRecords()
+        {
+            var folder = Folder(_app, "PSG-0001");
+            var dataset = await Sync(_app, await Add(_app, folder), 1, m => m.Status == 2 && m.Done == 1);
+            var first = (await Records(_app, dataset, 1)).Single();
+            var added = Folder(_app, "PSG-0002");
+            Directory.Move(Directory.GetDirectories(added).Single(), Path.Combine(folder, "PSG-0002-new"));
+
+            await Sync(_app, dataset, 2, m => m.Done == 2);
+
+            var records = await Records(_app, dataset, 3);
+            Assert.Equal(new[] { first.RecordUniqueName, "PSG-0002-new", "PSG-0002-new_2" }, records.Select(m => m.RecordUniqueName));
+            Assert.Equal((first.Id, first.LastUpdated), (records[0].Id, records[0].LastUpdated));
+        }
+
+        [Fact]
+        public async Task FolderSync_RunAllAgainKeepsEachNightsValues()
+        {
+            var dataset = await Sync(_app, await Add(_app, Folder(_app, "PSG-0002")), 1, m => m.Status == 2);
+            await Records(_app, dataset, 2);
+            using (var scope = _app.Host.Services.CreateScope())
+            {
+                var context = scope.ServiceProvider.GetRequiredService<Context>();
+                await context.ParametersValues.Where(m => m.Record.DatasetId == Guid.Parse(dataset.Id)).ForEachAsync(m => m.Value = "0");
+                await context.SaveChangesAsync();
+            }
+
+            await Sync(_app, dataset, 1, m => m.Status == 2);
+
+            var ahi = await _app.Until(async () => (await Records(_app, dataset, 2)).Select(m => m.ParametersValues.Single(v => v.Parameter.Name == "AHI").Value).ToArray(), m => !m.Contains("0"));
+            Assert.Equal(new[] { "7.9", "9.3" }, ahi);
+        }
+
+        [Fact]
+        public async Task FolderSync_AnyOtherActionStopsARunningSync()
+        {
+            var folder = _app.Dataset();
+            for (var i = 0; i < 20; i++)
+            {
+                Directory.CreateDirectory(Path.Combine(folder, $"Stop-{i}"));
+                File.Copy(Path.Combine(_app.Samples, "PSG-0001", "night1.txt"), Path.Combine(folder, $"Stop-{i}", "night1.txt"));
+            }
+            var dataset = await Add(_app, folder);
+            await _app.Client.PostAsJsonAsync("api/Datastore/FolderSync/", new { id = dataset.Id, action = 1 });
+            _app.WaitForShell($"process-change to window 1: {{\"paranetId\":\"{dataset.Id}\",\"isProcess\":true");
+
+            var response = await _app.Client.PostAsJsonAsync("api/Datastore/FolderSync/", new { id = dataset.Id, action = 0 });
+
+            Assert.Equal("1", await response.Content.ReadAsStringAsync());
+            _app.WaitForShell($"process-change to window 1: {{\"paranetId\":\"{dataset.Id}\",\"isProcess\":false,\"recordId\":null,\"process\":4}}");
+            await Task.Delay(2000);
+            Assert.InRange((await Records(_app, dataset, 0)).Count, 1, 19);
+        }
+
+        [Fact]
+        public async Task Put_RenamesAndDeactivatesADataset()
+        {
+            var dataset = await Sync(_app, await Add(_app, Folder(_app, "PSG-0001")), 1, m => m.Status == 2 && m.Done == 1);
+            dataset.Name = "Renamed by SyncTests";
+            dataset.Active = false;
+
+            (await _app.Client.PutAsJsonAsync("api/Datastore", dataset)).EnsureSuccessStatusCode();
+
+            var stored = await Find(_app, dataset.FolderPath);
+            Assert.Equal(("Renamed by SyncTests", false, 1, 1, 2), (stored.Name, stored.Active, stored.Success, stored.Done, stored.Status));
+        }
+
+        [Fact]
+        public async Task Delete_RemovesADatasetAndAnUnknownIdShowsAnError()
+        {
+            var dataset = await Add(_app, _app.Dataset("PSG-0001"));
+
+            (await _app.Client.DeleteAsync($"api/Datastore/{dataset.Id}")).EnsureSuccessStatusCode();
+            Assert.Null(await Find(_app, dataset.FolderPath));
+
+            (await _app.Client.DeleteAsync($"api/Datastore/{Guid.NewGuid()}")).EnsureSuccessStatusCode();
+            _app.WaitForShell("error box \"Error occur\": \"Parameter not found\"");
+        }
+
+        /// <summary>
+        /// A dataset folder of sample recordings, each renamed after the folder: the dataset list
+        /// counts records by their names across all datasets.
+        /// </summary>
+        internal static string Folder(AppFixture app, params string[] recordings)
+        {
+            var folder = app.Dataset(recordings);
+            foreach (var recording in Directory.GetDirectories(folder))
+            {
+                Directory.Move(recording, $"{recording}-{Path.GetFileName(folder)}");
+            }
+            return folder;
+        }
+
+        internal static async Task<DatastoreViewModel> Add(AppFixture app, string folder)
+        {
+            using (var scope = app.Host.Services.CreateScope())
+            {
+                await scope.ServiceProvider.GetRequiredService<IDatastoreService>().CreateDataSet(new[] { folder });
+            }
+            return await Find(app, folder);
+        }
+
+        internal static async Task<DatastoreViewModel> Find(AppFixture app, string folder)
+        {
+            return (await app.Client.GetFromJsonAsync<List<DatastoreViewModel>>("api/Datastore")).SingleOrDefault(m => m.FolderPath == folder);
+        }
+
+        internal static async Task<DatastoreViewModel> Sync(AppFixture app, DatastoreViewModel dataset, int action, Func<DatastoreViewModel, bool> done)
+        {
+            var response = await app.Client.PostAsJsonAsync("api/Datastore/FolderSync/", new { id = dataset.Id, action });
+            Assert.Equal("1", await response.Content.ReadAsStringAsync());
+            return await app.Until(() => Find(app, dataset.FolderPath), done);
+        }
+
+        /// <summary>
+        /// The dataset's records with their values, once the given number are stored with values.
+        /// </summary>
+        internal static Task<List<Record>> Records(AppFixture app, DatastoreViewModel dataset, int count)
+        {
+            return app.Until(async () =>
+            {
+                using var scope = app.Host.Services.CreateScope();
+                return await scope.ServiceProvider.GetRequiredService<Context>().Records.Include(m => m.ParametersValues).ThenInclude(m => m.Parameter)
+                    .Where(m => m.DatasetId == Guid.Parse(dataset.Id)).OrderBy(m => m.RecordUniqueName).ToListAsync();
+            }, m => count == 0 || m.Count == count && m.All(r => r.ParametersValues.Count > 0));
         }
     }
 }

@@ -16,10 +16,12 @@ namespace Lorvitor.Datastore.Controllers
     {
         private readonly IParameterService _parameterService;
         private readonly IElectronService _electronService;
-        public ParameterController(IParameterService parameterService, IElectronService electronService)
+        private readonly IServiceScopeFactory _scopeFactory;
+        public ParameterController(IParameterService parameterService, IElectronService electronService, IServiceScopeFactory scopeFactory)
         {
             _parameterService = parameterService;
             _electronService = electronService;
+            _scopeFactory = scopeFactory;
         }
 
         /// <summary>
@@ -55,11 +57,13 @@ namespace Lorvitor.Datastore.Controllers
             try
             {
                 // Runs in the background and the request returns at once, before the update
-                // finishes. Exceptions thrown inside the task are not caught by this try block;
-                // only a failure to start the task reaches the catch.
+                // finishes, so it uses its own scope: the request's services are disposed when it
+                // ends. Exceptions thrown inside the task are not caught by this try block; only a
+                // failure to start the task reaches the catch.
                 Task.Factory.StartNew(() =>
                 {
-                    _parameterService.ParametersFromNoxturnalToDatabase();
+                    using var scope = _scopeFactory.CreateScope();
+                    scope.ServiceProvider.GetRequiredService<IParameterService>().ParametersFromNoxturnalToDatabase();
                 });
             }
             catch (Exception e)

@@ -93,6 +93,10 @@ namespace Lorvitor.Datastore.ViewModels
 
     public class SelectedParameterViewModel
     {
+        public SelectedParameterViewModel()
+        {
+
+        }
         public SelectedParameterViewModel(Parameter parameter, int type)
         {
             Id = parameter.Id;

@@ -24,9 +24,9 @@ namespace Lorvitor.Datastore.Extensions {
                 for (int i = 0; i < dtDataTable.Columns.Count; i++) {
                     if (!Convert.IsDBNull(drRow[i])) {
                         string value = drRow[i].ToString();
-                        // Only values holding a comma are quoted. A value holding the separator
-                        // itself or a quote is written as is.
-                        if (value.Contains(',')) {
+                        // Values holding a comma or the separator are quoted. A value holding a
+                        // quote is written as is.
+                        if (value.Contains(',') || value.Contains(SEPERATE_SYMBOL)) {
                             value = String.Format("\"{0}\"", value);
                             sw.Write(value);
                         } else {

@@ -23,9 +23,8 @@ namespace Lorvitor.Datastore.Tests
         {
             var selected = await Selected("ParameterTests Listed");
 
-            var parameters = await _app.Client.GetFromJsonAsync<List<ParameterViewModel>>("api/Parameter/GetDefaultParameters/");
+            var listed = (await Parameters()).Single(m => m.Name == "ParameterTests Listed");
 
-            var listed = parameters.Single(m => m.Name == "ParameterTests Listed");
             Assert.Equal((selected.ParameterId, 2), (listed.Id, listed.Type));
         }
 
@@ -40,8 +39,7 @@ namespace Lorvitor.Datastore.Tests
 
                 (await _app.Client.GetAsync("api/Parameter/UpdateDefaultParametersFromNoxturnal")).EnsureSuccessStatusCode();
 
-                var reported = await _app.Until(async () => (await _app.Client.GetFromJsonAsync<List<ParameterViewModel>>("api/Parameter/GetDefaultParameters/"))
-                    .Where(m => m.Name.StartsWith("Reported ")).OrderBy(m => m.Type).Select(m => (m.Name, m.Type)).ToList(), m => m.Count == 4);
+                var reported = await _app.Until(async () => (await Parameters()).Where(m => m.Name.StartsWith("Reported ")).OrderBy(m => m.Type).Select(m => (m.Name, m.Type)).ToList(), m => m.Count == 4);
                 Assert.Equal(new[] { ("Reported Text", 1), ("Reported Number", 2), ("Reported Duration", 3), ("Reported Date", 4) }, reported);
             }
             finally
@@ -85,10 +83,7 @@ namespace Lorvitor.Datastore.Tests
             _app.WaitForShell("error box \"Error occur\": \"Parameter not found\"");
         }
 
-        /// <summary>
-        /// A number parameter chosen as a column; the program itself has no route that stores a
-        /// selected parameter.
-        /// </summary>
+        // A number parameter chosen as a column (no route of the program stores one).
         private async Task<SelectedParameter> Selected(string name)
         {
             using var scope = _app.Host.Services.CreateScope();
@@ -98,6 +93,8 @@ namespace Lorvitor.Datastore.Tests
             await context.SaveChangesAsync();
             return selected;
         }
+
+        private Task<List<ParameterViewModel>> Parameters() => _app.Client.GetFromJsonAsync<List<ParameterViewModel>>("api/Parameter/GetDefaultParameters/");
 
         private async Task<SelectedParameter> Find(int id)
         {

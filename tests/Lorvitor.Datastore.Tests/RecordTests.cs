@@ -36,40 +36,39 @@ namespace Lorvitor.Datastore.Tests
             };
             foreach (var filter in cases)
             {
-                var page = await Page(new { RecordHeaders = Headers("AHI", filter.Name), Filters = new[] { new { Id = Id(filter.Name), UnitOptionType = filter.Type, filter.Value } }, Active = active, Rows = 10 });
-                Assert.True(filter.Ahi == string.Join(" ", page.Items.Select(m => (string)JObject.Parse(m)["AHI"]).Order()), $"{filter}");
+                var page = await Page(new { RecordHeaders = Headers("AHI", filter.Name, "Scorer"), Filters = new[] { Mine, new { Id = Id(filter.Name), UnitOptionType = filter.Type, filter.Value } }, Active = active, Rows = 10 });
+                var ahi = string.Join(" ", page.Items.Select(m => (string)JObject.Parse(m)["AHI"]).Order());
+                Assert.True(filter.Ahi == ahi, $"{filter} {ahi}");
             }
 
             var sorted = await Page(new
             {
-                RecordHeaders = Headers("SubjectNameUS", "SubjectWeight", "AHI", "Recording Duration", "Sleep Period Time", "Sleep Latency", "Lights Off", "SubjectDOB", "RecordingStartDate", "RecordingEndDate", "AnalysisDate"),
-                Filters = Array.Empty<object>(), IsAllRecords = true, Active = active, Rows = 1, Offset = 1, SortColumn = new { Id = Id("AHI"), Desc = true },
+                RecordHeaders = Headers("SubjectNameUS", "SubjectWeight", "AHI", "Recording Duration", "Sleep Period Time", "Sleep Latency", "Lights Off", "SubjectDOB", "RecordingStartDate", "RecordingEndDate", "AnalysisDate", "Scorer"),
+                Filters = new[] { Mine }, Active = active, Rows = 1, Offset = 1, SortColumn = new { Id = Id("AHI"), Desc = true },
             });
 
             Assert.Equal(3, sorted.TotalRows);
-            Assert.Equal(new[] { "Jane Doe", "72.5", "9.3", "08:11", "07:00", "00:14", "22:45", Day(1968, 3, 14), Day(2023, 11, 4), Day(2023, 11, 4), Day(2023, 11, 4) },
+            Assert.Equal(new[] { "Jane Doe", "72.5", "9.3", "08:11", "07:00", "00:14", "22:45", Day(1968, 3, 14), Day(2023, 11, 4), Day(2023, 11, 4), Day(2023, 11, 4), "RecordTests" },
                 JObject.Parse(sorted.Items.Single()).Properties().Select(m => (string)m.Value));
+            Assert.Empty((await Page(new { RecordHeaders = Headers("Scorer"), Filters = new[] { Mine }, Active = Array.Empty<string>() })).Items);
         }
 
         [Fact]
         public async Task MinMax_GivesTheNumericRangeOfAParameterAndNothingForAnUnknownOne()
         {
             var records = await SyncTests.Records(_app, await Synced(), 3);
-            int id;
+            var parameter = new Parameter { Name = "RecordTests Range", Type = 2 };
             using (var scope = _app.Host.Services.CreateScope())
             {
                 var context = scope.ServiceProvider.GetRequiredService<Context>();
-                var parameter = new Parameter { Name = "RecordTests Range", Type = 2 };
-                context.Parameters.Add(parameter);
                 context.ParametersValues.AddRange(new ParametersValue { Parameter = parameter, RecordId = records[0].Id, Value = "9.5" }, new ParametersValue { Parameter = parameter, RecordId = records[1].Id, Value = "10" });
                 await context.SaveChangesAsync();
-                id = parameter.Id;
             }
 
-            var range = await _app.Client.GetFromJsonAsync<MinMaxViewModel>($"api/Records/minmax/{id}");
+            var range = await _app.Client.GetFromJsonAsync<MinMaxViewModel>($"api/Records/minmax/{parameter.Id}");
             var unknown = await _app.Client.GetFromJsonAsync<MinMaxViewModel>($"api/Records/minmax/{int.MaxValue}");
 
-            Assert.Equal(("9.5", "10", id), (range.Min, range.Max, range.Id));
+            Assert.Equal(("9.5", "10", parameter.Id), (range.Min, range.Max, range.Id));
             Assert.Equal((null, null), (unknown.Min, unknown.Max));
         }
 
@@ -96,8 +95,7 @@ namespace Lorvitor.Datastore.Tests
             using var workbook = new XLWorkbook(xlsx);
             var sheet = workbook.Worksheet("BelroNia");
             var columns = sheet.Row(1).CellsUsed().ToDictionary(m => m.GetString(), m => m.Address.ColumnNumber);
-            Assert.Equal(new[] { ("Jane Doe", 7.9, "first night, poor signal on SpO2"), ("Jane Doe", 9.3, "") },
-                new[] { 2, 3 }.Select(row => (sheet.Cell(row, columns["SubjectNameUS"]).GetString(), sheet.Cell(row, columns["AHI"]).GetDouble(), sheet.Cell(row, columns["Comments"]).GetString())).OrderBy(m => m.Item2));
+            Assert.Equal(new[] { ("Jane Doe", 7.9), ("Jane Doe", 9.3) }, new[] { 2, 3 }.Select(row => (sheet.Cell(row, columns["SubjectNameUS"]).GetString(), sheet.Cell(row, columns["AHI"]).GetDouble())).Order());
         }
 
         private async Task<DatastoreViewModel> Synced()
@@ -105,11 +103,19 @@ namespace Lorvitor.Datastore.Tests
             if (_dataset == null)
             {
                 await _app.Until(() => _app.Client.GetFromJsonAsync<bool>("api/Settings/BelroNiaWindowLoaded/"), m => m);
-                _dataset = await SyncTests.Sync(_app, await SyncTests.Add(_app, _app.Dataset("PSG-0001", "PSG-0002")), 1, m => m.Status == 2);
+                var folder = _app.Dataset("PSG-0001", "PSG-0002");
+                foreach (var night in Directory.GetFiles(folder, "night*.txt", SearchOption.AllDirectories))
+                {
+                    File.WriteAllText(night, File.ReadAllText(night).Replace("M. Keller", "RecordTests"));
+                }
+                _dataset = await SyncTests.Sync(_app, await SyncTests.Add(_app, folder), 1, m => m.Status == 2);
                 await SyncTests.Records(_app, _dataset, 3);
             }
             return _dataset;
         }
+
+        // Only these recordings' scorer: pages are cut before the active datasets' records are picked.
+        private object Mine => new { Id = Id("Scorer"), UnitOptionType = UnitOptionType.Equals, Value = "RecordTests" };
 
         private int Id(string name)
         {

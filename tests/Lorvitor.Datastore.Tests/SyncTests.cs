@@ -68,8 +68,7 @@ namespace Lorvitor.Datastore.Tests
             var folder = Folder(_app, "PSG-0001");
             var dataset = await Sync(_app, await Add(_app, folder), 1, m => m.Status == 2 && m.Done == 1);
             var first = (await Records(_app, dataset, 1)).Single();
-            var added = Folder(_app, "PSG-0002");
-            Directory.Move(Directory.GetDirectories(added).Single(), Path.Combine(folder, "PSG-0002-new"));
+            Directory.Move(Directory.GetDirectories(Folder(_app, "PSG-0002")).Single(), Path.Combine(folder, "PSG-0002-new"));
 
             await Sync(_app, dataset, 2, m => m.Done == 2);
 
@@ -82,9 +81,9 @@ namespace Lorvitor.Datastore.Tests
         public async Task FolderSync_RunAllAgainKeepsEachNightsValues()
         {
             var dataset = await Sync(_app, await Add(_app, Folder(_app, "PSG-0002")), 1, m => m.Status == 2);
-            await Records(_app, dataset, 2);
             using (var scope = _app.Host.Services.CreateScope())
             {
+                await Records(_app, dataset, 2);
                 var context = scope.ServiceProvider.GetRequiredService<Context>();
                 await context.ParametersValues.Where(m => m.Record.DatasetId == Guid.Parse(dataset.Id)).ForEachAsync(m => m.Value = "0");
                 await context.SaveChangesAsync();
@@ -102,8 +101,7 @@ namespace Lorvitor.Datastore.Tests
             var folder = _app.Dataset();
             for (var i = 0; i < 20; i++)
             {
-                Directory.CreateDirectory(Path.Combine(folder, $"Stop-{i}"));
-                File.Copy(Path.Combine(_app.Samples, "PSG-0001", "night1.txt"), Path.Combine(folder, $"Stop-{i}", "night1.txt"));
+                File.Copy(Path.Combine(_app.Samples, "PSG-0001", "night1.txt"), Path.Combine(Directory.CreateDirectory(Path.Combine(folder, $"Stop-{i}")).FullName, "night1.txt"));
             }
             var dataset = await Add(_app, folder);
             await _app.Client.PostAsJsonAsync("api/Datastore/FolderSync/", new { id = dataset.Id, action = 1 });
@@ -142,10 +140,7 @@ namespace Lorvitor.Datastore.Tests
             _app.WaitForShell("error box \"Error occur\": \"Parameter not found\"");
         }
 
-        /// <summary>
-        /// A dataset folder of sample recordings, each renamed after the folder: the dataset list
-        /// counts records by their names across all datasets.
-        /// </summary>
+        // Recordings renamed after their folder: the dataset list counts records by name across datasets.
         internal static string Folder(AppFixture app, params string[] recordings)
         {
             var folder = app.Dataset(recordings);
@@ -177,9 +172,7 @@ namespace Lorvitor.Datastore.Tests
             return await app.Until(() => Find(app, dataset.FolderPath), done);
         }
 
-        /// <summary>
-        /// The dataset's records with their values, once the given number are stored with values.
-        /// </summary>
+        // The dataset's records with their values, once `count` of them have values (0: as they are).
         internal static Task<List<Record>> Records(AppFixture app, DatastoreViewModel dataset, int count)
         {
             return app.Until(async () =>

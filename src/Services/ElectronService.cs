@@ -125,9 +125,8 @@ public sealed class ElectronService : IElectronService, IDisposable
         catch (Exception ex)
         {
             Log.Error(ex, "ElectronService ImportReport");
-            // The original error is wrapped rather than swallowed, so the select-file handler sees
-            // the failure.
-            throw new Exception("Import failed", ex);
+            HandlingError(ex);
+            return -1;
         }
     }
 

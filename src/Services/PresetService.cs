@@ -32,8 +32,7 @@ namespace Lorvitor.Datastore.Services
                 throw new PresetException("No Parameter found for selected Preset");
             }
 
-            // Built without the parameter list, unlike the view models from GetPresetList.
-            return new PresetViewModel(preset, null);
+            return new PresetViewModel(preset, _context.Parameters.ToList());
         }
 
         public List<PresetViewModel> GetPresetList()

@@ -40,7 +40,7 @@ namespace Lorvitor.Datastore.Models
             var data = JsonSerializer.Serialize(Data);
             Preset preset = new Preset
             {
-            
+                LastUpdated = DateTime.Now,
                 Name = Name,
                 Id = Id,
                 Data = data

@@ -125,9 +125,8 @@ public sealed class ElectronService : IElectronService, IDisposable
         catch (Exception ex)
         {
             Log.Error(ex, "ElectronService ImportReport");
-            // The original error is wrapped rather than swallowed, so the select-file handler sees
-            // the failure.
-            throw new Exception("Import failed", ex);
+            HandlingError(ex);
+            return -1;
         }
     }
 
@@ -681,9 +680,7 @@ public sealed class ElectronService : IElectronService, IDisposable
         var options = new MessageBoxOptions(message);
         options.Title = title;
         options.Type = MessageBoxType.warning;
-        // Escape and closing the box both report index 1, the same as the default. With the
-        // buttons "Cancel" and "Continue", that is "Continue".
-        options.CancelId = 1;
+        options.CancelId = 0;
         options.NoLink = true;
         options.DefaultId = 1;
         options.Buttons = buttons;

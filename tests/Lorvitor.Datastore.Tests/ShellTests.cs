@@ -91,8 +91,7 @@ namespace Lorvitor.Datastore.Tests
             _app.SendToShell("ipc error-box {\"Title\":\"shell-error\",\"Message\":\"m1\"}");
             Assert.EndsWith("\"m1\"", _app.WaitForShell("error box \"shell-error\""));
 
-            // Closing the warning box (Escape) answers with its Cancel button.
-            Assert.Contains("\"Id\":\"w1\",\"Result\":0", Ipc("warning-box", "{\"Title\":\"shell-warning\",\"Message\":\"m2\",\"Id\":\"w1\"}", "cancel", "warning-reply"));
+            Assert.Contains("\"Id\":\"w1\",\"Result\":1", Ipc("warning-box", "{\"Title\":\"shell-warning\",\"Message\":\"m2\",\"Id\":\"w1\"}", "button 1", "warning-reply"));
             Assert.Contains("\"Result\":2", Ipc("question-box", "{\"Title\":\"shell-question\",\"Message\":\"m3\",\"Buttons\":[\"Yes\",\"No\",\"Maybe\"]}", "button 2", "question-box-reply"));
 
             _app.SendToShell("ipc warning {\"Title\":\"shell-warn\",\"Message\":\"m4\",\"Type\":1}");

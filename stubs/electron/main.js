@@ -235,7 +235,8 @@ function canConnect(port) {
 
 // HOOK (SQL Server stand-in): starts stubs/sqlserver on a free port, waits until it listens and
 // stores its connection string in the Shared appsettings.json. Adjust the command and the string
-// to the stand-in once it has landed.
+// to the stand-in once it has landed. The string uses the keywords the program writes and parses
+// back (Data Source, Initial Catalog, User ID, Password).
 async function startSqlServer(workdir, settingsFile) {
   const port = await freePort();
   const dataDir = path.join(workdir, 'sqlserver-data');
@@ -252,7 +253,7 @@ async function startSqlServer(workdir, settingsFile) {
     }
     await sleep(500);
   }
-  const cs = `Server=127.0.0.1,${port};Database=BelroNia;User Id=sa;Password=${password};TrustServerCertificate=True;Encrypt=False`;
+  const cs = `Data Source=127.0.0.1,${port};Initial Catalog=BelroNia;User ID=sa;Password=${password};TrustServerCertificate=True;Encrypt=False`;
   setSetting(settingsFile, 'ConnectionStrings:productionDB', cs);
   say(`SQL Server stand-in ready: ${cs}`);
   return child;

@@ -117,6 +117,27 @@ namespace Lorvitor.Datastore.Tests
             throw new TimeoutException(text);
         }
 
+        /// <summary>
+        /// The first line the shell printed since it started that holds the text, whatever was
+        /// waited for before; waits for it like WaitForShell.
+        /// </summary>
+        public string ShellPrinted(string text)
+        {
+            for (var i = 0; i < 600; i++)
+            {
+                lock (_shellLines)
+                {
+                    var line = _shellLines.Find(m => m.Contains(text));
+                    if (line != null)
+                    {
+                        return line;
+                    }
+                }
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException(text);
+        }
+
         public string ConnectionString(string database, string user, string password)
         {
             return new SqlConnectionStringBuilder { DataSource = ServerName, InitialCatalog = database, UserID = user, Password = password }.ConnectionString;

@@ -1,4 +1,10 @@
+using System.Reflection;
+using System.Text.RegularExpressions;
+using Lorvitor.Datastore.Entities;
+using Lorvitor.Datastore.Logic;
+using Lorvitor.Datastore.Services;
 using Microsoft.Data.SqlClient;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Lorvitor.Datastore.Tests
@@ -21,6 +27,53 @@ namespace Lorvitor.Datastore.Tests
             await connection.OpenAsync();
             using var command = new SqlCommand("SELECT COUNT(*) FROM __EFMigrationsHistory", connection);
             Assert.Equal(2, (int)await command.ExecuteScalarAsync());
+        }
+
+        [Fact]
+        public void Start_OpensTheMainWindowTheProcessCheckAndTheMenu()
+        {
+            foreach (var channel in new[] { "export", "select-directory", "save-dialog", "update-parameters-from-noxturnal" })
+            {
+                Assert.Contains("ipc channels registered:", _app.ShellPrinted(channel));
+            }
+            _app.ShellPrinted("window 1 title \"BelroNia\"");
+            _app.ShellPrinted("window 1 shown");
+            _app.ShellPrinted("window 1 maximized");
+            Assert.Contains("frameless", _app.ShellPrinted("/window/processcheck title"));
+            Assert.EndsWith("menu set: File [Reload (CmdOrCtrl+R), Process Check, Quit] | Help [About, Documentation]", _app.ShellPrinted("menu set:"));
+        }
+
+        [Fact]
+        public async Task AutomaticScan_SyncsTheActiveDatasetsThenExitsAndNotesTheScan()
+        {
+            var folder = _app.Dataset("PSG-0001", "PSG-0002");
+            using var scope = _app.Host.Services.CreateScope();
+            await scope.ServiceProvider.GetRequiredService<IDatastoreService>().CreateDataSet(new[] { folder });
+            var context = scope.ServiceProvider.GetRequiredService<Context>();
+            var mine = context.DataSets.Single(m => m.FolderPath == folder).Id;
+            // Only this test's dataset is active in the scan; the others are switched back on after it.
+            var others = context.DataSets.Where(m => m.Active && m.Id != mine).ToList();
+            others.ForEach(m => m.Active = false);
+            await context.SaveChangesAsync();
+            var before = _app.Setting<string>("LastAutomaticScanning");
+            try
+            {
+                await scope.ServiceProvider.GetRequiredService<IAutomaticScanService>().SyncAllDatastoreAndExit();
+                var last = await _app.Until(() => Task.FromResult(_app.Setting<string>("LastAutomaticScanning")), m => m != before);
+                _app.WaitForShell("app exit 0");
+                Assert.Matches(@"^\d\d/\d\d/\d{4} \d\d:\d\d:\d\d [AP]M with \d+ new studies$", last);
+                Assert.True(int.Parse(Regex.Match(last, @"(\d+) new").Groups[1].Value) >= 3, last);
+                var records = context.Records.Where(m => m.DatasetId == mine).ToList();
+                Assert.Equal(new[] { "PSG-0001", "PSG-0002", "PSG-0002_2" }, records.Select(m => m.RecordUniqueName).OrderBy(m => m));
+                Assert.All(records, m => Assert.True(m.IsSynced));
+            }
+            finally
+            {
+                // ExitWhenFinished stays set on the singleton; cleared so that later syncs of other tests don't exit.
+                typeof(RecordLogic).GetField("_isExitWhenFinished", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(_app.Host.Services.GetRequiredService<IRecordLogic>(), false);
+                others.ForEach(m => m.Active = true);
+                await context.SaveChangesAsync();
+            }
         }
     }
 }

@@ -81,6 +81,9 @@ namespace Lorvitor.Datastore.Tests
             Host = Program.CreateHostBuilder(new[] { $"/electronPort={bridgePort}", $"/electronWebPort={webPort}" }).Build();
             Host.Start();
             Client = new HttpClient { BaseAddress = new Uri($"http://localhost:{webPort}"), Timeout = TimeSpan.FromMinutes(2) };
+            // Tests start once the start has made its windows and menu, as a user at the window would:
+            // a sync's progress goes to the main window, and windows made at once mix up their ids.
+            ShellPrinted("menu set:");
         }
 
         public Process Shell { get; }

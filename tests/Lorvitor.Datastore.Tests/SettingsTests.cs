@@ -58,7 +58,6 @@ namespace Lorvitor.Datastore.Tests
         [Fact]
         public async Task Settings_CloaseProcessCheckWindow_ClosesTheProcessCheckWindow()
         {
-            _app.ShellPrinted("menu set:"); // the start's windows are made: windows made at once mix up their ids
             await ((ElectronService)_app.Host.Services.GetRequiredService<IElectronService>()).ProcessCheck();
             var id = Electron.WindowManager.BrowserWindows.Max(m => m.Id);
             _app.WaitForShell($"window {id} always on top: true");

@@ -84,6 +84,9 @@ namespace Lorvitor.Datastore.Tests
             // progress of a sync started earlier would go to no window.
             WaitForShell("menu set:");
             Client = new HttpClient { BaseAddress = new Uri($"http://localhost:{webPort}"), Timeout = TimeSpan.FromMinutes(2) };
+            // Tests start once the start has made its windows and menu, as a user at the window would:
+            // a sync's progress goes to the main window, and windows made at once mix up their ids.
+            ShellPrinted("menu set:");
         }
 
         public Process Shell { get; }
@@ -113,6 +116,27 @@ namespace Lorvitor.Datastore.Tests
                     {
                         _shellSeen = index + 1;
                         return _shellLines[index];
+                    }
+                }
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException(text);
+        }
+
+        /// <summary>
+        /// The first line the shell printed since it started that holds the text, whatever was
+        /// waited for before; waits for it like WaitForShell.
+        /// </summary>
+        public string ShellPrinted(string text)
+        {
+            for (var i = 0; i < 600; i++)
+            {
+                lock (_shellLines)
+                {
+                    var line = _shellLines.Find(m => m.Contains(text));
+                    if (line != null)
+                    {
+                        return line;
                     }
                 }
                 Thread.Sleep(100);

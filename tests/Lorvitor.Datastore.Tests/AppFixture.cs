@@ -80,9 +80,6 @@ namespace Lorvitor.Datastore.Tests
 
             Host = Program.CreateHostBuilder(new[] { $"/electronPort={bridgePort}", $"/electronWebPort={webPort}" }).Build();
             Host.Start();
-            // The program's windows exist once it has set the menu (the last step of opening them);
-            // progress of a sync started earlier would go to no window.
-            WaitForShell("menu set:");
             Client = new HttpClient { BaseAddress = new Uri($"http://localhost:{webPort}"), Timeout = TimeSpan.FromMinutes(2) };
             // Tests start once the start has made its windows and menu, as a user at the window would:
             // a sync's progress goes to the main window, and windows made at once mix up their ids.

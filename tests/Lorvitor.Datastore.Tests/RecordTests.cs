@@ -102,7 +102,6 @@ namespace Lorvitor.Datastore.Tests
         {
             if (_dataset == null)
             {
-                await _app.Until(() => _app.Client.GetFromJsonAsync<bool>("api/Settings/BelroNiaWindowLoaded/"), m => m);
                 var folder = _app.Dataset("PSG-0001", "PSG-0002");
                 foreach (var night in Directory.GetFiles(folder, "night*.txt", SearchOption.AllDirectories))
                 {

@@ -17,8 +17,6 @@ namespace Lorvitor.Datastore.Tests
         public SyncTests(AppFixture app)
         {
             _app = app;
-            // Progress goes to the main window, so syncs start once the shell shows it.
-            _app.Until(() => _app.Client.GetFromJsonAsync<bool>("api/Settings/BelroNiaWindowLoaded/"), m => m).Wait();
         }
 
         [Fact]

@@ -55,6 +55,8 @@ namespace Lorvitor.Datastore.Tests
             var settings = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json")));
             settings["ConnectionStrings"]["productionDB"] = ConnectionString("BelroNia", "sa", AdminPassword);
             settings["FirstRun"] = "false";
+            settings["IsAutomaticScanning"] = "true";
+            settings["LastAutomaticScanning"] = "12/01/2026 01:00:00 AM with 2 new studies";
             Directory.CreateDirectory(Path.GetDirectoryName(SharedSettings));
             File.WriteAllText(SharedSettings, settings.ToString());
 

@@ -27,6 +27,8 @@ namespace Lorvitor.Datastore.Tests
             await connection.OpenAsync();
             using var command = new SqlCommand("SELECT COUNT(*) FROM __EFMigrationsHistory", connection);
             Assert.Equal(2, (int)await command.ExecuteScalarAsync());
+            command.CommandText = "SELECT Data FROM Presets WHERE Id = 1";
+            Assert.Equal(18, Regex.Matches((string)await command.ExecuteScalarAsync(), "ParameterName").Count);
         }
 
         [Fact]
@@ -41,6 +43,7 @@ namespace Lorvitor.Datastore.Tests
             _app.ShellPrinted("window 1 maximized");
             Assert.Contains("frameless", _app.ShellPrinted("/window/processcheck title"));
             Assert.EndsWith("menu set: File [Reload (CmdOrCtrl+R), Process Check, Quit] | Help [About, Documentation]", _app.ShellPrinted("menu set:"));
+            Assert.EndsWith("occurring on 12/01/2026 01:00:00 AM with 2 new studies\"", _app.ShellPrinted("notification \"Automated Scan Complete\""));
         }
 
         [Fact]

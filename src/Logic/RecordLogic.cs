@@ -895,6 +895,15 @@ namespace Lorvitor.Datastore.Logic
 					_RecordsLoadingNoxturnalConfig.Remove(toRemove[i]);
 				}
 			}
+			lock (_CurrentKeyObj)
+			{
+				// As in StopSync: once the current record's key is gone with its finished dataset,
+				// the next record may start without waiting on it.
+				if (toRemove.Contains(_CurrentKey))
+				{
+					_CurrentKey = "First";
+				}
+			}
 		}
 
 		private async Task StatusUpdate(int status, string id, int success, int? failed, string? errorMsg = null)

@@ -49,13 +49,15 @@ namespace Lorvitor.Datastore.Tests
         [Fact]
         public async Task AutomaticScan_SyncsTheActiveDatasetsThenExitsAndNotesTheScan()
         {
-            var folder = _app.Dataset("PSG-0001", "PSG-0002");
+            // Two datasets, scanned in this order; the failed recording of the first is retried.
+            var root = Directory.CreateTempSubdirectory("scan-").FullName;
+            var folders = new[] { _app.Dataset("NoRecording", "PSG-0001"), _app.Dataset("PSG-0002") }.Select((m, i) => { Directory.Move(m, Path.Combine(root, $"{i}")); return Path.Combine(root, $"{i}"); }).ToList();
             using var scope = _app.Host.Services.CreateScope();
-            await scope.ServiceProvider.GetRequiredService<IDatastoreService>().CreateDataSet(new[] { folder });
+            await scope.ServiceProvider.GetRequiredService<IDatastoreService>().CreateDataSet(folders.ToArray());
             var context = scope.ServiceProvider.GetRequiredService<Context>();
-            var mine = context.DataSets.Single(m => m.FolderPath == folder).Id;
-            // Only this test's dataset is active in the scan; the others are switched back on after it.
-            var others = context.DataSets.Where(m => m.Active && m.Id != mine).ToList();
+            var mine = context.DataSets.Where(m => folders.Contains(m.FolderPath)).Select(m => m.Id).ToList();
+            // Only this test's datasets are active in the scan; the others are switched back on after it.
+            var others = context.DataSets.Where(m => m.Active && !mine.Contains(m.Id)).ToList();
             others.ForEach(m => m.Active = false);
             await context.SaveChangesAsync();
             var before = _app.Setting<string>("LastAutomaticScanning");
@@ -66,8 +68,9 @@ namespace Lorvitor.Datastore.Tests
                 _app.WaitForShell("app exit 0");
                 Assert.Matches(@"^\d\d/\d\d/\d{4} \d\d:\d\d:\d\d [AP]M with \d+ new studies$", last);
                 Assert.True(int.Parse(Regex.Match(last, @"(\d+) new").Groups[1].Value) >= 3, last);
-                var records = context.Records.Where(m => m.DatasetId == mine).ToList();
-                Assert.Equal(new[] { "PSG-0001", "PSG-0002", "PSG-0002_2" }, records.Select(m => m.RecordUniqueName).OrderBy(m => m));
+                var records = context.Records.Where(m => mine.Contains(m.DatasetId)).OrderBy(m => m.RecordUniqueName).ToList();
+                Assert.Equal(new[] { "NoRecording", "PSG-0001", "PSG-0002", "PSG-0002_2" }, records.Select(m => m.RecordUniqueName));
+                Assert.Equal(600, records[0].ErrorStatus);
                 Assert.All(records, m => Assert.True(m.IsSynced));
             }
             finally

@@ -786,6 +786,15 @@ namespace Lorvitor.Datastore.Logic
 				Console.WriteLine("Finish:" + args.RecordStatus.RecordUniqueId + " Status: " + args.RecordStatus.Status.ToString());
 				RecordStatus recordStatus = args.RecordStatus;
 				DatasetStatus datasetStatus = new DatasetStatus();
+				lock (_CurrentKeyObj)
+				{
+					// As in StopSync: a finished record's key may be removed below, so the next
+					// record no longer waits on its configuration load.
+					if (recordStatus.RecordUniqueId == _CurrentKey)
+					{
+						_CurrentKey = "First";
+					}
+				}
 				lock (_recordManagerObj)
 				{
 					_recordManager.RecordFinished(recordStatus.RecordPath, args.ResultCode);
@@ -893,15 +902,6 @@ namespace Lorvitor.Datastore.Logic
 				lock (_RecordsLoadingNoxturnalConfigObj)
 				{
 					_RecordsLoadingNoxturnalConfig.Remove(toRemove[i]);
-				}
-			}
-			lock (_CurrentKeyObj)
-			{
-				// As in StopSync: once the current record's key is gone with its finished dataset,
-				// the next record may start without waiting on it.
-				if (toRemove.Contains(_CurrentKey))
-				{
-					_CurrentKey = "First";
 				}
 			}
 		}

@@ -964,7 +964,7 @@ namespace Lorvitor.Datastore.Logic
 					// row instead of an insert; a later night updates the row stored under its name.
 					if (recordSatus.XMLReportNumber > 1)
 					{
-						newRecord.Id = recService.GetAllRecords().FirstOrDefault(m => m.FullPath == newRecord.FullPath && m.RecordUniqueName == recordUniqueName)?.Id ?? 0;
+						newRecord.Id = recService.GetRecordsByDatasetId(newRecord.DatasetId).FirstOrDefault(m => m.FullPath == newRecord.FullPath && m.RecordUniqueName == recordUniqueName)?.Id ?? 0;
 					}
 					else if (recordSatus.RecordId.HasValue)
 					{

@@ -8,6 +8,7 @@ namespace Lorvitor.Datastore.Services
     public interface IRecordService : IDisposable
     {
         List<Record> GetAllRecords();
+        List<Record> GetRecordsByDatasetId(Guid id);
         Task<RecordViewModel> GetRecordsWithFilters(RecordModel model, List<ParameterViewModel> paramViewModel, List<int>? activeRecords);
         Task<MinMaxViewModel> MinMax(int id);
         Task<DataTable> PopulateDataTable(ExportModel model, List<ParameterViewModel> paramViewModel, List<int> recordIds);

@@ -562,17 +562,7 @@ public sealed class Executor
         }
         string? where = st.Where != null ? tr.Cond(st.Where, scope) : null;
         string sql = $"UPDATE {sqlName} AS {Translator.Q(alias)} SET {string.Join(", ", sets)}{TopFilter(st.Top, sqlName, where, tr, scope)}";
-        if (st.Output != null)
-        {
-            var ret = Query(sql + " RETURNING *", tr.Params, out var names, def.Name);
-            S.RowCount = ret.Count;
-            Output(st.Output, def, ret, names, null, null);
-            Done(0xC5, ret.Count);
-            return;
-        }
-        int n = NonQuery(sql, tr.Params, def.Name);
-        S.RowCount = n;
-        Done(0xC5, n);
+        RunDml(sql, tr, def, st.Output, 0xC5, "INSERTED");
     }
 
     void ExecDelete(DeleteStmt st)
@@ -581,17 +571,23 @@ public sealed class Executor
         var tr = new Translator(this);
         string? where = st.Where != null ? tr.Cond(st.Where, scope) : null;
         string sql = $"DELETE FROM {sqlName} AS {Translator.Q(alias)}{TopFilter(st.Top, sqlName, where, tr, scope)}";
-        if (st.Output != null)
+        RunDml(sql, tr, def, st.Output, 0xC4, "DELETED");
+    }
+
+    // Runs an UPDATE or DELETE; with an OUTPUT clause the changed rows come back as its result set.
+    void RunDml(string sql, Translator tr, TableDef def, OutputClause? output, int curCmd, string pseudo)
+    {
+        if (output != null)
         {
             var ret = Query(sql + " RETURNING *", tr.Params, out var names, def.Name);
             S.RowCount = ret.Count;
-            Output(st.Output, def, ret, names, null, null, "DELETED");
-            Done(0xC4, ret.Count);
+            Output(output, def, ret, names, null, null, pseudo);
+            Done(curCmd, ret.Count);
             return;
         }
         int n = NonQuery(sql, tr.Params, def.Name);
         S.RowCount = n;
-        Done(0xC4, n);
+        Done(curCmd, n);
     }
 
     void ExecMerge(MergeStmt st)

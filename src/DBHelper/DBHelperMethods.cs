@@ -1,3 +1,4 @@
+using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Lorvitor.Datastore.Entities;
@@ -29,11 +30,11 @@ namespace Lorvitor.Datastore.DBHelper
             if (databaseViewModel.IsWindowsAuthentication == true)
             {
                 trustedConnection = "SSPI";
-                connectionString = string.Format("Server={0};Integrated Security={1}", databaseViewModel.ServerName, trustedConnection);
+                connectionString = new SqlConnectionStringBuilder { ["Server"] = databaseViewModel.ServerName, ["Integrated Security"] = trustedConnection }.ConnectionString;
             }
             else
             {
-                connectionString = string.Format("Server={0};Integrated Security={1};User ID={2};Password={3}", databaseViewModel.ServerName, trustedConnection, databaseViewModel.UserId, databaseViewModel.Password);
+                connectionString = new SqlConnectionStringBuilder { ["Server"] = databaseViewModel.ServerName, ["Integrated Security"] = trustedConnection, ["User ID"] = databaseViewModel.UserId, ["Password"] = databaseViewModel.Password }.ConnectionString;
             }
             try
             {
@@ -70,11 +71,11 @@ namespace Lorvitor.Datastore.DBHelper
             if (databaseViewModel.IsWindowsAuthentication == true)
             {
                 trustedConnection = "SSPI";
-                connectionString = string.Format("Server={0};Integrated Security={1}", databaseViewModel.ServerName, trustedConnection);
+                connectionString = new SqlConnectionStringBuilder { ["Server"] = databaseViewModel.ServerName, ["Integrated Security"] = trustedConnection }.ConnectionString;
             }
             else
             {
-                connectionString = string.Format("Server={0};Integrated Security={1};User ID={2};Password={3}", databaseViewModel.ServerName, trustedConnection, databaseViewModel.UserId, databaseViewModel.Password);
+                connectionString = new SqlConnectionStringBuilder { ["Server"] = databaseViewModel.ServerName, ["Integrated Security"] = trustedConnection, ["User ID"] = databaseViewModel.UserId, ["Password"] = databaseViewModel.Password }.ConnectionString;
             }
             try
             {
@@ -111,11 +112,11 @@ namespace Lorvitor.Datastore.DBHelper
             if (databaseViewModel.IsWindowsAuthentication == true)
             {
                 trustedConnection = "SSPI";
-                connectionString = string.Format("Server={0};Integrated Security={1}", databaseViewModel.ServerName, trustedConnection);
+                connectionString = new SqlConnectionStringBuilder { ["Server"] = databaseViewModel.ServerName, ["Integrated Security"] = trustedConnection }.ConnectionString;
             }
             else
             {
-                connectionString = string.Format("Server={0};Integrated Security={1};User ID={2};Password={3}", databaseViewModel.ServerName, trustedConnection, databaseViewModel.UserId, databaseViewModel.Password);
+                connectionString = new SqlConnectionStringBuilder { ["Server"] = databaseViewModel.ServerName, ["Integrated Security"] = trustedConnection, ["User ID"] = databaseViewModel.UserId, ["Password"] = databaseViewModel.Password }.ConnectionString;
             }
             try
             {

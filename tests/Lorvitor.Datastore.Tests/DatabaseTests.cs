@@ -62,12 +62,12 @@ namespace Lorvitor.Datastore.Tests
         public async Task Database_PostUser_CreatesALoginWithReadWriteRights()
         {
             var model = Model("BelroNia");
-            model.DatabaseUser = new DatabaseUserViewModel { User = "wta_reader", Password = "Reader-Pass1" };
+            model.DatabaseUser = new DatabaseUserViewModel { User = "wta_reader", Password = "Reader;Pass1" };
             var user = await Send<DatabaseUserViewModel>(HttpMethod.Post, model, "api/Database/user/");
             Assert.True(user.Success, user.Message);
             Assert.Equal("", user.Password);
 
-            var asUser = await Send<DatabaseViewModel>(HttpMethod.Post, Model("BelroNia", "wta_reader", "Reader-Pass1"));
+            var asUser = await Send<DatabaseViewModel>(HttpMethod.Post, Model("BelroNia", "wta_reader", "Reader;Pass1"));
             Assert.Equal(("Connection Success", false, true, true), (asUser.ConnectionStatus, asUser.IsAdmin, asUser.HasReadPermission, asUser.HasWritePermission));
         }
 

@@ -106,15 +106,15 @@ public class Context : DbContext, IContext
         modelBuilder.Entity<Preset>()
              .Property(f => f.Id).ValueGeneratedOnAdd();
 
-        // Seeds the "default" preset with Id 1. LastUpdated comes from DateTime.Now, so the seeded
-        // value differs each time the model is built.
+        // Seeds the "default" preset with Id 1. LastUpdated is the fixed time the last migration
+        // wrote, so the seed matches the migrations.
         modelBuilder.Entity<Preset>()
             .HasData(new Preset()
             {
                 Id = 1,
                 Name = "default",
                 Data = _dbConstants.PresetDefaultData,
-                LastUpdated = DateTime.Now
+                LastUpdated = new DateTime(2024, 3, 26, 12, 29, 38, 39, DateTimeKind.Local).AddTicks(7127)
             });
         
     }

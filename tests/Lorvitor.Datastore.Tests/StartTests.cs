@@ -4,6 +4,10 @@ using Lorvitor.Datastore.Entities;
 using Lorvitor.Datastore.Logic;
 using Lorvitor.Datastore.Services;
 using Microsoft.Data.SqlClient;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -29,6 +33,12 @@ namespace Lorvitor.Datastore.Tests
             Assert.Equal(2, (int)await command.ExecuteScalarAsync());
             command.CommandText = "SELECT Data FROM Presets WHERE Id = 1";
             Assert.Equal(18, Regex.Matches((string)await command.ExecuteScalarAsync(), "ParameterName").Count);
+
+            // The model, seed data included, is the one the migrations end with: no pending changes.
+            using var scope = _app.Host.Services.CreateScope();
+            var context = scope.ServiceProvider.GetRequiredService<Context>();
+            var snapshot = context.GetService<IModelRuntimeInitializer>().Initialize(((IMutableModel)context.GetService<IMigrationsAssembly>().ModelSnapshot.Model).FinalizeModel());
+            Assert.False(context.GetService<IMigrationsModelDiffer>().HasDifferences(snapshot.GetRelationalModel(), context.GetService<IDesignTimeModel>().Model.GetRelationalModel()));
         }
 
         [Fact]

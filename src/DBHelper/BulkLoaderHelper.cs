@@ -40,7 +40,7 @@ namespace Lorvitor.Datastore.DBHelper
             {
                 // Table lock, fired triggers and an internal transaction per batch. A failed batch
                 // rolls back only that batch.
-                SqlBulkCopy bulk = new SqlBulkCopy(connection, SqlBulkCopyOptions.TableLock | SqlBulkCopyOptions.FireTriggers | SqlBulkCopyOptions.UseInternalTransaction, null)
+                using SqlBulkCopy bulk = new SqlBulkCopy(connection, SqlBulkCopyOptions.TableLock | SqlBulkCopyOptions.FireTriggers | SqlBulkCopyOptions.UseInternalTransaction, null)
                 {
                     DestinationTableName = tableName,
                     BulkCopyTimeout = 300

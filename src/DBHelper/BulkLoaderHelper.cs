@@ -105,7 +105,9 @@ namespace Lorvitor.Datastore.DBHelper
             if (listOfItems == null || listOfItems.Count == 0)
                 return;
             // Columns come from the first item's runtime type. Every item should share that type.
-            this.InitializeStructures(listOfItems[0]);
+            // They are added once; a later Flush reuses them.
+            if (this.dataTable.Columns.Count == 0)
+                this.InitializeStructures(listOfItems[0]);
             foreach (T item in listOfItems)
             {
                 PopulateDataTable(item);

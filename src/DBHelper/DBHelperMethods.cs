@@ -223,6 +223,7 @@ namespace Lorvitor.Datastore.DBHelper
             catch (Exception ex)
             {
                 Log.Error(ex.Message);
+                throw;
             }
         }
 
@@ -244,6 +245,7 @@ namespace Lorvitor.Datastore.DBHelper
             catch (Exception ex)
             {
                 Log.Error(ex.Message);
+                throw;
             }
         }
 

@@ -43,8 +43,8 @@ namespace Lorvitor.Datastore.DBHelper
         }
 
         /// <summary>
-        /// The callback gets each row with false, then null with true once. The (null, true) call
-        /// also comes after a failure, so callers must always treat it as the end.
+        /// The callback gets each row with false, then null with true once. A failure is logged
+        /// and thrown to the caller, with no (null, true) call.
         /// </summary>
         public void ExecuteProcedure(Action<DbDataReader, bool> readerCallback)
         {
@@ -85,7 +85,7 @@ namespace Lorvitor.Datastore.DBHelper
             catch (Exception ex)
             {
                 Serilog.Log.Error(ex.Message);
-                readerCallback.Invoke(null, true);
+                throw;
             }   
         }
     }

@@ -72,9 +72,11 @@ namespace Lorvitor.Datastore.Logic
                     finishOutput.Add(text);
                 }
             };
-            // Any stderr event marks the run Failed, even one with empty data.
+            // Any stderr line marks the run Failed, even an empty one; the null that ends the
+            // stream is no line.
             DataReceivedEventHandler errorFunction = (object sender, DataReceivedEventArgs args) =>
             {
+                if (args.Data == null) return;
                 Log.Error("Record Failed: " + args.Data);
                 if (!string.IsNullOrEmpty(args.Data))
                 {
@@ -96,9 +98,10 @@ namespace Lorvitor.Datastore.Logic
                 exeProcess.EnableRaisingEvents = true;
 
                 exeProcess.Start();
-                // Only stdout reading is started. BeginErrorReadLine is never called, so
-                // errorFunction does not fire and failures come only from the timeout.
+                // Both streams are read, so a stderr line marks the run Failed and a full stderr
+                // pipe does not block the tool.
                 exeProcess.BeginOutputReadLine();
+                exeProcess.BeginErrorReadLine();
 
                 // 12-second limit; a locked study is expected to end up here and map to code 6010.
                 bool exit = exeProcess.WaitForExit(12000);
@@ -113,6 +116,8 @@ namespace Lorvitor.Datastore.Logic
                         // Kills the whole tree (cmd and the tool). The kill can race with a normal
                         // exit, hence the empty catch.
                         exeProcess.Kill(true);
+                        // The killed tool's last lines are taken before the lists are read.
+                        exeProcess.WaitForExit();
                     }
                     catch (Exception)
                     {

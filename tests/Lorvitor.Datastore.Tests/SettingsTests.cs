@@ -88,6 +88,13 @@ namespace Lorvitor.Datastore.Tests
                 Assert.Equal((int)RecordProgress.Failed, state);
                 Assert.Contains("error box", _app.WaitForShell(message));
                 Assert.Equal(("error", "Noxturnal CLI not working"), (await ProcessCheckPage())["Analysis tool CLI"]);
+
+                // A tool file that can't be run: the shell's error line fails the version.
+                var broken = Directory.CreateTempSubdirectory("broken-").FullName;
+                File.WriteAllText(Path.Combine(broken, "LorvitorCmd.exe"), "");
+                File.WriteAllText(registry, Regex.Replace(installed, "\"InstallLocation\"=\".*\"", $"\"InstallLocation\"=\"{broken}\""));
+                (state, message) = await ToolVersion();
+                Assert.Equal(((int)RecordProgress.Failed, true), (state, message.Contains("is not recognized")));
             }
             finally
             {

@@ -138,8 +138,8 @@ namespace Lorvitor.Datastore.Logic
                     taskCompletionSource.TrySetResult(new Tuple<RecordProgress, List<String>>(RecordProgress.Failed, errorOutput));
                 }
 
-                // Both halves print Item1, the status.
-                Console.WriteLine("noxturnalOutputMessage: " + taskCompletionSource.Task.Result.Item1.ToString() + " Item 2: " + string.Join(',', taskCompletionSource.Task.Result.Item1));
+                // The status, then the collected lines.
+                Console.WriteLine("noxturnalOutputMessage: " + taskCompletionSource.Task.Result.Item1.ToString() + " Item 2: " + string.Join(',', taskCompletionSource.Task.Result.Item2));
             }
             catch (Exception e)
             {

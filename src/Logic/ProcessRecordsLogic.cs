@@ -217,6 +217,8 @@ namespace Lorvitor.Datastore.Logic
 
             DataReceivedEventHandler ErrorHandler = (sender, args) =>
             {
+                // The null that ends the stream is no error line.
+                if (args.Data == null) return;
                 Serilog.Log.Error("Record Failed: " + RecordStatus.RecordUniqueId);
 
                 if (!string.IsNullOrEmpty(args.Data))
@@ -287,6 +289,7 @@ namespace Lorvitor.Datastore.Logic
 
                 _exeProcess.Start();
                 _exeProcess.BeginOutputReadLine();
+                _exeProcess.BeginErrorReadLine();
 
                 // WaitForExit returns true when the process exited in time, so false means the
                 // timeout elapsed.
@@ -313,7 +316,8 @@ namespace Lorvitor.Datastore.Logic
                         try
                         {
                             _exeProcess.Kill(true);
-                           
+                            // The killed program's last lines are taken before the result is set.
+                            _exeProcess.WaitForExit();
                         }
                         catch (Exception)
                         {
@@ -361,7 +365,9 @@ namespace Lorvitor.Datastore.Logic
             catch (Exception ex)
             {
                 Serilog.Log.Error(ex.Message);
-              
+                // A run that could not start or failed on the way ends as Failed with the message.
+                NoxturnalOutputMessage.Add(ex.Message);
+                tcs.TrySetResult((int)RecordProgress.Failed);
 
             }
             finally

@@ -505,7 +505,7 @@ namespace Lorvitor.Datastore.Logic
 							var task = Task.Factory.StartNew(() => DoProcessRecordWork(recStatus, RecordProcessHandler),
                                 CancellationToken.None,
                                 TaskCreationOptions.DenyChildAttach,
-                                TaskScheduler.Default);
+                                TaskScheduler.Default).Unwrap();
 
 							tasks.Add(task);
 
@@ -548,6 +548,10 @@ namespace Lorvitor.Datastore.Logic
 			catch (Exception ex)
 			{
 				Log.Error(ex.Message);
+				lock (_IsRecordProcessRunningObj)
+				{
+					_IsRecordProcessRunning = false;
+				}
 
 				MessageHandlerArgs args = new MessageHandlerArgs
 				{

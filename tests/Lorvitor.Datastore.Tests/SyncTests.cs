@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using System.Text.RegularExpressions;
 using Lorvitor.Datastore.Entities;
 using Lorvitor.Datastore.Services;
 using Lorvitor.Datastore.ViewModels;
@@ -102,6 +103,33 @@ namespace Lorvitor.Datastore.Tests
             _app.WaitForShell($"process-change to window 1: {{\"paranetId\":\"{dataset.Id}\",\"isProcess\":false,\"recordId\":null,\"process\":4}}");
             await Task.Delay(2000);
             Assert.InRange((await Records(_app, dataset, 0)).Count, 1, 19);
+        }
+
+        [Fact]
+        public async Task FolderSync_AToolThatCannotStartOrIsGoneFailsAndTheNextSyncRuns()
+        {
+            var registry = Path.Combine(_app.Work, "registry.reg");
+            var installed = File.ReadAllText(registry);
+            var broken = Directory.CreateTempSubdirectory("broken-").FullName;
+            File.WriteAllText(Path.Combine(broken, "LorvitorCmd.exe"), "");
+            var dataset = await Add(_app, Folder(_app, "PSG-0001"));
+            try
+            {
+                File.WriteAllText(registry, Regex.Replace(installed, "\"InstallLocation\"=\".*\"", $"\"InstallLocation\"=\"{broken}\""));
+                dataset = await Sync(_app, dataset, 1, m => m.Status == 3 && m.Failed == 1);
+                Assert.EndsWith(", Error: No information", dataset.ErrorMessage);
+
+                File.WriteAllText(registry, Regex.Replace(installed, "\"InstallLocation\"=\".*\"", "\"InstallLocation\"=\"/gone\""));
+                await _app.Client.PostAsJsonAsync("api/Datastore/FolderSync/", new { id = dataset.Id, action = 1 });
+                _app.WaitForShell("One or more errors occurred. (Key nout found in registry");
+            }
+            finally
+            {
+                File.WriteAllText(registry, installed);
+            }
+
+            dataset = await Sync(_app, dataset, 1, m => m.Status == 2 && m.Done == 1);
+            Assert.Equal((1, 0), (dataset.Success, dataset.Failed));
         }
 
         [Fact]

@@ -379,9 +379,10 @@ namespace Lorvitor.Datastore.Logic
                 _exeProcess.ErrorDataReceived -= ErrorHandler;
                 _exeProcess.Dispose();
                 _exeProcess = null;
-                // This fires on every run, whatever happened before, so listeners may receive
-                // LoadingConfigFinish more than once for a record.
-                LoadingConfigFinish?.Invoke(this, new LoadingConfigFinishArgs { Finished = true, RecordUniqueId = RecordStatus.RecordUniqueId, ParentId = RecordStatus.ParentId });
+                // Fires only if nothing before reported the configuration load, so listeners
+                // receive LoadingConfigFinish once for a record.
+                if (!_isConfigLoaded)
+                    LoadingConfigFinish?.Invoke(this, new LoadingConfigFinishArgs { Finished = true, RecordUniqueId = RecordStatus.RecordUniqueId, ParentId = RecordStatus.ParentId });
                 _isConfigLoaded = true;
 
             }

@@ -124,7 +124,7 @@ namespace Lorvitor.Datastore.Logic
 				catch (Exception ex)
 				{
 					Log.Error("Failed reading Appsettings", ex.Message);
-					return 10;
+					return 200000;
 				}
 			}
 		}

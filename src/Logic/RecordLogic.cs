@@ -655,7 +655,7 @@ namespace Lorvitor.Datastore.Logic
 			lock (_processesObj)
 			{
 				//be carefull with  null records
-				process = _processes.Where(m => m.RecordStatus != null && m.RecordStatus.ParentId == id);
+				process = _processes.Where(m => m.RecordStatus != null && m.RecordStatus.ParentId == id).ToList();
 			}
 
 			if (process == null)

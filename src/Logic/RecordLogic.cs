@@ -1071,7 +1071,7 @@ namespace Lorvitor.Datastore.Logic
 			{
 				foreach (KeyValuePair<string, string> pair in _RecordsLoadingNoxturnalConfig)
 				{
-					string parentId = pair.Key;
+					string parentId = pair.Value;
 					ClearLoadingConfigDictionary(parentId);
 					FinishDataset(parentId);
 				}

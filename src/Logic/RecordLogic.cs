@@ -481,7 +481,10 @@ namespace Lorvitor.Datastore.Logic
 						// the first record start without waiting; each later record starts only
 						// once the previous record's configuration load has been reported back
 						// through LoadingConfig.
-						isConfigurationFound = _RecordsLoadingNoxturnalConfig.ContainsKey(_CurrentKey);
+						lock (_RecordsLoadingNoxturnalConfigObj)
+						{
+							isConfigurationFound = _RecordsLoadingNoxturnalConfig.ContainsKey(_CurrentKey);
+						}
 
 						//if the previous Noxturnal Configuration intance is loaded, there is no point in checking the next record, it will just start a new process for it
 						if (isConfigurationFound)
@@ -894,11 +897,14 @@ namespace Lorvitor.Datastore.Logic
 		{
 			List<string> toRemove = new List<string>();
 
-			foreach (KeyValuePair<string, string> pair in _RecordsLoadingNoxturnalConfig)
+			lock (_RecordsLoadingNoxturnalConfigObj)
 			{
-				if (pair.Value.Equals(parentId))
+				foreach (KeyValuePair<string, string> pair in _RecordsLoadingNoxturnalConfig)
 				{
-					toRemove.Add(pair.Key);
+					if (pair.Value.Equals(parentId))
+					{
+						toRemove.Add(pair.Key);
+					}
 				}
 			}
 			for (int i = 0; i < toRemove.Count; i++)

@@ -380,7 +380,15 @@ namespace Lorvitor.Datastore.Logic
                     case ParameterTypes.DATE_WITH_COLON_BETWEEN:
                         dateTime = DateTime.ParseExact(dateValue,"dd-MM-yyyy HH:mm",System.Globalization.CultureInfo.InvariantCulture);
                         break;
-                    // Types carrying a time with AM/PM are not handled here and always give "".
+                    case ParameterTypes.Date_WITH_DOT_BETWEEN_AND_TIME:
+                        dateTime = DateTime.ParseExact(dateValue, "dd.MM.yyyy h:m:ss tt", System.Globalization.CultureInfo.InvariantCulture);
+                        break;
+                    case ParameterTypes.DATE_WITH_SLASH_BETWEEN_AND_TIME:
+                        dateTime = DateTime.ParseExact(dateValue, "MM/dd/yyyy h:m:ss tt", System.Globalization.CultureInfo.InvariantCulture);
+                        break;
+                    case ParameterTypes.DATE_WITH_COLON_BETWEEN_AND_TIME:
+                        dateTime = DateTime.ParseExact(dateValue, "dd-MM-yyyy h:m:ss tt", System.Globalization.CultureInfo.InvariantCulture);
+                        break;
                     default:
                         return "";
                 }
@@ -412,7 +420,7 @@ namespace Lorvitor.Datastore.Logic
                         {
                             string[] format = dataValue.Split('.');
                             string[] yearJoinedWithTime = format[2].Split(' ');
-                            return $"{int.Parse(format[0]):00}.{int.Parse(format[1]):00}.{int.Parse(yearJoinedWithTime[0]):00} {yearJoinedWithTime[1]}";
+                            return $"{int.Parse(format[0]):00}.{int.Parse(format[1]):00}.{int.Parse(yearJoinedWithTime[0]):00} {yearJoinedWithTime[1]} {yearJoinedWithTime[2]}";
                         }
                     case ParameterTypes.DATE_WITH_SLASH_BETWEEN:
                         {
@@ -423,7 +431,7 @@ namespace Lorvitor.Datastore.Logic
                         {
                             string[] format = dataValue.Split('/');
                             string[] yearJoinedWithTime = format[2].Split(' ');
-                            return $"{int.Parse(format[0]):00}/{int.Parse(format[1]):00}/{int.Parse(yearJoinedWithTime[0]):00} {yearJoinedWithTime[1]}";
+                            return $"{int.Parse(format[0]):00}/{int.Parse(format[1]):00}/{int.Parse(yearJoinedWithTime[0]):00} {yearJoinedWithTime[1]} {yearJoinedWithTime[2]}";
                         }
                     case ParameterTypes.DATE_WITH_COLON_BETWEEN:
                         {
@@ -434,7 +442,7 @@ namespace Lorvitor.Datastore.Logic
                         {
                             string[] format = dataValue.Split('-');
                             string[] yearJoinedWithTime = format[2].Split(' ');
-                            return $"{int.Parse(format[0]):00}-{int.Parse(format[1]):00}-{int.Parse(yearJoinedWithTime[0]):00} {yearJoinedWithTime[1]}";
+                            return $"{int.Parse(format[0]):00}-{int.Parse(format[1]):00}-{int.Parse(yearJoinedWithTime[0]):00} {yearJoinedWithTime[1]} {yearJoinedWithTime[2]}";
                         }
                     default:
                         return dataValue;

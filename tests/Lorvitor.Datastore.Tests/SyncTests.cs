@@ -30,6 +30,8 @@ namespace Lorvitor.Datastore.Tests
             var records = await _app.Until(() => Records(_app, dataset, 0), m => m.Count == 4 && m.Count(r => r.ParametersValues.Count > 0) == 3);
             Assert.Equal(new[] { "NoRecording" + name, "PSG-0001" + name, "PSG-0002" + name, "PSG-0002" + name + "_2" }, records.Select(m => m.RecordUniqueName));
             Assert.Equal(600, records[0].ErrorStatus);
+            Assert.Equal(new[] { new DateTime(2023, 11, 3, 22, 41, 0), new DateTime(2023, 11, 4, 6, 52, 0), new DateTime(2023, 11, 4, 9, 15, 0) }.Select(m => m.Ticks.ToString()),
+                new[] { "RecordingStartTime", "RecordingEndTime", "AnalysisTime" }.Select(n => records[1].ParametersValues.Single(v => v.Parameter.Name == n).Value));
             Assert.Contains("Directory does not contain recording files", dataset.ErrorMessage);
         }
 

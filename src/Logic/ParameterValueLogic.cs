@@ -302,8 +302,7 @@ namespace Lorvitor.Datastore.Logic
             string parsetimeSpan = "";
             if (format.Length == 2)
             {
-                // "12:30" is read as hours:minutes and padded to "12:30:00", giving 45000. An hour
-                // above 23 fails ParseExact and the caller returns "".
+                // "12:30" is read as hours:minutes and padded to "12:30:00", giving 45000.
                 parsetimeSpan = $"{int.Parse(format[0]):00}" + seperator + $"{int.Parse(format[1]):00}" + seperator + "00";
             }
             else if (format.Length == 3)
@@ -315,7 +314,8 @@ namespace Lorvitor.Datastore.Logic
                 return timespan;
             }
 
-            return TimeSpan.ParseExact(parsetimeSpan, $"hh\\{seperator}mm\\{seperator}ss", System.Globalization.CultureInfo.InvariantCulture).TotalSeconds.ToString();
+            // The hours are added apart, as "hh" stops at 23: "25:30" gives 91800.
+            return (TimeSpan.FromHours(int.Parse(format[0])) + TimeSpan.ParseExact(parsetimeSpan.Substring(parsetimeSpan.IndexOf(seperator) + 1), $"mm\\{seperator}ss", System.Globalization.CultureInfo.InvariantCulture)).TotalSeconds.ToString();
         }
         public string ConvertFromHMFormat(string duration)
         {

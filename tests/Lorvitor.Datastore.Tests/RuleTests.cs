@@ -26,6 +26,7 @@ namespace Lorvitor.Datastore.Tests
         [InlineData("45m", "2700", UnitType.TIMESPAN)]
         [InlineData("2h 30m", "9000", UnitType.TIMESPAN)]
         [InlineData("12:30", "45000", UnitType.TIMESPAN)]
+        [InlineData("25:30", "91800", UnitType.TIMESPAN)]
         [InlineData("1.2.2020", "637161120000000000", UnitType.DATETIME)]
         [InlineData("02/01/2020", "637161120000000000", UnitType.DATETIME)]
         [InlineData("01-02-2020", "637161120000000000", UnitType.DATETIME)]

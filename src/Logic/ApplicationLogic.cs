@@ -195,9 +195,8 @@ namespace Lorvitor.Datastore.Logic
         public void WriteToConfig(string key, string value, string fileName)
         {
             string filePath = Path.Combine(_pathConstants.SharedFolder, fileName);
-            // OpenAndRead throws if the file does not exist. Only an empty file starts a new
-            // dictionary.
-            string jsonString = OpenAndRead(filePath);
+            // A missing or empty file starts a new dictionary.
+            string jsonString = File.Exists(filePath) ? OpenAndRead(filePath) : "";
             Dictionary<string, string> keyValuePairs;
             if (string.IsNullOrEmpty(jsonString))
             {

@@ -63,7 +63,7 @@ namespace Lorvitor.Datastore.Logic
         {
             // If the Uninstall key is missing, OpenSubKey returns null and the next line throws
             // inside the try, which surfaces as KeyNotFoundException.
-            RegistryKey localMachineKey = Registry.LocalMachine.OpenSubKey(NoxturnalApplicationRegistryPath);
+            using RegistryKey localMachineKey = Registry.LocalMachine.OpenSubKey(NoxturnalApplicationRegistryPath);
             try
             {
                 RegistryKey noxturnalkey = localMachineKey.OpenSubKey("Noxturnal_is1");
@@ -78,6 +78,8 @@ namespace Lorvitor.Datastore.Logic
                 {
                     IsUsVersion = false;
                 }
+                // The opened install key is released when the method ends, as the Uninstall key is.
+                using RegistryKey installKey = noxturnalkey;
 
             }
             catch (Exception ex)
@@ -93,7 +95,7 @@ namespace Lorvitor.Datastore.Logic
         /// <returns></returns>
         public string GetNoxturnalApplicationPath()
         {
-            RegistryKey localMachineKey = Registry.LocalMachine.OpenSubKey(NoxturnalApplicationRegistryPath);
+            using RegistryKey localMachineKey = Registry.LocalMachine.OpenSubKey(NoxturnalApplicationRegistryPath);
             try
             {
                 RegistryKey noxturnalkey = localMachineKey.OpenSubKey("Noxturnal_is1");
@@ -106,6 +108,7 @@ namespace Lorvitor.Datastore.Logic
                 {
                     IsUsVersion = false;
                 }
+                using RegistryKey installKey = noxturnalkey;
                 // If neither subkey exists, or InstallLocation is absent, a null dereference is
                 // thrown here and turned into KeyNotFoundException.
                 string nxInstallPath = noxturnalkey.GetValue("InstallLocation").ToString();
@@ -132,7 +135,7 @@ namespace Lorvitor.Datastore.Logic
         /// <returns></returns>
         public string GetNoxturnalApplicationVersion()
         {
-            RegistryKey localMachineKey = Registry.LocalMachine.OpenSubKey(NoxturnalApplicationRegistryPath);
+            using RegistryKey localMachineKey = Registry.LocalMachine.OpenSubKey(NoxturnalApplicationRegistryPath);
             try
             {
                 RegistryKey noxturnalkey = localMachineKey.OpenSubKey("Noxturnal_is1");
@@ -145,6 +148,7 @@ namespace Lorvitor.Datastore.Logic
                 {
                     IsUsVersion = false;
                 }
+                using RegistryKey installKey = noxturnalkey;
                 string lorvitorVersion = "";
 
                 // When DisplayVersion is absent, the version is taken from DisplayName by removing

@@ -72,7 +72,7 @@ namespace Lorvitor.Datastore.Logic
                 if (noxturnalkey == null)
                 {
                     IsUsVersion = true;
-                    noxturnalkey = localMachineKey.OpenSubKey("Noxturnal US_is1");
+                    noxturnalkey = localMachineKey.OpenSubKey("Noxturnal US_is1") ?? throw new KeyNotFoundException("Noxturnal US_is1");
                 }
                 else
                 {

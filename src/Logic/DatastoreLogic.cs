@@ -21,7 +21,7 @@ namespace Lorvitor.Datastore.Logic
                 // Only UNC paths are pinged; local paths go straight to the directory check.
                 if (path.StartsWith("\\\\"))
                 {
-                    Ping ping = new Ping();
+                    using Ping ping = new Ping();
                     Uri uri = new Uri(path);
                     string host = uri.Host;
 
@@ -62,7 +62,7 @@ namespace Lorvitor.Datastore.Logic
         {
             if (path.StartsWith("\\\\"))
             {
-                Ping ping = new Ping();
+                using Ping ping = new Ping();
                 Uri uri = new Uri(path);
                 string host = uri.Host;
 

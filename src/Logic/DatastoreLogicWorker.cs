@@ -27,7 +27,7 @@ namespace Lorvitor.Datastore.Logic
 
                 if (path.StartsWith("\\\\"))
                 {
-                    Ping ping = new Ping();
+                    using Ping ping = new Ping();
                     Uri uri = new Uri(path);
                     string host = uri.Host;
 
@@ -72,7 +72,7 @@ namespace Lorvitor.Datastore.Logic
         /// </summary>
         private static bool IsComputerReachable(string ipAddress)
         {
-            Process process = new Process();
+            using Process process = new Process();
             process.StartInfo.FileName = "arp";
             process.StartInfo.Arguments = "-a " + ipAddress;
             process.StartInfo.UseShellExecute = false;

@@ -66,7 +66,16 @@ namespace Lorvitor.Datastore.Logic
                 Uri uri = new Uri(path);
                 string host = uri.Host;
 
-                PingReply reply = await ping.SendPingAsync(host, 200);
+                PingReply reply;
+                try
+                {
+                    reply = await ping.SendPingAsync(host, 200);
+                }
+                catch (PingException)
+                {
+                    // A host name that cannot be resolved counts as a missing folder.
+                    return false;
+                }
 
                 if (reply.Status == IPStatus.TimedOut)
                 {

@@ -21,7 +21,7 @@ namespace Lorvitor.Datastore.Logic
                 // Only UNC paths are pinged; local paths go straight to the directory check.
                 if (path.StartsWith("\\\\"))
                 {
-                    Ping ping = new Ping();
+                    using Ping ping = new Ping();
                     Uri uri = new Uri(path);
                     string host = uri.Host;
 
@@ -62,11 +62,20 @@ namespace Lorvitor.Datastore.Logic
         {
             if (path.StartsWith("\\\\"))
             {
-                Ping ping = new Ping();
+                using Ping ping = new Ping();
                 Uri uri = new Uri(path);
                 string host = uri.Host;
 
-                PingReply reply = await ping.SendPingAsync(host, 200);
+                PingReply reply;
+                try
+                {
+                    reply = await ping.SendPingAsync(host, 200);
+                }
+                catch (PingException)
+                {
+                    // A host name that cannot be resolved counts as a missing folder.
+                    return false;
+                }
 
                 if (reply.Status == IPStatus.TimedOut)
                 {

@@ -302,8 +302,7 @@ namespace Lorvitor.Datastore.Logic
             string parsetimeSpan = "";
             if (format.Length == 2)
             {
-                // "12:30" is read as hours:minutes and padded to "12:30:00", giving 45000. An hour
-                // above 23 fails ParseExact and the caller returns "".
+                // "12:30" is read as hours:minutes and padded to "12:30:00", giving 45000.
                 parsetimeSpan = $"{int.Parse(format[0]):00}" + seperator + $"{int.Parse(format[1]):00}" + seperator + "00";
             }
             else if (format.Length == 3)
@@ -315,7 +314,8 @@ namespace Lorvitor.Datastore.Logic
                 return timespan;
             }
 
-            return TimeSpan.ParseExact(parsetimeSpan, $"hh\\{seperator}mm\\{seperator}ss", System.Globalization.CultureInfo.InvariantCulture).TotalSeconds.ToString();
+            // The hours are added apart, as "hh" stops at 23: "25:30" gives 91800.
+            return (TimeSpan.FromHours(int.Parse(format[0])) + TimeSpan.ParseExact(parsetimeSpan.Substring(parsetimeSpan.IndexOf(seperator) + 1), $"mm\\{seperator}ss", System.Globalization.CultureInfo.InvariantCulture)).TotalSeconds.ToString();
         }
         public string ConvertFromHMFormat(string duration)
         {
@@ -380,7 +380,15 @@ namespace Lorvitor.Datastore.Logic
                     case ParameterTypes.DATE_WITH_COLON_BETWEEN:
                         dateTime = DateTime.ParseExact(dateValue,"dd-MM-yyyy HH:mm",System.Globalization.CultureInfo.InvariantCulture);
                         break;
-                    // Types carrying a time with AM/PM are not handled here and always give "".
+                    case ParameterTypes.Date_WITH_DOT_BETWEEN_AND_TIME:
+                        dateTime = DateTime.ParseExact(dateValue, "dd.MM.yyyy h:m:ss tt", System.Globalization.CultureInfo.InvariantCulture);
+                        break;
+                    case ParameterTypes.DATE_WITH_SLASH_BETWEEN_AND_TIME:
+                        dateTime = DateTime.ParseExact(dateValue, "MM/dd/yyyy h:m:ss tt", System.Globalization.CultureInfo.InvariantCulture);
+                        break;
+                    case ParameterTypes.DATE_WITH_COLON_BETWEEN_AND_TIME:
+                        dateTime = DateTime.ParseExact(dateValue, "dd-MM-yyyy h:m:ss tt", System.Globalization.CultureInfo.InvariantCulture);
+                        break;
                     default:
                         return "";
                 }
@@ -412,7 +420,7 @@ namespace Lorvitor.Datastore.Logic
                         {
                             string[] format = dataValue.Split('.');
                             string[] yearJoinedWithTime = format[2].Split(' ');
-                            return $"{int.Parse(format[0]):00}.{int.Parse(format[1]):00}.{int.Parse(yearJoinedWithTime[0]):00} {yearJoinedWithTime[1]}";
+                            return $"{int.Parse(format[0]):00}.{int.Parse(format[1]):00}.{int.Parse(yearJoinedWithTime[0]):00} {yearJoinedWithTime[1]} {yearJoinedWithTime[2]}";
                         }
                     case ParameterTypes.DATE_WITH_SLASH_BETWEEN:
                         {
@@ -423,7 +431,7 @@ namespace Lorvitor.Datastore.Logic
                         {
                             string[] format = dataValue.Split('/');
                             string[] yearJoinedWithTime = format[2].Split(' ');
-                            return $"{int.Parse(format[0]):00}/{int.Parse(format[1]):00}/{int.Parse(yearJoinedWithTime[0]):00} {yearJoinedWithTime[1]}";
+                            return $"{int.Parse(format[0]):00}/{int.Parse(format[1]):00}/{int.Parse(yearJoinedWithTime[0]):00} {yearJoinedWithTime[1]} {yearJoinedWithTime[2]}";
                         }
                     case ParameterTypes.DATE_WITH_COLON_BETWEEN:
                         {
@@ -434,7 +442,7 @@ namespace Lorvitor.Datastore.Logic
                         {
                             string[] format = dataValue.Split('-');
                             string[] yearJoinedWithTime = format[2].Split(' ');
-                            return $"{int.Parse(format[0]):00}-{int.Parse(format[1]):00}-{int.Parse(yearJoinedWithTime[0]):00} {yearJoinedWithTime[1]}";
+                            return $"{int.Parse(format[0]):00}-{int.Parse(format[1]):00}-{int.Parse(yearJoinedWithTime[0]):00} {yearJoinedWithTime[1]} {yearJoinedWithTime[2]}";
                         }
                     default:
                         return dataValue;

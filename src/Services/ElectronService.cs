@@ -680,9 +680,9 @@ public sealed class ElectronService : IElectronService, IDisposable
         var options = new MessageBoxOptions(message);
         options.Title = title;
         options.Type = MessageBoxType.warning;
-        // Escape and closing the box both report index 1, the same as the default. With the
-        // buttons "Cancel" and "Continue", that is "Continue".
-        options.CancelId = 1;
+        // Escape and closing the box both report index 0. With the buttons "Cancel" and
+        // "Continue", that is "Cancel".
+        options.CancelId = 0;
         options.NoLink = true;
         options.DefaultId = 1;
         options.Buttons = buttons;

@@ -92,6 +92,8 @@ namespace Lorvitor.Datastore.Tests
             Assert.EndsWith("\"m1\"", _app.WaitForShell("error box \"shell-error\""));
 
             Assert.Contains("\"Id\":\"w1\",\"Result\":1", Ipc("warning-box", "{\"Title\":\"shell-warning\",\"Message\":\"m2\",\"Id\":\"w1\"}", "button 1", "warning-reply"));
+            // Closing the warning box (Escape) answers with its Cancel button.
+            Assert.Contains("\"Id\":\"w2\",\"Result\":0", Ipc("warning-box", "{\"Title\":\"shell-warning\",\"Message\":\"m2\",\"Id\":\"w2\"}", "cancel", "warning-reply"));
             Assert.Contains("\"Result\":2", Ipc("question-box", "{\"Title\":\"shell-question\",\"Message\":\"m3\",\"Buttons\":[\"Yes\",\"No\",\"Maybe\"]}", "button 2", "question-box-reply"));
 
             _app.SendToShell("ipc warning {\"Title\":\"shell-warn\",\"Message\":\"m4\",\"Type\":1}");

@@ -436,8 +436,8 @@ public sealed class ElectronService : IElectronService, IDisposable
 
                 string filePath = await SaveDialog(dialog, mainWindow);
                 // The extension test ignores case. With Ext "csv", "report" becomes "report.csv",
-                // while "report.CSV" is left unchanged.
-                if (!filePath.ToUpper().EndsWith($".{dialog.Ext}".ToUpper()))
+                // while "report.CSV" is left unchanged. A cancelled dialog's empty path stays empty.
+                if (!string.IsNullOrEmpty(filePath) && !filePath.ToUpper().EndsWith($".{dialog.Ext}".ToUpper()))
                 {
                     filePath = $"{filePath}.{dialog.Ext}";
                 }

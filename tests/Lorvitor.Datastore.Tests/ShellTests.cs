@@ -78,6 +78,7 @@ namespace Lorvitor.Datastore.Tests
             var name = Path.Combine(_app.Work, "shell-save");
             var reply = Ipc("save-file", "{\"Title\":\"Save\",\"Ext\":\"csv\",\"Id\":7}", $"dialog \"{name}\"", "save-file-reply");
             Assert.Contains($"\"FilePath\":\"{name}.csv\",\"Id\":7", reply);
+            Assert.Contains("\"FilePath\":\"\",\"Id\":8", Ipc("save-file", "{\"Title\":\"Save\",\"Ext\":\"csv\",\"Id\":8}", "cancel", "save-file-reply"));
 
             File.WriteAllText(name + ".csv", new string('x', 500));
             var buffer = Convert.ToBase64String("a;b\n"u8.ToArray());

@@ -74,7 +74,8 @@ public sealed class ElectronService : IElectronService, IDisposable
     /// Create a new data set from the files.
     /// </summary>
     /// <param name="files">The files.</param>
-    public async Task CreateDataSet(string[] files)
+    /// <returns>false when the data sets could not be created; the error has been shown.</returns>
+    public async Task<bool> CreateDataSet(string[] files)
     {
         try
         {
@@ -83,10 +84,13 @@ public sealed class ElectronService : IElectronService, IDisposable
             using var scope = scopeFactory.CreateScope();
             using var service = scope.ServiceProvider.GetRequiredService<IDatastoreService>();
             await service.CreateDataSet(files);
+            return true;
         }
         catch (Exception ex)
         {
-            Console.WriteLine("Error", ex);
+            Log.Error(ex, "ElectronService CreateDataSet");
+            HandlingError(ex);
+            return false;
         }
     }
 
@@ -378,13 +382,14 @@ public sealed class ElectronService : IElectronService, IDisposable
                 string[] files = await Electron.Dialog.ShowOpenDialogAsync(mainWindow, options);
                 _isSelectDirectoryOpen = false;
                 // A cancelled dialog returns an empty array, so no data set is created. The reply
-                // is still sent.
+                // is still sent, with false when the chosen folders could not be added.
+                bool created = true;
                 if (files.Length > 0)
                 {
-                    await CreateDataSet(files);
+                    created = await CreateDataSet(files);
                 }
 
-                Electron.IpcMain.Send(mainWindow, "select-directory-reply", "{result:true}");
+                Electron.IpcMain.Send(mainWindow, "select-directory-reply", created ? "{result:true}" : "{result:false}");
 
             });
             // Send select-file

@@ -44,6 +44,9 @@ namespace Lorvitor.Datastore.Tests
             var datasets = await _app.Client.GetFromJsonAsync<List<DatastoreViewModel>>("api/Datastore");
             Assert.Equal(1, datasets.Single(m => m.FolderPath == a).Count);
             Assert.Equal(1, datasets.Single(m => m.FolderPath == b).Count);
+
+            // A folder that is a dataset already is not added again: the user sees the error, the window gets false.
+            Assert.EndsWith("{result:false}", Ipc("select-directory", "{}", $"dialog \"{a}\"", "select-directory-reply"));
         }
 
         [Fact]

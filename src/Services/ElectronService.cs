@@ -819,8 +819,8 @@ public sealed class ElectronService : IElectronService, IDisposable
         using var scope = scopeFactory.CreateScope();
         IParameterService parameterService = scope.ServiceProvider.GetRequiredService<IParameterService>();
         SyncResult result = await parameterService.GetDefaultParametersFromNoxturnal(false);
-        // Only a clean sync is imported into the database. A scan in progress throws, and any
-        // other result skips the import.
+        // Only a clean sync is imported into the database. A scan in progress throws, and so
+        // does any other result, so the first-run flag stays set.
         switch (result)
         {
             case SyncResult.CompletedWithoutErrors:
@@ -828,6 +828,8 @@ public sealed class ElectronService : IElectronService, IDisposable
                 break;
             case SyncResult.ScanningInProcess:
                 throw new TypeAccessException("Can not get parameters during scanning process");
+            default:
+                throw new Exception("Could not get parameters");
         }
         //update first time running flag
         _applicationLogic.WriteToAppsettings<string>("FirstRun", "false");

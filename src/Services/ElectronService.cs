@@ -920,9 +920,9 @@ public sealed class ElectronService : IElectronService, IDisposable
                 }
                 catch (Exception ex)
                 {
-                    // Scan failures are only written to the console, so the process keeps running
-                    // after them.
-                    Console.WriteLine("Error", ex);
+                    // A failed scan is logged and the program exits instead of staying open.
+                    Log.Error(ex, "checkForArgs SyncAllDatastoreAndExit");
+                    ExitApplication();
                 }
             }
         }

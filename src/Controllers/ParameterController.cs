@@ -58,12 +58,20 @@ namespace Lorvitor.Datastore.Controllers
             {
                 // Runs in the background and the request returns at once, before the update
                 // finishes, so it uses its own scope: the request's services are disposed when it
-                // ends. Exceptions thrown inside the task are not caught by this try block; only a
-                // failure to start the task reaches the catch.
+                // ends. Exceptions thrown inside the task are not caught by this try block, so the
+                // task reports its own; only a failure to start the task reaches the catch.
                 Task.Factory.StartNew(() =>
                 {
-                    using var scope = _scopeFactory.CreateScope();
-                    scope.ServiceProvider.GetRequiredService<IParameterService>().ParametersFromNoxturnalToDatabase();
+                    try
+                    {
+                        using var scope = _scopeFactory.CreateScope();
+                        scope.ServiceProvider.GetRequiredService<IParameterService>().ParametersFromNoxturnalToDatabase();
+                    }
+                    catch (Exception e)
+                    {
+                        _electronService.HandlingError(e);
+                        Log.Error(e, "Parameters;UpdateDefaultParametersFromNoxturnal");
+                    }
                 });
             }
             catch (Exception e)

@@ -46,6 +46,20 @@ namespace Lorvitor.Datastore.Tests
             {
                 File.WriteAllText(night, original);
             }
+
+            // While a sync runs the update cannot start: the user sees why.
+            var folder = _app.Dataset();
+            for (var i = 0; i < 10; i++)
+            {
+                File.Copy(Path.Combine(_app.Samples, "PSG-0001", "night1.txt"), Path.Combine(Directory.CreateDirectory(Path.Combine(folder, $"Busy-{i}")).FullName, "night1.txt"));
+            }
+            var dataset = await SyncTests.Add(_app, folder);
+            await _app.Client.PostAsJsonAsync("api/Datastore/FolderSync/", new { id = dataset.Id, action = 1 });
+            _app.WaitForShell($"process-change to window 1: {{\"paranetId\":\"{dataset.Id}\",\"isProcess\":true");
+            (await _app.Client.GetAsync("api/Parameter/UpdateDefaultParametersFromNoxturnal")).EnsureSuccessStatusCode();
+            _app.WaitForShell("error box \"Error occur\": \"Could not get parameters\"");
+            await _app.Client.PostAsJsonAsync("api/Datastore/FolderSync/", new { id = dataset.Id, action = 0 });
+            _app.WaitForShell($"process-change to window 1: {{\"paranetId\":\"{dataset.Id}\",\"isProcess\":false,\"recordId\":null,\"process\":4}}");
         }
 
         [Fact]

@@ -222,12 +222,16 @@ namespace Lorvitor.Datastore.Services
             {
                 if (param != null)
                 {
-                    // Entries with an empty value are skipped. An XML label with no matching
-                    // stored parameter leaves dbparam null, and reading its Name then throws.
+                    // Entries with an empty value are skipped, and so are XML labels with no
+                    // matching stored parameter.
                     if (!string.IsNullOrEmpty(param.value))
                     {
                         var val = _parameterValueLogic.ConvertToUnitFromRaw(param.value);
                         var dbparam = parameters.SingleOrDefault(m => m.Name.Equals(param.label));
+                        if (dbparam == null)
+                        {
+                            continue;
+                        }
                         bool success = parameterValueDictionary.TryAdd(dbparam.Name.ToUpper(), new ParametersValue
                         {
                             ParameterId = dbparam.Id,

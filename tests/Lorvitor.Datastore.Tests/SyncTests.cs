@@ -24,6 +24,8 @@ namespace Lorvitor.Datastore.Tests
         {
             var folder = Folder(_app, "PSG-0001", "PSG-0002", "NoRecording");
             var name = "-" + Path.GetFileName(folder);
+            // A label that only differs in case from a stored parameter's name: the night's other values are still stored.
+            File.AppendAllText(Path.Combine(folder, "PSG-0001" + name, "night1.txt"), "ahi;1,0;\n");
 
             var dataset = await Sync(_app, await Add(_app, folder), 1, m => m.Status == 3 && m.ErrorMessage != null);
 

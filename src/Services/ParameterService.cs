@@ -159,6 +159,7 @@ namespace Lorvitor.Datastore.Services
             {
                 Console.WriteLine(ex.Message);
                 Log.Error(ex, "Parameter CreateParameter");
+                throw;
             }
         }
 

@@ -177,6 +177,10 @@ namespace Lorvitor.Datastore.Services
         {
 
             var entity = _context.SelectedParameters.SingleOrDefault(m => m.Id == param.Id);
+            if (entity == null)
+            {
+                throw new Exception("Parameter not found");
+            }
 
             entity.IsIdentifier = param.IsIdentifier;
             entity.Order = param.Order;

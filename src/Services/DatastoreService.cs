@@ -63,8 +63,8 @@ namespace Lorvitor.Datastore.Services
 					List<string> recordNames = recordResult.Item2;
 					bool existsRecord = recordResult.Item1;
 					// Matches the worker result back to its dataset by folder path; two datasets
-					// with the same path would make SingleOrDefault throw and the whole list come
-					// back empty.
+					// with the same path would make SingleOrDefault throw, and the error reaches the
+					// caller.
 					DataSet set = datasetCollection.SingleOrDefault(m => m.FolderPath == recordResult.Item3);
 					int folderCount;
 					// When the worker reports records, the names are replaced by the names stored
@@ -89,7 +89,7 @@ namespace Lorvitor.Datastore.Services
 			catch (Exception e)
 			{
 				Log.Error(e.Message);
-				return Task.FromResult(new List<DatastoreViewModel>());
+				throw;
 			}
 		}
 

@@ -290,8 +290,8 @@ namespace Lorvitor.Datastore.Services
 			catch (Exception ex)
 			{
 				Console.WriteLine("ex " + ex.Message);
+				throw;
 			}
-			// The model is returned unchanged even when saving failed.
 			return model;
 		}
 		public void Dispose()

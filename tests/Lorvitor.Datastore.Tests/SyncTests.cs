@@ -117,6 +117,11 @@ namespace Lorvitor.Datastore.Tests
 
             var stored = await Find(_app, dataset.FolderPath);
             Assert.Equal(("Renamed by SyncTests", false, 1, 1, 2), (stored.Name, stored.Active, stored.Success, stored.Done, stored.Status));
+
+            // A dataset removed meanwhile: the user sees the error, the window gets no model.
+            dataset.Id = Guid.NewGuid().ToString();
+            Assert.Equal(System.Net.HttpStatusCode.NoContent, (await _app.Client.PutAsJsonAsync("api/Datastore", dataset)).StatusCode);
+            _app.WaitForShell("expected to affect 1 row(s), but actually affected 0 row(s)");
         }
 
         [Fact]

@@ -305,8 +305,8 @@ namespace Lorvitor.Datastore.Services
 
 
                 // The result is compared row by row against the role names db_datareader and
-                // db_datawriter, regardless of which member holds the role.
-                string isAdmin = "USE \"" + viewModel.DatabaseName?.Replace("\"", "\"\"") + "\";SELECT r.name role_principal_name, m.name AS member_principal_name FROM sys.database_role_members rm JOIN sys.database_principals r ON rm.role_principal_id = r.principal_id JOIN sys.database_principals m ON rm.member_principal_id = m.principal_id";
+                // db_datawriter, among the roles the current database user holds.
+                string isAdmin = "USE \"" + viewModel.DatabaseName?.Replace("\"", "\"\"") + "\";SELECT r.name role_principal_name, m.name AS member_principal_name FROM sys.database_role_members rm JOIN sys.database_principals r ON rm.role_principal_id = r.principal_id JOIN sys.database_principals m ON rm.member_principal_id = m.principal_id WHERE m.name = USER_NAME()";
                 var result = await _dbHelper.GetDataFromCustomQuery(viewModel, new string[] { isAdmin });
                 // A null result leaves both rights false, even for an admin.
                 if (result == null)

@@ -69,6 +69,12 @@ namespace Lorvitor.Datastore.Tests
 
             var asUser = await Send<DatabaseViewModel>(HttpMethod.Post, Model("BelroNia", "wta_reader", "Reader-Pass1"));
             Assert.Equal(("Connection Success", false, true, true), (asUser.ConnectionStatus, asUser.IsAdmin, asUser.HasReadPermission, asUser.HasWritePermission));
+
+            // A user without those roles has no read or write right, though wta_reader holds them.
+            await Sql("master", "CREATE LOGIN wta_plain WITH PASSWORD = 'Plain-Pass1'");
+            await Sql("BelroNia", "CREATE USER wta_plain FOR LOGIN wta_plain");
+            var plain = await Send<DatabaseViewModel>(HttpMethod.Post, Model("BelroNia", "wta_plain", "Plain-Pass1"));
+            Assert.Equal(("Connection Success", false, false), (plain.ConnectionStatus, plain.HasReadPermission, plain.HasWritePermission));
         }
 
         [Fact]

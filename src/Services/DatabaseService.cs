@@ -443,9 +443,8 @@ namespace Lorvitor.Datastore.Services
             // Password is never null here, because ParseSingleField returns an empty string when
             // the field is absent.
             databaseViewModel.PasswordLength = Password.Length;
-            // Any non-empty Integrated Security value, including False, is treated as Windows
-            // authentication.
-            databaseViewModel.IsWindowsAuthentication = !String.IsNullOrEmpty(ParseSingleField(_IntegratedSecurity, connectionFields));
+            // Integrated Security set to True, Yes or SSPI means Windows authentication.
+            databaseViewModel.IsWindowsAuthentication = ParseSingleField(_IntegratedSecurity, connectionFields).ToLowerInvariant() is "true" or "yes" or "sspi";
             databaseViewModel.CommandText = "SELECT name FROM master.sys.databases";
 
 
@@ -477,10 +476,11 @@ namespace Lorvitor.Datastore.Services
             {
                 int index = firstElement.IndexOf(fieldName, StringComparison.OrdinalIgnoreCase);
                 string connectionStringSub = firstElement;
-                // The value is everything after the name, with every equals sign removed and
-                // surrounding spaces trimmed. For example, " Data Source = srv1 " becomes "srv1".
+                // The value is everything after the first equals sign following the name, with
+                // surrounding spaces and double quotes trimmed. For example, " Data Source = srv1 "
+                // becomes "srv1" and Password="a=b" becomes "a=b".
                 firstElement = connectionStringSub[(index + fieldName.Length)..];
-                return firstElement.Replace("=", "").TrimStart().TrimEnd();
+                return firstElement[(firstElement.IndexOf('=') + 1)..].Trim().Trim('"');
             }
             return "";
         }

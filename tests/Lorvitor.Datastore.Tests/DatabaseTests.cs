@@ -47,6 +47,20 @@ namespace Lorvitor.Datastore.Tests
             Assert.Equal((_app.ServerName, "BelroNia", "sa", AppFixture.AdminPassword.Length), (model.ServerName, model.DatabaseName, model.UserId, model.PasswordLength));
             Assert.Equal(("Connection Success", true, true, true), (model.ConnectionStatus, model.IsAdmin, model.HasReadPermission, model.HasWritePermission));
             Assert.Contains("BelroNia", model.Databases);
+
+            // A SQL login that says Integrated Security=False, with an '=' in its password.
+            await Sql("master", "CREATE LOGIN wta_equals WITH PASSWORD = 'Equals=Pass1'");
+            await Sql("BelroNia", "CREATE USER wta_equals FOR LOGIN wta_equals");
+            Restore(new SqlConnectionStringBuilder(_original) { UserID = "wta_equals", Password = "Equals=Pass1", IntegratedSecurity = false }.ConnectionString);
+            try
+            {
+                model = await Get();
+                Assert.Equal((false, "wta_equals", "Equals=Pass1", "Connection Success"), (model.IsWindowsAuthentication, model.UserId, model.Password, model.ConnectionStatus));
+            }
+            finally
+            {
+                Restore();
+            }
         }
 
         [Fact]

@@ -143,7 +143,7 @@ namespace Lorvitor.Datastore.Services
             {
                 Log.Error(ex.Message);
 
-                return new DataTable();
+                throw;
             }
 
         }
@@ -313,7 +313,7 @@ namespace Lorvitor.Datastore.Services
             catch (Exception ex)
             {
                 Log.Error(ex.Message);
-                return new DataTable();
+                throw;
             }
         }
 

@@ -322,7 +322,7 @@ namespace Lorvitor.Datastore.Services
             RecordViewModel viewModel = new RecordViewModel();
 
 
-            BuildSqlProcedureHelper helper = new BuildSqlProcedureHelper(Procedures.GET_RECORDS_WITH_FILTERS, _context);
+            using BuildSqlProcedureHelper helper = new BuildSqlProcedureHelper(Procedures.GET_RECORDS_WITH_FILTERS, _context);
 
             // Without headers there is nothing to show, so an empty model is returned before the
             // procedure runs.
@@ -508,7 +508,7 @@ namespace Lorvitor.Datastore.Services
         {
             MinMaxViewModel minmaxModel = new MinMaxViewModel(id);
 
-            BuildSqlProcedureHelper helper = new BuildSqlProcedureHelper(Procedures.GET_MIN_AND_MAX_VALUEs_FOR_PARAMETER, _context);
+            using BuildSqlProcedureHelper helper = new BuildSqlProcedureHelper(Procedures.GET_MIN_AND_MAX_VALUEs_FOR_PARAMETER, _context);
 
             _dBParameterHelper.MINMAXProcedureParameter(helper, id);
 

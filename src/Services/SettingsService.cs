@@ -53,7 +53,7 @@ namespace Lorvitor.Datastore.Services
             var result = await _noxturnalLogic.StartProcess(_noxturnalCmdConstants.Help);
             // Retries once only when the first failure reports "Time Out" as its first message;
             // any other failure is not retried.
-            if (result.Item1 == RecordProgress.Failed && result.Item2[0].Equals("Time Out")) result = await _noxturnalLogic.StartProcess(_noxturnalCmdConstants.Help);
+            if (result.Item1 == RecordProgress.Failed && result.Item2.Count > 0 && result.Item2[0].Equals("Time Out")) result = await _noxturnalLogic.StartProcess(_noxturnalCmdConstants.Help);
 
 
             if (result.Item1 == RecordProgress.Finished)

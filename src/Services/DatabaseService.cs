@@ -305,8 +305,8 @@ namespace Lorvitor.Datastore.Services
 
 
                 // The result is compared row by row against the role names db_datareader and
-                // db_datawriter, regardless of which member holds the role.
-                string isAdmin = "USE \"" + viewModel.DatabaseName?.Replace("\"", "\"\"") + "\";SELECT r.name role_principal_name, m.name AS member_principal_name FROM sys.database_role_members rm JOIN sys.database_principals r ON rm.role_principal_id = r.principal_id JOIN sys.database_principals m ON rm.member_principal_id = m.principal_id";
+                // db_datawriter, among the roles the current database user holds.
+                string isAdmin = "USE \"" + viewModel.DatabaseName?.Replace("\"", "\"\"") + "\";SELECT r.name role_principal_name, m.name AS member_principal_name FROM sys.database_role_members rm JOIN sys.database_principals r ON rm.role_principal_id = r.principal_id JOIN sys.database_principals m ON rm.member_principal_id = m.principal_id WHERE m.name = USER_NAME()";
                 var result = await _dbHelper.GetDataFromCustomQuery(viewModel, new string[] { isAdmin });
                 // A null result leaves both rights false, even for an admin.
                 if (result == null)
@@ -443,9 +443,8 @@ namespace Lorvitor.Datastore.Services
             // Password is never null here, because ParseSingleField returns an empty string when
             // the field is absent.
             databaseViewModel.PasswordLength = Password.Length;
-            // Any non-empty Integrated Security value, including False, is treated as Windows
-            // authentication.
-            databaseViewModel.IsWindowsAuthentication = !String.IsNullOrEmpty(ParseSingleField(_IntegratedSecurity, connectionFields));
+            // Integrated Security set to True, Yes or SSPI means Windows authentication.
+            databaseViewModel.IsWindowsAuthentication = ParseSingleField(_IntegratedSecurity, connectionFields).ToLowerInvariant() is "true" or "yes" or "sspi";
             databaseViewModel.CommandText = "SELECT name FROM master.sys.databases";
 
 
@@ -477,10 +476,11 @@ namespace Lorvitor.Datastore.Services
             {
                 int index = firstElement.IndexOf(fieldName, StringComparison.OrdinalIgnoreCase);
                 string connectionStringSub = firstElement;
-                // The value is everything after the name, with every equals sign removed and
-                // surrounding spaces trimmed. For example, " Data Source = srv1 " becomes "srv1".
+                // The value is everything after the first equals sign following the name, with
+                // surrounding spaces and double quotes trimmed. For example, " Data Source = srv1 "
+                // becomes "srv1" and Password="a=b" becomes "a=b".
                 firstElement = connectionStringSub[(index + fieldName.Length)..];
-                return firstElement.Replace("=", "").TrimStart().TrimEnd();
+                return firstElement[(firstElement.IndexOf('=') + 1)..].Trim().Trim('"');
             }
             return "";
         }

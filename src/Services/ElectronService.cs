@@ -74,7 +74,8 @@ public sealed class ElectronService : IElectronService, IDisposable
     /// Create a new data set from the files.
     /// </summary>
     /// <param name="files">The files.</param>
-    public async Task CreateDataSet(string[] files)
+    /// <returns>false when the data sets could not be created; the error has been shown.</returns>
+    public async Task<bool> CreateDataSet(string[] files)
     {
         try
         {
@@ -83,10 +84,13 @@ public sealed class ElectronService : IElectronService, IDisposable
             using var scope = scopeFactory.CreateScope();
             using var service = scope.ServiceProvider.GetRequiredService<IDatastoreService>();
             await service.CreateDataSet(files);
+            return true;
         }
         catch (Exception ex)
         {
-            Console.WriteLine("Error", ex);
+            Log.Error(ex, "ElectronService CreateDataSet");
+            HandlingError(ex);
+            return false;
         }
     }
 
@@ -378,13 +382,14 @@ public sealed class ElectronService : IElectronService, IDisposable
                 string[] files = await Electron.Dialog.ShowOpenDialogAsync(mainWindow, options);
                 _isSelectDirectoryOpen = false;
                 // A cancelled dialog returns an empty array, so no data set is created. The reply
-                // is still sent.
+                // is still sent, with false when the chosen folders could not be added.
+                bool created = true;
                 if (files.Length > 0)
                 {
-                    await CreateDataSet(files);
+                    created = await CreateDataSet(files);
                 }
 
-                Electron.IpcMain.Send(mainWindow, "select-directory-reply", "{result:true}");
+                Electron.IpcMain.Send(mainWindow, "select-directory-reply", created ? "{result:true}" : "{result:false}");
 
             });
             // Send select-file
@@ -436,8 +441,8 @@ public sealed class ElectronService : IElectronService, IDisposable
 
                 string filePath = await SaveDialog(dialog, mainWindow);
                 // The extension test ignores case. With Ext "csv", "report" becomes "report.csv",
-                // while "report.CSV" is left unchanged.
-                if (!filePath.ToUpper().EndsWith($".{dialog.Ext}".ToUpper()))
+                // while "report.CSV" is left unchanged. A cancelled dialog's empty path stays empty.
+                if (!string.IsNullOrEmpty(filePath) && !filePath.ToUpper().EndsWith($".{dialog.Ext}".ToUpper()))
                 {
                     filePath = $"{filePath}.{dialog.Ext}";
                 }
@@ -680,9 +685,9 @@ public sealed class ElectronService : IElectronService, IDisposable
         var options = new MessageBoxOptions(message);
         options.Title = title;
         options.Type = MessageBoxType.warning;
-        // Escape and closing the box both report index 1, the same as the default. With the
-        // buttons "Cancel" and "Continue", that is "Continue".
-        options.CancelId = 1;
+        // Escape and closing the box both report index 0. With the buttons "Cancel" and
+        // "Continue", that is "Cancel".
+        options.CancelId = 0;
         options.NoLink = true;
         options.DefaultId = 1;
         options.Buttons = buttons;
@@ -814,8 +819,8 @@ public sealed class ElectronService : IElectronService, IDisposable
         using var scope = scopeFactory.CreateScope();
         IParameterService parameterService = scope.ServiceProvider.GetRequiredService<IParameterService>();
         SyncResult result = await parameterService.GetDefaultParametersFromNoxturnal(false);
-        // Only a clean sync is imported into the database. A scan in progress throws, and any
-        // other result skips the import.
+        // Only a clean sync is imported into the database. A scan in progress throws, and so
+        // does any other result, so the first-run flag stays set.
         switch (result)
         {
             case SyncResult.CompletedWithoutErrors:
@@ -823,6 +828,8 @@ public sealed class ElectronService : IElectronService, IDisposable
                 break;
             case SyncResult.ScanningInProcess:
                 throw new TypeAccessException("Can not get parameters during scanning process");
+            default:
+                throw new Exception("Could not get parameters");
         }
         //update first time running flag
         _applicationLogic.WriteToAppsettings<string>("FirstRun", "false");
@@ -913,9 +920,9 @@ public sealed class ElectronService : IElectronService, IDisposable
                 }
                 catch (Exception ex)
                 {
-                    // Scan failures are only written to the console, so the process keeps running
-                    // after them.
-                    Console.WriteLine("Error", ex);
+                    // A failed scan is logged and the program exits instead of staying open.
+                    Log.Error(ex, "checkForArgs SyncAllDatastoreAndExit");
+                    ExitApplication();
                 }
             }
         }

@@ -159,6 +159,7 @@ namespace Lorvitor.Datastore.Services
             {
                 Console.WriteLine(ex.Message);
                 Log.Error(ex, "Parameter CreateParameter");
+                throw;
             }
         }
 
@@ -176,6 +177,10 @@ namespace Lorvitor.Datastore.Services
         {
 
             var entity = _context.SelectedParameters.SingleOrDefault(m => m.Id == param.Id);
+            if (entity == null)
+            {
+                throw new Exception("Parameter not found");
+            }
 
             entity.IsIdentifier = param.IsIdentifier;
             entity.Order = param.Order;
@@ -222,12 +227,16 @@ namespace Lorvitor.Datastore.Services
             {
                 if (param != null)
                 {
-                    // Entries with an empty value are skipped. An XML label with no matching
-                    // stored parameter leaves dbparam null, and reading its Name then throws.
+                    // Entries with an empty value are skipped, and so are XML labels with no
+                    // matching stored parameter.
                     if (!string.IsNullOrEmpty(param.value))
                     {
                         var val = _parameterValueLogic.ConvertToUnitFromRaw(param.value);
                         var dbparam = parameters.SingleOrDefault(m => m.Name.Equals(param.label));
+                        if (dbparam == null)
+                        {
+                            continue;
+                        }
                         bool success = parameterValueDictionary.TryAdd(dbparam.Name.ToUpper(), new ParametersValue
                         {
                             ParameterId = dbparam.Id,

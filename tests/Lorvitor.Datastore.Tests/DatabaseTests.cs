@@ -47,6 +47,20 @@ namespace Lorvitor.Datastore.Tests
             Assert.Equal((_app.ServerName, "BelroNia", "sa", AppFixture.AdminPassword.Length), (model.ServerName, model.DatabaseName, model.UserId, model.PasswordLength));
             Assert.Equal(("Connection Success", true, true, true), (model.ConnectionStatus, model.IsAdmin, model.HasReadPermission, model.HasWritePermission));
             Assert.Contains("BelroNia", model.Databases);
+
+            // A SQL login that says Integrated Security=False, with an '=' in its password.
+            await Sql("master", "CREATE LOGIN wta_equals WITH PASSWORD = 'Equals=Pass1'");
+            await Sql("BelroNia", "CREATE USER wta_equals FOR LOGIN wta_equals");
+            Restore(new SqlConnectionStringBuilder(_original) { UserID = "wta_equals", Password = "Equals=Pass1", IntegratedSecurity = false }.ConnectionString);
+            try
+            {
+                model = await Get();
+                Assert.Equal((false, "wta_equals", "Equals=Pass1", "Connection Success"), (model.IsWindowsAuthentication, model.UserId, model.Password, model.ConnectionStatus));
+            }
+            finally
+            {
+                Restore();
+            }
         }
 
         [Fact]
@@ -69,6 +83,12 @@ namespace Lorvitor.Datastore.Tests
 
             var asUser = await Send<DatabaseViewModel>(HttpMethod.Post, Model("BelroNia", "wta_reader", "Reader;Pass1"));
             Assert.Equal(("Connection Success", false, true, true), (asUser.ConnectionStatus, asUser.IsAdmin, asUser.HasReadPermission, asUser.HasWritePermission));
+
+            // A user without those roles has no read or write right, though wta_reader holds them.
+            await Sql("master", "CREATE LOGIN wta_plain WITH PASSWORD = 'Plain-Pass1'");
+            await Sql("BelroNia", "CREATE USER wta_plain FOR LOGIN wta_plain");
+            var plain = await Send<DatabaseViewModel>(HttpMethod.Post, Model("BelroNia", "wta_plain", "Plain-Pass1"));
+            Assert.Equal(("Connection Success", false, false), (plain.ConnectionStatus, plain.HasReadPermission, plain.HasWritePermission));
         }
 
         [Fact]

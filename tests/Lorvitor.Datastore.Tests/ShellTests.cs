@@ -44,6 +44,9 @@ namespace Lorvitor.Datastore.Tests
             var datasets = await _app.Client.GetFromJsonAsync<List<DatastoreViewModel>>("api/Datastore");
             Assert.Equal(1, datasets.Single(m => m.FolderPath == a).Count);
             Assert.Equal(1, datasets.Single(m => m.FolderPath == b).Count);
+
+            // A folder that is a dataset already is not added again: the user sees the error, the window gets false.
+            Assert.EndsWith("{result:false}", Ipc("select-directory", "{}", $"dialog \"{a}\"", "select-directory-reply"));
         }
 
         [Fact]
@@ -78,6 +81,7 @@ namespace Lorvitor.Datastore.Tests
             var name = Path.Combine(_app.Work, "shell-save");
             var reply = Ipc("save-file", "{\"Title\":\"Save\",\"Ext\":\"csv\",\"Id\":7}", $"dialog \"{name}\"", "save-file-reply");
             Assert.Contains($"\"FilePath\":\"{name}.csv\",\"Id\":7", reply);
+            Assert.Contains("\"FilePath\":\"\",\"Id\":8", Ipc("save-file", "{\"Title\":\"Save\",\"Ext\":\"csv\",\"Id\":8}", "cancel", "save-file-reply"));
 
             File.WriteAllText(name + ".csv", new string('x', 500));
             var buffer = Convert.ToBase64String("a;b\n"u8.ToArray());
@@ -92,6 +96,8 @@ namespace Lorvitor.Datastore.Tests
             Assert.EndsWith("\"m1\"", _app.WaitForShell("error box \"shell-error\""));
 
             Assert.Contains("\"Id\":\"w1\",\"Result\":1", Ipc("warning-box", "{\"Title\":\"shell-warning\",\"Message\":\"m2\",\"Id\":\"w1\"}", "button 1", "warning-reply"));
+            // Closing the warning box (Escape) answers with its Cancel button.
+            Assert.Contains("\"Id\":\"w2\",\"Result\":0", Ipc("warning-box", "{\"Title\":\"shell-warning\",\"Message\":\"m2\",\"Id\":\"w2\"}", "cancel", "warning-reply"));
             Assert.Contains("\"Result\":2", Ipc("question-box", "{\"Title\":\"shell-question\",\"Message\":\"m3\",\"Buttons\":[\"Yes\",\"No\",\"Maybe\"]}", "button 2", "question-box-reply"));
 
             _app.SendToShell("ipc warning {\"Title\":\"shell-warn\",\"Message\":\"m4\",\"Type\":1}");

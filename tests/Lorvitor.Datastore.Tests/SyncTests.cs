@@ -25,6 +25,8 @@ namespace Lorvitor.Datastore.Tests
         {
             var folder = Folder(_app, "PSG-0001", "PSG-0002", "NoRecording");
             var name = "-" + Path.GetFileName(folder);
+            // A label that only differs in case from a stored parameter's name: the night's other values are still stored.
+            File.AppendAllText(Path.Combine(folder, "PSG-0001" + name, "night1.txt"), "ahi;1,0;\n");
 
             var dataset = await Sync(_app, await Add(_app, folder), 1, m => m.Status == 3 && m.ErrorMessage != null);
 
@@ -145,6 +147,11 @@ namespace Lorvitor.Datastore.Tests
 
             var stored = await Find(_app, dataset.FolderPath);
             Assert.Equal(("Renamed by SyncTests", false, 1, 1, 2), (stored.Name, stored.Active, stored.Success, stored.Done, stored.Status));
+
+            // A dataset removed meanwhile: the user sees the error, the window gets no model.
+            dataset.Id = Guid.NewGuid().ToString();
+            Assert.Equal(System.Net.HttpStatusCode.NoContent, (await _app.Client.PutAsJsonAsync("api/Datastore", dataset)).StatusCode);
+            _app.WaitForShell("expected to affect 1 row(s), but actually affected 0 row(s)");
         }
 
         [Fact]

@@ -11,7 +11,7 @@
 //       Otherwise writes <dir>/ReportParameters_<n>.xml, one per night, and prints "Done", exit 0.
 //       Bad arguments or a malformed recording: a line "Error: Code=<n>, Comment=<text>," (any line
 //       containing "Error" makes the program fail the record), exit 2.
-//   Nothing goes to stderr: the program redirects it but never reads it.
+//   Nothing goes to stderr (the program reads a stderr line as a failed run).
 //
 // Recording format (this stand-in's own; the real recordings are binary):
 //   A recording is a folder holding one text file per night, night1.txt, night2.txt, ... (UTF-8).

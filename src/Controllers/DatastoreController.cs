@@ -28,8 +28,7 @@ namespace Lorvitor.Datastore.Controllers
         {
             try
             {
-                var model = await _datastoreService.GetAllDatastoreItems(false);
-                return model;
+                return await _datastoreService.GetAllDatastoreItems(false);
             }
             catch (Exception ex)
             {
@@ -64,8 +63,7 @@ namespace Lorvitor.Datastore.Controllers
         {
             try
             {
-                var result = await _datastoreService.UpdateDatastore(model);
-                return result;
+                return await _datastoreService.UpdateDatastore(model);
             }
             catch (Exception ex)
             {

@@ -35,8 +35,7 @@ namespace Lorvitor.Datastore.DBHelper
 
         private async Task WriteToDatabase()
         {
-            string BelroNia_Constr = _connectionString;
-            using (SqlConnection connection = new SqlConnection(BelroNia_Constr))
+            using (SqlConnection connection = new SqlConnection(_connectionString))
             {
                 // Table lock, fired triggers and an internal transaction per batch. A failed batch
                 // rolls back only that batch.
@@ -64,12 +63,11 @@ namespace Lorvitor.Datastore.DBHelper
             PropertyInfo[] pinfo = obj.GetType().GetProperties();
             foreach (PropertyInfo p in pinfo)
             {
-                var es = p.PropertyType;
+                var propertyType = p.PropertyType;
                 // Must match the filter in PopulateDataTable, or values land in the wrong columns.
-                if (es.IsPrimitive || (es == typeof(decimal)) || (es == typeof(string)))
+                if (propertyType.IsPrimitive || (propertyType == typeof(decimal)) || (propertyType == typeof(string)))
                 {
-                    var col = p.Name;
-                    this.dataTable.Columns.Add(col, p.PropertyType);
+                    this.dataTable.Columns.Add(p.Name, p.PropertyType);
                 }
             }
         }
@@ -77,14 +75,13 @@ namespace Lorvitor.Datastore.DBHelper
         private void PopulateDataTable<T>(T pmValue) where T : class
         {
             DataRow row = this.dataTable.NewRow();
-            Type EntityType = pmValue.GetType();
             int index = 0;
 
             PropertyInfo[] pinfo = pmValue.GetType().GetProperties();
             foreach (PropertyInfo p in pinfo)
             {
-                var es = p.PropertyType;
-                if (es.IsPrimitive || (es == typeof(decimal)) || (es == typeof(string)))
+                var propertyType = p.PropertyType;
+                if (propertyType.IsPrimitive || (propertyType == typeof(decimal)) || (propertyType == typeof(string)))
                 {
                     // The index counts mapped properties only. For properties (int A, DateTime B,
                     // string C), C goes to column 1.

@@ -325,9 +325,7 @@ namespace Lorvitor.Datastore.Logic
 
             Dictionary<string, string> keyValuePairs = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(jsonString);
             // A missing key gives the default pair, so the method returns null, not "".
-            var value = keyValuePairs.FirstOrDefault(x => x.Key == key);
-
-            return value.Value;
+            return keyValuePairs.FirstOrDefault(x => x.Key == key).Value;
         }
 
         public string OpenAndRead(string path)
@@ -351,8 +349,7 @@ namespace Lorvitor.Datastore.Logic
         {
             // Colon-separated keys address nested sections. The result is null when the section
             // has no value.
-            var value = _configRoot.GetSection(key);
-            return value.Value; ;
+            return _configRoot.GetSection(key).Value;
         }
     }
 }

@@ -42,10 +42,7 @@ namespace Lorvitor.Datastore.Logic
 
             string[] errorMessages = errorMessage.Split(Seperator);
 
-            List<int> errorCodes = new List<int>(ErrorSequence.Keys);
-
-
-            foreach (var errorCode in errorCodes)
+            foreach (var errorCode in ErrorSequence.Keys)
             {
                 for (int i = 0; i < ErrorSequence[errorCode].Count; i++)
                 {
@@ -69,9 +66,7 @@ namespace Lorvitor.Datastore.Logic
         {
             string[] errorMessages = errorMessage.Split(Seperator);
 
-            List<int> errorCodes = new List<int>(ErrorSequence.Keys);
-
-            foreach (var errorCode in errorCodes)
+            foreach (var errorCode in ErrorSequence.Keys)
             {
                 for (int i = 0; i < ErrorSequence[errorCode].Count(); i++)
                 {

@@ -153,8 +153,7 @@ namespace Lorvitor.Datastore.Logic
                 exeProcess.Dispose();
                 exeProcess = null;
             }
-            var data = await taskCompletionSource.Task;
-            return data;
+            return await taskCompletionSource.Task;
         }
     }
 }

@@ -389,8 +389,7 @@ namespace Lorvitor.Datastore.Logic
 
 
 
-            int result = await tcs.Task;
-            return result;
+            return await tcs.Task;
            
         }
 

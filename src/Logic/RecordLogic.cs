@@ -363,7 +363,7 @@ namespace Lorvitor.Datastore.Logic
 					{
 						_IsRunning = true;
 
-						Task result = Task.Factory.StartNew(() => ProcessResultQueue());
+						Task.Factory.StartNew(() => ProcessResultQueue());
 					}
 				}
 
@@ -981,8 +981,7 @@ namespace Lorvitor.Datastore.Logic
 						newRecord.Id = recordSatus.RecordId.Value;
 					}
 
-					int id = await recService.UpdateOrCreateRecord(newRecord);
-					return id;
+					return await recService.UpdateOrCreateRecord(newRecord);
 				}
 			}
 		}
@@ -1035,8 +1034,7 @@ namespace Lorvitor.Datastore.Logic
 			using (var scope = _services.CreateScope())
 			{
 				var recordService = scope.ServiceProvider.GetRequiredService<IRecordService>();
-				var allRecord = recordService.GetAllRecords();
-				return allRecord;
+				return recordService.GetAllRecords();
 			}
 		}
 
@@ -1091,10 +1089,9 @@ namespace Lorvitor.Datastore.Logic
 		{
 			using (var scope = this._services.CreateScope())
 			{
-				var configurationRoot = this._configuration as IConfigurationRoot;
 				// The configuration is reloaded so timeout and worker-count changes apply to the
 				// next batch without a restart.
-				configurationRoot.Reload();
+				this._configuration.Reload();
 				this._processTimeOut = this.ProcessTimeOut;
 				this._maxTaskWorkers = this.MaxTaskWorkers;
 			}

@@ -38,7 +38,7 @@ namespace Lorvitor.Datastore.Models
             // Data is stored as serialized JSON text in the entity; a null list is written as
             // "null".
             var data = JsonSerializer.Serialize(Data);
-            Preset preset = new Preset
+            return new Preset
             {
                 LastUpdated = DateTime.Now,
                 Name = Name,
@@ -46,7 +46,6 @@ namespace Lorvitor.Datastore.Models
                 Data = data
                
             };
-            return preset;
         }
     }
 }

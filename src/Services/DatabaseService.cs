@@ -471,16 +471,15 @@ namespace Lorvitor.Datastore.Services
         {
             // The match is a case-insensitive substring search. SingleOrDefault throws if more
             // than one field contains the name.
-            string firstElement = fields.SingleOrDefault(m => m.Contains(fieldName, StringComparison.OrdinalIgnoreCase));
-            if (!string.IsNullOrEmpty(firstElement))
+            string field = fields.SingleOrDefault(m => m.Contains(fieldName, StringComparison.OrdinalIgnoreCase));
+            if (!string.IsNullOrEmpty(field))
             {
-                int index = firstElement.IndexOf(fieldName, StringComparison.OrdinalIgnoreCase);
-                string connectionStringSub = firstElement;
+                int index = field.IndexOf(fieldName, StringComparison.OrdinalIgnoreCase);
                 // The value is everything after the first equals sign following the name, with
                 // surrounding spaces and double quotes trimmed. For example, " Data Source = srv1 "
                 // becomes "srv1" and Password="a=b" becomes "a=b".
-                firstElement = connectionStringSub[(index + fieldName.Length)..];
-                return firstElement[(firstElement.IndexOf('=') + 1)..].Trim().Trim('"');
+                field = field[(index + fieldName.Length)..];
+                return field[(field.IndexOf('=') + 1)..].Trim().Trim('"');
             }
             return "";
         }

@@ -132,8 +132,7 @@ namespace Lorvitor.Datastore.Services
 
 		public DataSet GetSingleDataset(Guid id)
 		{
-			var model = _context.DataSets.SingleOrDefault(m => m.Id == id);
-			return model;
+			return _context.DataSets.SingleOrDefault(m => m.Id == id);
 		}
 
 		public async Task Remove(string id)

@@ -236,10 +236,7 @@ public sealed class ElectronService : IElectronService, IDisposable
             MinWidth = 800
         };
         Log.Information("Open Electron window");
-        var browserWindow = await Electron.WindowManager.CreateWindowAsync(browserWindowOptions);
-
-
-        var window = browserWindow;
+        var window = await Electron.WindowManager.CreateWindowAsync(browserWindowOptions);
 
         // The cache is cleared before any content loads, so the front end is fetched fresh on
         // every start.
@@ -545,10 +542,9 @@ public sealed class ElectronService : IElectronService, IDisposable
                 {
                     Log.Error(ex, "Update parameter from noxturnal");
                     BrowserWindow mainWindow = Electron.WindowManager.BrowserWindows.First();
-                    var u = updateModel;
-                    if (u != null)
+                    if (updateModel != null)
                     {
-                        u.Success = false;
+                        updateModel.Success = false;
                     }
 
 
@@ -567,9 +563,9 @@ public sealed class ElectronService : IElectronService, IDisposable
                         await WarningBox("Parameters", "Cannot get parameters from Noxturnal", new[] { "Ok" }, mainWindow);
                     }
 
-                    // If deserialization failed, u is null and the reply body is the JSON literal
-                    // null.
-                    var jsonResult = JsonSerializer.Serialize(u);
+                    // If deserialization failed, updateModel is null and the reply body is the JSON
+                    // literal null.
+                    var jsonResult = JsonSerializer.Serialize(updateModel);
                     Electron.IpcMain.Send(mainWindow, "update-parameters-from-noxturnal-reply", jsonResult);
                 }
             });
@@ -653,8 +649,7 @@ public sealed class ElectronService : IElectronService, IDisposable
             DefaultPath = dialog.DefaultPath
         };
         // A cancelled dialog yields an empty path, so callers must check for it before using it.
-        string filePath = await Electron.Dialog.ShowSaveDialogAsync(mainWindow, options);
-        return filePath;
+        return await Electron.Dialog.ShowSaveDialogAsync(mainWindow, options);
     }
     /// <summary>
     /// Successfull/unsuccesfull or an error on backend
@@ -692,8 +687,7 @@ public sealed class ElectronService : IElectronService, IDisposable
         options.DefaultId = 1;
         options.Buttons = buttons;
         var result = await Electron.Dialog.ShowMessageBoxAsync(mainWindow, options);
-        int i = result.Response;
-        return i;
+        return result.Response;
     }
     /// <summary>
     /// Generic question box with the given buttons.
@@ -714,8 +708,7 @@ public sealed class ElectronService : IElectronService, IDisposable
         options.DefaultId = 0;
         options.CancelId = 0;
         var result = await Electron.Dialog.ShowMessageBoxAsync(mainWindow, options);
-        int i = result.Response;
-        return i;
+        return result.Response;
     }
 
     ReleasedModel IElectronService.GetDateAndVersion()
@@ -733,10 +726,6 @@ public sealed class ElectronService : IElectronService, IDisposable
     {
 
         var currentOS = RuntimeInformation.OSDescription;
-        // The browser fields stay null until the front end sends updateBrowserVersion.
-        var chromeVersion = _chromeVersion;
-        var v8 = _v8Engine;
-        var electronVersion = _electronVersion;
         //send to the client
         var version = _configuration.GetValue<string>("Released:version");
         var date = _configuration.GetValue<string>("Released:date");
@@ -744,10 +733,11 @@ public sealed class ElectronService : IElectronService, IDisposable
         {
             Version = version,
             Date = date,
-            ElectronVersion = electronVersion,
+            // The browser fields stay null until the front end sends updateBrowserVersion.
+            ElectronVersion = _electronVersion,
             CurrentOS = currentOS,
-            ChromeVersion = chromeVersion,
-            V8 = v8
+            ChromeVersion = _chromeVersion,
+            V8 = _v8Engine
         });
     }
     public async Task ProcessCheck()
@@ -764,8 +754,7 @@ public sealed class ElectronService : IElectronService, IDisposable
             Icon = iconPath
         };
 
-        var browserWindow = await Electron.WindowManager.CreateWindowAsync(browserWindowOptions, route);
-        var processCheckWindow = browserWindow;
+        var processCheckWindow = await Electron.WindowManager.CreateWindowAsync(browserWindowOptions, route);
         processCheckWindow.OnReadyToShow += () =>
         {
             processCheckWindow.SetAlwaysOnTop(true);
@@ -790,13 +779,12 @@ public sealed class ElectronService : IElectronService, IDisposable
             Height = 720
         };
 
-        var browserWindow = await Electron.WindowManager.CreateWindowAsync(browserWindowOptions, route);
-        var documentationCheckWindow = browserWindow;
+        var documentationWindow = await Electron.WindowManager.CreateWindowAsync(browserWindowOptions, route);
         // Removing the menu keeps the main window's File and Help actions out of the help window.
-        documentationCheckWindow.RemoveMenu();
-        documentationCheckWindow.OnReadyToShow += () =>
+        documentationWindow.RemoveMenu();
+        documentationWindow.OnReadyToShow += () =>
         {
-            this.documentationWindowId = documentationCheckWindow.Id;
+            this.documentationWindowId = documentationWindow.Id;
         };
     }
 

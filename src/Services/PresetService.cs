@@ -40,8 +40,7 @@ namespace Lorvitor.Datastore.Services
 
             var presets = _context.Presets.ToList();
             var parameters = _context.Parameters.ToList();
-            var presetViewModel = ListOfPresetsToViewListModels(presets, parameters);
-            return presetViewModel;
+            return ListOfPresetsToViewListModels(presets, parameters);
         }
 
         public List<PresetViewModel> ListOfPresetsToViewListModels(List<Preset> presets, List<Parameter> parameters)

@@ -135,9 +135,7 @@ namespace Lorvitor.Datastore.Services
         {
             try
             {
-                DataTable viewModel = await GetRecordsWithFiltersToDatatable(model, paramViewModel, recordIds);
-
-                return viewModel;
+                return await GetRecordsWithFiltersToDatatable(model, paramViewModel, recordIds);
             }
             catch (Exception ex)
             {
@@ -228,8 +226,7 @@ namespace Lorvitor.Datastore.Services
         {
             List<Record> records = _context.Records.Where(m => m.Id == id).Include(m => m.ParametersValues).ToList();
 
-            RecordViewModel recordViewModel = GenerateRecordViewFromRecords(records);
-            return recordViewModel;
+            return GenerateRecordViewFromRecords(records);
         }
 
         public async Task<DataTable> GetRecordsWithFiltersToDatatable(ExportModel model, List<ParameterViewModel> paramViewModel, List<int> recordIds)
@@ -305,9 +302,7 @@ namespace Lorvitor.Datastore.Services
                     // them.
                     recordsFilteredItems = recordsFilteredItems.Where(m => m.RecordId.HasValue && recordIds.Contains(m.RecordId.Value)).ToList();
 
-                    var dt = GenerateDatatable(recordsFilteredItems, paramViewModel);
-
-                    return dt;
+                    return GenerateDatatable(recordsFilteredItems, paramViewModel);
                 }
             }
             catch (Exception ex)
@@ -402,8 +397,7 @@ namespace Lorvitor.Datastore.Services
                     recordsWithSelectedParametersModels.Add(new RecordsWithSelectedParametersModel() { RecordId = recordId, SQLProcedureParameterModels = procedureList, RowCount = RowCount ?? 0 });
                 }
             });
-            List<RecordsWithSelectedParametersModel> list = await tcs.Task;
-            return list;
+            return await tcs.Task;
         }
 
         public RecordViewModel GenerateRecordViewFromRecords(List<Record> records)

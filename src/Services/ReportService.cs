@@ -153,8 +153,7 @@ namespace Lorvitor.Datastore.Services
             }
 
             // Produces the same List<Report> JSON shape that Import reads back.
-            var data = JsonSerializer.Serialize(reports);
-            return data;
+            return JsonSerializer.Serialize(reports);
         }
 
         /// <summary>

@@ -34,7 +34,7 @@ namespace Lorvitor.Datastore.Services
         public Report ToReport()
         {
             // Id is left out so inserting the returned entity lets the database choose the key.
-            Report preset = new Report
+            return new Report
             {
                 Name = Name,
                 Data = Data,
@@ -42,7 +42,6 @@ namespace Lorvitor.Datastore.Services
                 IsActivated = IsActivated
 
             };
-            return preset;
         }
 
 

@@ -176,7 +176,7 @@ namespace Lorvitor.Datastore.DBHelper
                     {
                         var existingParam = savedParams.SingleOrDefault(m => m.Name.ToUpper().Equals(newParam.Name.ToUpper(), StringComparison.CurrentCulture));
 
-                        if (existingParam != null && existingParam.Type == 1 && existingParam.Type != newParam.Type)
+                        if (existingParam != null && existingParam.Type == (int)Types.UnitType.STRING && existingParam.Type != newParam.Type)
                         {
                             hasModification = true;
                             existingParam.Type = newParam.Type;

@@ -106,7 +106,7 @@ namespace Lorvitor.Datastore.Services
             {
                 // Default parameters are read from ReportParameters_1.xml inside the
                 // "Data/parameter-list" folder under the roaming application data path.
-                var filePath = Path.Combine(_pathConstants.AppDataRoamingPath, "Data", "parameter-list");
+                var filePath = _pathConstants.ParameterListDir;
                 Log.Information("Default parameter path: " + filePath);
                 var parameters = ReadParameters(filePath, 1);
                 XMLParametersToParameterViewModel(paramModel, parameters);
@@ -130,7 +130,7 @@ namespace Lorvitor.Datastore.Services
                 int type = 0;
                 if (parameters.parameters[i].label.ToUpper().Equals("SUBJECTID"))
                 {
-                    type = 1;
+                    type = (int)Types.UnitType.STRING;
                 }
                 else
                 {
@@ -209,9 +209,7 @@ namespace Lorvitor.Datastore.Services
             var ser = new System.Xml.Serialization.XmlSerializer(typeof(XMLParameters));
             using (var myStream = new FileStream(path, FileMode.Open))
             {
-                var parametersFile = (XMLParameters)ser.Deserialize(myStream);
-
-                return parametersFile;
+                return (XMLParameters)ser.Deserialize(myStream);
 
             }
 
@@ -393,8 +391,7 @@ namespace Lorvitor.Datastore.Services
         {
             // Serializes the full Parameter entities as JSON, with every mapped property included.
             List<Parameter> parameters = _context.Parameters.ToList();
-            var strParameters = System.Text.Json.JsonSerializer.Serialize(parameters);
-            return strParameters;
+            return System.Text.Json.JsonSerializer.Serialize(parameters);
         }
 
         /// <summary>

@@ -108,15 +108,15 @@ namespace Lorvitor.Datastore.Services
                     model.Error = ProcessCheckErrorType.ConnectionStringNotFound;
                     return model;
                 }
-                else { model.Error = model.Error |= ProcessCheckErrorType.DatabaseConnectionError; }
+                else { model.Error |= ProcessCheckErrorType.DatabaseConnectionError; }
             };
 
 
-            if (viewModel.ConnectionStatus != "Connection Success") model.Error = model.Error |= ProcessCheckErrorType.DatabaseConnectionError;
+            if (viewModel.ConnectionStatus != "Connection Success") model.Error |= ProcessCheckErrorType.DatabaseConnectionError;
             // Sets the permission flag when the user cannot both read and write and is not an admin.
-            if (!((viewModel.HasReadPermission ?? false) && (viewModel.HasWritePermission ?? false)) && !(viewModel.IsAdmin ?? false)) model.Error = model.Error |= ProcessCheckErrorType.HasNotPermissionToDatabasee;
+            if (!((viewModel.HasReadPermission ?? false) && (viewModel.HasWritePermission ?? false)) && !(viewModel.IsAdmin ?? false)) model.Error |= ProcessCheckErrorType.HasNotPermissionToDatabasee;
             // An empty server name counts as a permission problem, while a null one does not.
-            if (viewModel.ServerName != null && viewModel.ServerName.Length == 0) model.Error = model.Error |= ProcessCheckErrorType.HasNotPermissionToDatabasee;
+            if (viewModel.ServerName != null && viewModel.ServerName.Length == 0) model.Error |= ProcessCheckErrorType.HasNotPermissionToDatabasee;
             model.Database = viewModel;
 
 
@@ -130,7 +130,7 @@ namespace Lorvitor.Datastore.Services
             catch (Exception e)
             {
                 Log.Error(e.Message);
-                model.Error = model.Error |= ProcessCheckErrorType.CouldNotGetDefaultParameters;
+                model.Error |= ProcessCheckErrorType.CouldNotGetDefaultParameters;
 
             }
 
@@ -140,7 +140,7 @@ namespace Lorvitor.Datastore.Services
             // behind when the call throws, does not add this flag.
             if (model.GetDefaultParameters != null && model.GetDefaultParameters.Count == 0 && firstRun != "true")
             {
-                model.Error = model.Error |= ProcessCheckErrorType.NoParametersFromNoxturnal;
+                model.Error |= ProcessCheckErrorType.NoParametersFromNoxturnal;
             }
 
 
@@ -153,13 +153,13 @@ namespace Lorvitor.Datastore.Services
                 // then records PresetListError instead.
                 if (model.Presets != null && model.Presets.Count == 0 || !model.Presets.Any(m => m.Name.Equals("default")))
                 {
-                    model.Error = model.Error |= ProcessCheckErrorType.PresetListMissingDefault;
+                    model.Error |= ProcessCheckErrorType.PresetListMissingDefault;
                 }
             }
             catch (Exception e)
             {
                 Log.Error(e.Message);
-                model.Error = model.Error |= ProcessCheckErrorType.PresetListError;
+                model.Error |= ProcessCheckErrorType.PresetListError;
             }
 
 
@@ -176,8 +176,8 @@ namespace Lorvitor.Datastore.Services
                 }
                 else
                 {
-                    model.NoxturnalVersion = $"(The minimum required version of Noxturnal is not satisfied: {version.ToString()} < {_noxturnalCmdConstants.MinimumRequiredVersion.ToString()})";
-                    model.Error = model.Error |= ProcessCheckErrorType.MimimumVersionNotFulfilled;
+                    model.NoxturnalVersion = $"(The minimum required version of Noxturnal is not satisfied: {version} < {_noxturnalCmdConstants.MinimumRequiredVersion})";
+                    model.Error |= ProcessCheckErrorType.MimimumVersionNotFulfilled;
                 }
 
 
@@ -186,18 +186,18 @@ namespace Lorvitor.Datastore.Services
                 model.NoxturnalCMDVersion = await NoxturnalCMDVersion();
                 if (model.NoxturnalCMDVersion != null && model.NoxturnalCMDVersion.Item1 != RecordProgress.Finished)
                 {
-                    model.Error = model.Error |= ProcessCheckErrorType.NoxturnalCLINotWorking;
+                    model.Error |= ProcessCheckErrorType.NoxturnalCLINotWorking;
                 }
             }
             catch (Exception e)
             {
-                model.Error = model.Error |= ProcessCheckErrorType.NoxturnalCLINotWorking;
+                model.Error |= ProcessCheckErrorType.NoxturnalCLINotWorking;
                 Log.Error(e.Message);
             }
 
             // Collapses an empty flag set to None; a nonzero result keeps all the flags that were
             // accumulated.
-            if ((int)model.Error == 0)
+            if (model.Error == ProcessCheckErrorType.None)
             {
                 model.Error = ProcessCheckErrorType.None;
             }

@@ -166,7 +166,7 @@ namespace Lorvitor.Datastore.DBHelper
             {
 
                 bool hasModification = false;
-                var oldParamObjects = new Dictionary<string, Parameter>();
+                var updateInDatabase = new Dictionary<string, Parameter>();
                 var addToDatabase = new Dictionary<string, Parameter>();
 
                 var savedParams = context.Parameters.ToList();
@@ -180,7 +180,7 @@ namespace Lorvitor.Datastore.DBHelper
                         {
                             hasModification = true;
                             existingParam.Type = newParam.Type;
-                            oldParamObjects.TryAdd(newParam.Name.ToUpper(), newParam);
+                            updateInDatabase.TryAdd(newParam.Name.ToUpper(), newParam);
                         }
                         else
                         if (existingParam == null)
@@ -198,10 +198,10 @@ namespace Lorvitor.Datastore.DBHelper
                 if (!hasModification)
                     return;
 
-                if (oldParamObjects.Count > 0)
+                if (updateInDatabase.Count > 0)
                 {
                     var dbParamList = context.Parameters;
-                    var paramsObj = oldParamObjects.Values.ToList();
+                    var paramsObj = updateInDatabase.Values.ToList();
 
                     foreach (Parameter param in paramsObj)
                     {

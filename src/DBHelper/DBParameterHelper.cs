@@ -90,8 +90,8 @@ namespace Lorvitor.Datastore.DBHelper
             {
                 if (model.Filters?.Count > 0)
                 {
-                    var isExists = model.Filters.Select(m => m.Id).Intersect(paramViewModel.Select(m => m.Id));
-                    if (isExists.Any())
+                    var knownFilterIds = model.Filters.Select(m => m.Id).Intersect(paramViewModel.Select(m => m.Id));
+                    if (knownFilterIds.Any())
                     {
                         filterString.Append("where ");
                         FilterBuilder(filterString, model.Filters, paramViewModel);

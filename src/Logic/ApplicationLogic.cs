@@ -63,16 +63,16 @@ namespace Lorvitor.Datastore.Logic
         {
             // If the Uninstall key is missing, OpenSubKey returns null and the next line throws
             // inside the try, which surfaces as KeyNotFoundException.
-            using RegistryKey localMachineKey = Registry.LocalMachine.OpenSubKey(NoxturnalApplicationRegistryPath);
+            using RegistryKey uninstallKey = Registry.LocalMachine.OpenSubKey(NoxturnalApplicationRegistryPath);
             try
             {
-                RegistryKey noxturnalkey = localMachineKey.OpenSubKey("Noxturnal_is1");
+                RegistryKey noxturnalkey = uninstallKey.OpenSubKey("Noxturnal_is1");
                 // The non-US key is checked first. When both installs exist, IsUsVersion ends up
                 // false.
                 if (noxturnalkey == null)
                 {
                     IsUsVersion = true;
-                    noxturnalkey = localMachineKey.OpenSubKey("Noxturnal US_is1") ?? throw new KeyNotFoundException("Noxturnal US_is1");
+                    noxturnalkey = uninstallKey.OpenSubKey("Noxturnal US_is1") ?? throw new KeyNotFoundException("Noxturnal US_is1");
                 }
                 else
                 {
@@ -95,14 +95,14 @@ namespace Lorvitor.Datastore.Logic
         /// <returns></returns>
         public string GetNoxturnalApplicationPath()
         {
-            using RegistryKey localMachineKey = Registry.LocalMachine.OpenSubKey(NoxturnalApplicationRegistryPath);
+            using RegistryKey uninstallKey = Registry.LocalMachine.OpenSubKey(NoxturnalApplicationRegistryPath);
             try
             {
-                RegistryKey noxturnalkey = localMachineKey.OpenSubKey("Noxturnal_is1");
+                RegistryKey noxturnalkey = uninstallKey.OpenSubKey("Noxturnal_is1");
                 if (noxturnalkey == null)
                 {
                     IsUsVersion = true;
-                    noxturnalkey = localMachineKey.OpenSubKey("Noxturnal US_is1");
+                    noxturnalkey = uninstallKey.OpenSubKey("Noxturnal US_is1");
                 }
                 else
                 {
@@ -135,14 +135,14 @@ namespace Lorvitor.Datastore.Logic
         /// <returns></returns>
         public string GetNoxturnalApplicationVersion()
         {
-            using RegistryKey localMachineKey = Registry.LocalMachine.OpenSubKey(NoxturnalApplicationRegistryPath);
+            using RegistryKey uninstallKey = Registry.LocalMachine.OpenSubKey(NoxturnalApplicationRegistryPath);
             try
             {
-                RegistryKey noxturnalkey = localMachineKey.OpenSubKey("Noxturnal_is1");
+                RegistryKey noxturnalkey = uninstallKey.OpenSubKey("Noxturnal_is1");
                 if (noxturnalkey == null)
                 {
                     IsUsVersion = true;
-                    noxturnalkey = localMachineKey.OpenSubKey("Noxturnal US_is1");
+                    noxturnalkey = uninstallKey.OpenSubKey("Noxturnal US_is1");
                 }
                 else
                 {
@@ -221,10 +221,10 @@ namespace Lorvitor.Datastore.Logic
             string strJson = System.Text.Json.JsonSerializer.Serialize(keyValuePairs);
             // File.Create truncates the file first. The JSON is written as ASCII, so non-ASCII
             // characters are turned into '?'.
-            using (FileStream streamWriter = File.Create(filePath))
+            using (FileStream fileStream = File.Create(filePath))
             {
                 var encodedText = Encoding.ASCII.GetBytes(strJson);
-                streamWriter.Write(encodedText, 0, encodedText.Length);
+                fileStream.Write(encodedText, 0, encodedText.Length);
             }
         }
 

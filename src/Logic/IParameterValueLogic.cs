@@ -51,7 +51,7 @@ namespace Lorvitor.Datastore.Logic
         /// </summary>
         string FromMinutesToHours(int minutes);
 
-        string FromSecondsToColumn(string secondsString);
+        string FromSecondsToColon(string secondsString);
 
         /// <summary>
         /// Both Try methods follow the usual Try pattern: they return false on no match and report
@@ -79,9 +79,9 @@ namespace Lorvitor.Datastore.Logic
         string ConvertFromHMFormat(string duration);
 
         /// <summary>
-        /// Returns total minutes as a string, for example h 2 and m 15 give 135.
+        /// Returns the total seconds as a string, for example h 2 and m 15 give 8100.
         /// </summary>
-        string CalculateMinutes(int h, int m);
+        string CalculateSeconds(int h, int m);
 
         /// <summary>
         /// Support method for converting a date value to long value, the method tries to detect if the value is a timespan value and then it just runs TimeSpan().Ticks to the value

@@ -90,10 +90,10 @@ namespace Lorvitor.Datastore.Logic
         void DeleteFromData(string recPath);
 
         /// <summary>
-        /// Removes the whole parentId object from this dictionary.
+        /// Removes the record's process from the running processes.
         /// </summary>
-        /// <param name="parentId"></param>
-        void RemoveFromProcess(string parentId);
+        /// <param name="recordUniqueId"></param>
+        void RemoveFromProcess(string recordUniqueId);
 
 
 

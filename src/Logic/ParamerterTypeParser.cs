@@ -27,7 +27,7 @@ namespace Lorvitor.Datastore.Logic
                 case ParameterTypes.TIMESPAN_WITH_H:
                 case ParameterTypes.TIMESPAN_WITH_M:
                 case ParameterTypes.TIMESPAN_WITH_H_AND_M:
-                case ParameterTypes.TIMESPAN_WITH_COLUMN_FORMATTING:
+                case ParameterTypes.TIMESPAN_WITH_COLON_FORMATTING:
                     return UnitType.TIMESPAN;
 
                 // All date formats are stored the same way, as ticks.
@@ -35,8 +35,8 @@ namespace Lorvitor.Datastore.Logic
                 case ParameterTypes.Date_WITH_DOT_BETWEEN_AND_TIME:
                 case ParameterTypes.DATE_WITH_SLASH_BETWEEN:
                 case ParameterTypes.DATE_WITH_SLASH_BETWEEN_AND_TIME:
-                case ParameterTypes.DATE_WITH_COLON_BETWEEN:
-                case ParameterTypes.DATE_WITH_COLON_BETWEEN_AND_TIME:
+                case ParameterTypes.DATE_WITH_DASH_BETWEEN:
+                case ParameterTypes.DATE_WITH_DASH_BETWEEN_AND_TIME:
                     return UnitType.DATETIME;
                 default:
                     return UnitType.STRING; // defulat type.

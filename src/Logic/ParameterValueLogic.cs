@@ -112,7 +112,7 @@ namespace Lorvitor.Datastore.Logic
 
                     // The stored value is seconds, shown as hh:mm. 5400 gives "01:30"; seconds
                     // beyond the minute are dropped.
-                    return FromSecondsToColumn(value);
+                    return FromSecondsToColon(value);
 
                 case UnitType.DATETIME:
                     if (string.IsNullOrEmpty(value))
@@ -176,11 +176,11 @@ namespace Lorvitor.Datastore.Logic
                 return "";
             }
 
-            long K = long.Parse(value);
+            long ticks = long.Parse(value);
 
-            DateTime d = new(K);
+            DateTime date = new(ticks);
 
-            return d.ToString("d", _applicationLogic.GetCultureInfo());
+            return date.ToString("d", _applicationLogic.GetCultureInfo());
         }
         public string FromMinutesToHours(int minutes)
         {
@@ -193,11 +193,11 @@ namespace Lorvitor.Datastore.Logic
             // shown as "2h 5m". -1 marks undefined.
             var hours = Math.Floor((float) (minutes / 60));
 
-            var minuts = Math.Floor(minutes - (hours * 60));
+            var remainingMinutes = Math.Floor(minutes - (hours * 60));
 
-            return $"{hours}h {minuts}m";
+            return $"{hours}h {remainingMinutes}m";
         }
-        public string FromSecondsToColumn(string secondsString)
+        public string FromSecondsToColon(string secondsString)
         {
 
             // Throws on non-integer text. -1 is the "no value" marker and shows as blank.
@@ -225,7 +225,7 @@ namespace Lorvitor.Datastore.Logic
                 new Tuple<ParameterTypes, string>(ParameterTypes.TIMESPAN_WITH_H,"^(\\d+h)$"),
                 new Tuple<ParameterTypes, string>(ParameterTypes.TIMESPAN_WITH_M,"^(\\d+m)$"),
                 new Tuple<ParameterTypes, string>(ParameterTypes.TIMESPAN_WITH_H_AND_M,"^(\\d+h\\s\\d+m)$"),
-                new Tuple<ParameterTypes, string>(ParameterTypes.TIMESPAN_WITH_COLUMN_FORMATTING,"^([0-9][0-9]+:[0-9][0-9])$")
+                new Tuple<ParameterTypes, string>(ParameterTypes.TIMESPAN_WITH_COLON_FORMATTING,"^([0-9][0-9]+:[0-9][0-9])$")
             };
 
             foreach (var p in patterns)
@@ -252,8 +252,8 @@ namespace Lorvitor.Datastore.Logic
                 new Tuple<ParameterTypes, string>(ParameterTypes.Date_WITH_DOT_BETWEEN_AND_TIME,"^([0-9]{1,2}\\.[0-9]{1,2}\\.[0-9]{4})\\s[0-9]{1,2}:[0-9]{1,2}:[0-9]{2}\\s(PM|AM)$"),
                 new Tuple<ParameterTypes, string>(ParameterTypes.DATE_WITH_SLASH_BETWEEN,"^([0-9]{1,2}/[0-9]{1,2}/[0-9]{4})$"),
                 new Tuple<ParameterTypes, string>(ParameterTypes.DATE_WITH_SLASH_BETWEEN_AND_TIME,"^([0-9]{1,2}/[0-9]{1,2}/[0-9]{4})\\s[0-9]{1,2}:[0-9]{1,2}:[0-9]{2}\\s(PM|AM)$"),
-                new Tuple<ParameterTypes, string>(ParameterTypes.DATE_WITH_COLON_BETWEEN,"^([0-9]{1,2}-[0-9]{1,2}-[0-9]{4})$"),
-                new Tuple<ParameterTypes, string>(ParameterTypes.DATE_WITH_COLON_BETWEEN_AND_TIME,"^([0-9]{1,2}-[0-9]{1,2}-[0-9]{4})\\s[0-9]{1,2}:[0-9]{1,2}:[0-9]{2}\\s(PM|AM)$")
+                new Tuple<ParameterTypes, string>(ParameterTypes.DATE_WITH_DASH_BETWEEN,"^([0-9]{1,2}-[0-9]{1,2}-[0-9]{4})$"),
+                new Tuple<ParameterTypes, string>(ParameterTypes.DATE_WITH_DASH_BETWEEN_AND_TIME,"^([0-9]{1,2}-[0-9]{1,2}-[0-9]{4})\\s[0-9]{1,2}:[0-9]{1,2}:[0-9]{2}\\s(PM|AM)$")
             };
 
             foreach (var p in patterns)
@@ -282,7 +282,7 @@ namespace Lorvitor.Datastore.Logic
                     case ParameterTypes.TIMESPAN_WITH_H_AND_M:
                         return ConvertFromHMFormat(timeSpanValue);
 
-                    case ParameterTypes.TIMESPAN_WITH_COLUMN_FORMATTING:
+                    case ParameterTypes.TIMESPAN_WITH_COLON_FORMATTING:
                         return FormatTimeSpan(timeSpanValue, ':');
 
                     default:
@@ -338,10 +338,10 @@ namespace Lorvitor.Datastore.Logic
                 minute = int.Parse(duration.Substring(0, mIndex));
             }
 
-            return CalculateMinutes(hour, minute);
+            return CalculateSeconds(hour, minute);
         }
 
-        public string CalculateMinutes(int h, int m)
+        public string CalculateSeconds(int h, int m)
         {
             if (h == -1 && m == -1)
             {
@@ -377,7 +377,7 @@ namespace Lorvitor.Datastore.Logic
                     case ParameterTypes.DATE_WITH_SLASH_BETWEEN:
                         dateTime = DateTime.ParseExact(dateValue, "MM/dd/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture);
                         break;
-                    case ParameterTypes.DATE_WITH_COLON_BETWEEN:
+                    case ParameterTypes.DATE_WITH_DASH_BETWEEN:
                         dateTime = DateTime.ParseExact(dateValue,"dd-MM-yyyy HH:mm",System.Globalization.CultureInfo.InvariantCulture);
                         break;
                     case ParameterTypes.Date_WITH_DOT_BETWEEN_AND_TIME:
@@ -386,7 +386,7 @@ namespace Lorvitor.Datastore.Logic
                     case ParameterTypes.DATE_WITH_SLASH_BETWEEN_AND_TIME:
                         dateTime = DateTime.ParseExact(dateValue, "MM/dd/yyyy h:m:ss tt", System.Globalization.CultureInfo.InvariantCulture);
                         break;
-                    case ParameterTypes.DATE_WITH_COLON_BETWEEN_AND_TIME:
+                    case ParameterTypes.DATE_WITH_DASH_BETWEEN_AND_TIME:
                         dateTime = DateTime.ParseExact(dateValue, "dd-MM-yyyy h:m:ss tt", System.Globalization.CultureInfo.InvariantCulture);
                         break;
                     default:
@@ -433,12 +433,12 @@ namespace Lorvitor.Datastore.Logic
                             string[] yearJoinedWithTime = format[2].Split(' ');
                             return $"{int.Parse(format[0]):00}/{int.Parse(format[1]):00}/{int.Parse(yearJoinedWithTime[0]):00} {yearJoinedWithTime[1]} {yearJoinedWithTime[2]}";
                         }
-                    case ParameterTypes.DATE_WITH_COLON_BETWEEN:
+                    case ParameterTypes.DATE_WITH_DASH_BETWEEN:
                         {
                             string[] format = dataValue.Split('-');
                             return $"{int.Parse(format[0]):00}-{int.Parse(format[1]):00}-{int.Parse(format[2]):00}";
                         }
-                    case ParameterTypes.DATE_WITH_COLON_BETWEEN_AND_TIME:
+                    case ParameterTypes.DATE_WITH_DASH_BETWEEN_AND_TIME:
                         {
                             string[] format = dataValue.Split('-');
                             string[] yearJoinedWithTime = format[2].Split(' ');

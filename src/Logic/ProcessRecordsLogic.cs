@@ -293,12 +293,12 @@ namespace Lorvitor.Datastore.Logic
 
                 // WaitForExit returns true when the process exited in time, so false means the
                 // timeout elapsed.
-                var timedOut = _exeProcess.WaitForExit(_timeOutInMilliSeconds);
+                var exited = _exeProcess.WaitForExit(_timeOutInMilliSeconds);
                 // Once the process has exited, this wait also lets the output handlers take the
                 // last lines before the process is disposed.
-                if (timedOut) _exeProcess.WaitForExit();
+                if (exited) _exeProcess.WaitForExit();
                 
-                if (!timedOut)
+                if (!exited)
                 {
                     // With no output at all before the timeout, the "record opening" line never
                     // arrived, so listeners are told setup loading is over.

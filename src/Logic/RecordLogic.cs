@@ -54,7 +54,7 @@ namespace Lorvitor.Datastore.Logic
 		private static readonly object _databaseProcessObj = new object();
 		private Dictionary<string, string> _databaseProcessList { get; set; }
 
-		private readonly ConcurrentQueue<Tuple<RecordStatus, DatasetStatus>> _cq = new ConcurrentQueue<Tuple<RecordStatus, DatasetStatus>>();
+		private readonly ConcurrentQueue<Tuple<RecordStatus, DatasetStatus>> _resultQueue = new ConcurrentQueue<Tuple<RecordStatus, DatasetStatus>>();
 
 		// This will be used to save the RecordIds that are being loaded (have Noxturnal configuration intance running on it) until the Noxturnal Configuration is loaded. It is how it ensures that the configuration is only loaded once.
 		public Dictionary<string, string> _RecordsLoadingNoxturnalConfig = new Dictionary<string, string>();
@@ -133,7 +133,7 @@ namespace Lorvitor.Datastore.Logic
 		{
 			while (_IsRunning)
 			{
-				if (!_cq.TryDequeue(out var result))
+				if (!_resultQueue.TryDequeue(out var result))
 				{
 					Thread.Sleep(100);
 					continue;
@@ -211,12 +211,12 @@ namespace Lorvitor.Datastore.Logic
 
 					// Checked twice with a 7 second gap so a worker that starts just after the
 					// queue empties stops the exit.
-					if (_isExitWhenFinished && _cq.Count() == 0 && !_IsRecordProcessRunning)
+					if (_isExitWhenFinished && _resultQueue.Count() == 0 && !_IsRecordProcessRunning)
 					{
 
 						await Task.Delay(7000);//to allow other processes start in case it reaches zero and IsProcess was not true
 
-						if (_isExitWhenFinished && _cq.Count() == 0 && !_IsRecordProcessRunning)
+						if (_isExitWhenFinished && _resultQueue.Count() == 0 && !_IsRecordProcessRunning)
 						{
 							ExitHandler(this, new ExitHandlerArgs { Message = "Process Finished" });
 						}
@@ -352,7 +352,7 @@ namespace Lorvitor.Datastore.Logic
 				DatasetStatus datasetStatus = new DatasetStatus();
 				datasetStatus.AddStatusModel(statusModel);
 				// An empty RecordStatus marks this as a status-only entry for ProcessResultQueue.
-				_cq.Enqueue(new Tuple<RecordStatus, DatasetStatus>(new RecordStatus(), datasetStatus));
+				_resultQueue.Enqueue(new Tuple<RecordStatus, DatasetStatus>(new RecordStatus(), datasetStatus));
 
 				//Process des Results
 				lock (_IsRunningObj)
@@ -376,13 +376,13 @@ namespace Lorvitor.Datastore.Logic
 
 
 				//If there is currently a Record process running, it will just add this new to the queue, so the process started after the first won't concurrently loop over the records
-				bool b = false;
+				bool isRecordProcessRunning = false;
 				lock (_IsRecordProcessRunningObj)
 				{
-					b = _IsRecordProcessRunning;
+					isRecordProcessRunning = _IsRecordProcessRunning;
 				}
 
-				if (b == false)
+				if (isRecordProcessRunning == false)
 				{
 					//Start Process Started here after all the Records are in the queue. Can't wait, because we need the UI to start showing the progress, which is done by a E.Handler from the task
 
@@ -417,11 +417,11 @@ namespace Lorvitor.Datastore.Logic
 		public async Task CheckIfAllTasksAreFinishedAndExit()
 		{
 			Log.Information("_isExitWhenFinished" + this._isExitWhenFinished.ToString());
-			Log.Information("_cq.Count()" + this._cq.Count().ToString());
+			Log.Information("_resultQueue.Count()" + this._resultQueue.Count().ToString());
 			Log.Information("_IsRecordProcessRunning" + this._IsRecordProcessRunning.ToString());
 
 			// Checked again after a 5 second pause to let any pending work start before exiting.
-			if (this._isExitWhenFinished && this._cq.Count() == 0 && !this._IsRecordProcessRunning)
+			if (this._isExitWhenFinished && this._resultQueue.Count() == 0 && !this._IsRecordProcessRunning)
 			{
 				await Task.Delay(5000);//to allow other processes start in case it reaches zero and IsProcess was not true
 
@@ -432,10 +432,10 @@ namespace Lorvitor.Datastore.Logic
 				}
 
 				Log.Information("isFinish" + isFinish.ToString());
-				Log.Information("_cq.Count()" + this._cq.Count().ToString());
+				Log.Information("_resultQueue.Count()" + this._resultQueue.Count().ToString());
 				Log.Information("_IsRecordProcessRunning" + this._IsRecordProcessRunning.ToString());
 
-				if (this._isExitWhenFinished && this._cq.Count() == 0 && !this._IsRecordProcessRunning)
+				if (this._isExitWhenFinished && this._resultQueue.Count() == 0 && !this._IsRecordProcessRunning)
 				{
 					// Exit requires every listed record finished, or an empty list.
 					if (isFinish || this.RecordStatusListCount == 0)
@@ -452,7 +452,7 @@ namespace Lorvitor.Datastore.Logic
 		{
 			List<Task> tasks = new List<Task>();
 			int workerCountCheck = _maxTaskWorkers; //how many will run at the same time
-			int tasksCompleted = 0;
+			int tasksStarted = 0;
 			bool isConfigurationFound = true;
 
 			System.Console.WriteLine("RunRecordProcesses");
@@ -517,8 +517,8 @@ namespace Lorvitor.Datastore.Logic
 								_CurrentKey = recStatus.RecordUniqueId;
 							}
 
-							tasksCompleted += 1;
-							System.Console.WriteLine("Tasks Completed: " + tasksCompleted.ToString() + " processRecordLogic: " + recStatus.RecordUniqueId);
+							tasksStarted += 1;
+							System.Console.WriteLine("Tasks Completed: " + tasksStarted.ToString() + " processRecordLogic: " + recStatus.RecordUniqueId);
 
 							if (_RecordStatusList.Count == 0)
 							{
@@ -535,7 +535,7 @@ namespace Lorvitor.Datastore.Logic
 						if (_RecordStatusList.Count == 0 && tasks.Count == completed.Count)
 						{
 							Task.WaitAll(tasks.ToArray());
-							tasksCompleted = 0;
+							tasksStarted = 0;
 							break;
 						}
 					}
@@ -679,12 +679,12 @@ namespace Lorvitor.Datastore.Logic
 			{
 				//removal from Record List
 				List<RecordStatus> recStatusToRemove = _RecordStatusList.Where(m => m.ParentId == id).ToList();
-				List<string> recId = recStatusToRemove.ConvertAll(m => m.RecordPath);
-				for (int i = 0; i < recId.Count; i++)
+				List<string> recordPaths = recStatusToRemove.ConvertAll(m => m.RecordPath);
+				for (int i = 0; i < recordPaths.Count; i++)
 				{
 					// Removed by path, one index at a time, because the list is changed inside the
 					// loop.
-					var index = _RecordStatusList.FindIndex(m => m != null && m.RecordPath.Equals(recId[i]));
+					var index = _RecordStatusList.FindIndex(m => m != null && m.RecordPath.Equals(recordPaths[i]));
 					if (index != -1)
 					{
 						_RecordStatusList.RemoveAt(index);
@@ -709,7 +709,7 @@ namespace Lorvitor.Datastore.Logic
 			{
 				datasetStatus.AddStatusModel(statusModel);
 				datasetStatus.Status = DatasetProgress.Cancelled;
-				_cq.Enqueue(new Tuple<RecordStatus, DatasetStatus>(new RecordStatus(), datasetStatus));
+				_resultQueue.Enqueue(new Tuple<RecordStatus, DatasetStatus>(new RecordStatus(), datasetStatus));
 			}
 			else
 			{
@@ -760,13 +760,13 @@ namespace Lorvitor.Datastore.Logic
 			File.SetAttributes(recPath, FileAttributes.Normal);
 		}
 
-		public void RemoveFromProcess(string recId)
+		public void RemoveFromProcess(string recordUniqueId)
 		{
 			try
 			{
 				lock (_processesObj)
 				{
-					int i = _processes.FindIndex(m => m.RecordStatus.RecordUniqueId.Equals(recId));
+					int i = _processes.FindIndex(m => m.RecordStatus.RecordUniqueId.Equals(recordUniqueId));
 					if (i == -1)
 					{
 						return;
@@ -877,7 +877,7 @@ namespace Lorvitor.Datastore.Logic
 
 				//getstatus locks the method, so we won't let it inside the other lock on purpose
 				datasetStatus.AddStatusModel(_recordManager.GetStatus(Guid.Parse(recordStatus.ParentId)));
-				_cq.Enqueue(new Tuple<RecordStatus, DatasetStatus>(recordStatus, datasetStatus));
+				_resultQueue.Enqueue(new Tuple<RecordStatus, DatasetStatus>(recordStatus, datasetStatus));
 
 				// At 100 the dataset is done, so its configuration keys and remaining processes
 				// are released.

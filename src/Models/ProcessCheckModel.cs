@@ -25,7 +25,7 @@ namespace Lorvitor.Datastore.Models
         /// <summary>
         /// Sets the default parameters that have been sent from Noxturnal Server
         /// </summary>
-        public List<ParameterViewModel> GetDefaultParameters { get; set; }
+        public List<ParameterViewModel> DefaultParameters { get; set; }
 
         /// <summary>
         /// Sets the database Presets

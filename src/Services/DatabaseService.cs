@@ -74,16 +74,16 @@ namespace Lorvitor.Datastore.Services
         /// <param name="env"></param>
         /// <param name="dbHelper"></param>
         /// <param name="context"></param>
-        /// <param name="prl"></param>
+        /// <param name="recordLogic"></param>
         /// <param name="applicationLogic"></param>
         /// <param name="pathConstants"></param>
-        public DatabaseService(IConfiguration configuration, IWebHostEnvironment env, IDBHelper dbHelper, Context context, IRecordLogic prl, IApplicationLogic applicationLogic, IPathConstants pathConstants)
+        public DatabaseService(IConfiguration configuration, IWebHostEnvironment env, IDBHelper dbHelper, Context context, IRecordLogic recordLogic, IApplicationLogic applicationLogic, IPathConstants pathConstants)
         {
             _rootPath = env.ContentRootPath;
             _configuration = configuration;
             _dbHelper = dbHelper;
             _context = context;
-            _RecordLogic = prl;
+            _RecordLogic = recordLogic;
             _configRoot = (IConfigurationRoot)configuration;
             _applicationLogic = applicationLogic;
             _pathConstants = pathConstants;
@@ -265,8 +265,8 @@ namespace Lorvitor.Datastore.Services
 
                 // Double quotes in the name are doubled so it stays one delimited identifier, for
                 // example my"db becomes "my""db".
-                string isAdmin = "USE \"" + viewModel.DatabaseName?.Replace("\"", "\"\"") + "\";SELECT IS_SRVROLEMEMBER('sysadmin', SUSER_SNAME())";
-                var result = await _dbHelper.GetDataFromCustomQuery(viewModel, new string[] { isAdmin });
+                string isAdminQuery = "USE \"" + viewModel.DatabaseName?.Replace("\"", "\"\"") + "\";SELECT IS_SRVROLEMEMBER('sysadmin', SUSER_SNAME())";
+                var result = await _dbHelper.GetDataFromCustomQuery(viewModel, new string[] { isAdminQuery });
                 if (result == null || result.Count == 0)
                 {
                     viewModel.IsAdmin = false;
@@ -306,8 +306,8 @@ namespace Lorvitor.Datastore.Services
 
                 // The result is compared row by row against the role names db_datareader and
                 // db_datawriter, among the roles the current database user holds.
-                string isAdmin = "USE \"" + viewModel.DatabaseName?.Replace("\"", "\"\"") + "\";SELECT r.name role_principal_name, m.name AS member_principal_name FROM sys.database_role_members rm JOIN sys.database_principals r ON rm.role_principal_id = r.principal_id JOIN sys.database_principals m ON rm.member_principal_id = m.principal_id WHERE m.name = USER_NAME()";
-                var result = await _dbHelper.GetDataFromCustomQuery(viewModel, new string[] { isAdmin });
+                string rolesQuery = "USE \"" + viewModel.DatabaseName?.Replace("\"", "\"\"") + "\";SELECT r.name role_principal_name, m.name AS member_principal_name FROM sys.database_role_members rm JOIN sys.database_principals r ON rm.role_principal_id = r.principal_id JOIN sys.database_principals m ON rm.member_principal_id = m.principal_id WHERE m.name = USER_NAME()";
+                var result = await _dbHelper.GetDataFromCustomQuery(viewModel, new string[] { rolesQuery });
                 // A null result leaves both rights false, even for an admin.
                 if (result == null)
                 {
@@ -418,8 +418,8 @@ namespace Lorvitor.Datastore.Services
             }
             // Migrations in the database that this build does not know mean the schema is newer
             // than the code. For example, history {A,B,C} against code {A,B} gives this result.
-            List<string> NeedMigration = appliedMigrationsByName.Except(migrationNames).ToList();
-            if (NeedMigration.Any())
+            List<string> unknownMigrations = appliedMigrationsByName.Except(migrationNames).ToList();
+            if (unknownMigrations.Any())
             {
                 return DatabaseNeedForMigrationType.YouNeedToUpdateYourBelroNiaClient;
             }

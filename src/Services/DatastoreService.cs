@@ -61,16 +61,16 @@ namespace Lorvitor.Datastore.Services
 				foreach (var recordResult in results.OrderBy(m=>m.Item3))
 				{
 					List<string> recordNames = recordResult.Item2;
-					bool existsRecord = recordResult.Item1;
+					bool isFolderDeleted = recordResult.Item1;
 					// Matches the worker result back to its dataset by folder path; two datasets
 					// with the same path would make SingleOrDefault throw, and the error reaches the
 					// caller.
 					DataSet set = datasetCollection.SingleOrDefault(m => m.FolderPath == recordResult.Item3);
 					int folderCount;
-					// When the worker reports records, the names are replaced by the names stored
+					// When the folder could not be listed, the names are replaced by the names stored
 					// for this dataset's id, so the counts below reflect the database rather than
 					// the folder scan.
-					if (existsRecord)
+					if (isFolderDeleted)
 					{
 						recordNames = _context.Records.Where(m=>m.DatasetId.Equals(set.Id)).Select(m=>m.RecordUniqueName).ToList();
 						folderCount = recordNames.Count;
@@ -82,7 +82,7 @@ namespace Lorvitor.Datastore.Services
 					var records = _context.Records.Where(m => recordNames.Contains(m.RecordUniqueName)).ToList();
 					var failedCounter = records.Count(m => m.ErrorStatus.HasValue);
 					string errors = Errors(records);
-					dataStores.Add(new DatastoreViewModel(set, recordNames.Count, records.Count(m => m.IsSynced.GetValueOrDefault()), errors, folderCount, existsRecord, failedCounter));
+					dataStores.Add(new DatastoreViewModel(set, recordNames.Count, records.Count(m => m.IsSynced.GetValueOrDefault()), errors, folderCount, isFolderDeleted, failedCounter));
 				}
 				return Task.FromResult(dataStores);
 			}
@@ -138,15 +138,15 @@ namespace Lorvitor.Datastore.Services
 		public async Task Remove(string id)
 		{
 			var guidId = new Guid(id);
-			var parameter = _context.DataSets.SingleOrDefault(m => m.Id == guidId);
-			if (parameter == null)
+			var dataset = _context.DataSets.SingleOrDefault(m => m.Id == guidId);
+			if (dataset == null)
 			{
 				throw new Exception("Parameter not found");
 			}
 			else
 			{
-				_context.DataSets.Attach(parameter);
-				_context.DataSets.Remove(parameter);
+				_context.DataSets.Attach(dataset);
+				_context.DataSets.Remove(dataset);
 				await _context.SaveChangesAsync();
 			}
 		}
@@ -166,7 +166,7 @@ namespace Lorvitor.Datastore.Services
 				var records = _context.Records.Where(m => recordNames.Contains(m.RecordUniqueName)).ToList();
 				var syncCount = records.Count(m => m.IsSynced.GetValueOrDefault());
 				var failedCount = records.Count(m => m.ErrorStatus.HasValue);
-				var newRecord = new DataSet
+				var newDataset = new DataSet
 				{
 					FolderPath = files[i],
 					Name = directoryName,
@@ -175,7 +175,7 @@ namespace Lorvitor.Datastore.Services
 					Status = Convert.ToInt32(this.DatasetStatus(syncCount, records.Count, failedCount, recordNames.Count)),
 					Active = true,
 				};
-				_context.DataSets.Add(newRecord);
+				_context.DataSets.Add(newDataset);
 			}
 			await _context.SaveChangesAsync();
 		}

@@ -347,12 +347,12 @@ public sealed class ElectronService : IElectronService, IDisposable
             Electron.IpcMain.On("updateBrowserVersion", (model) =>
             {
                 // Get the chrome version send from frontend to electron
-                BrowserVersionModel dialog = JsonSerializer.Deserialize<BrowserVersionModel>(model.ToString());
-                if (dialog != null)
+                BrowserVersionModel browserVersion = JsonSerializer.Deserialize<BrowserVersionModel>(model.ToString());
+                if (browserVersion != null)
                 {
-                    _chromeVersion = dialog.ChromeVersion;
-                    _v8Engine = dialog.V8EngineVersion;
-                    _electronVersion = dialog.ElectronVersion;
+                    _chromeVersion = browserVersion.ChromeVersion;
+                    _v8Engine = browserVersion.V8EngineVersion;
+                    _electronVersion = browserVersion.ElectronVersion;
                 }
             });
 
@@ -419,8 +419,8 @@ public sealed class ElectronService : IElectronService, IDisposable
                 {
                     // Only the first selected file is imported, because the dialog allows one
                     // file.
-                    var v = await ImportPreset(files[0]);
-                    var messageContext = new { result = v };
+                    var presetId = await ImportPreset(files[0]);
+                    var messageContext = new { result = presetId };
                     response = JsonSerializer.Serialize(messageContext);
                 }
 
@@ -849,8 +849,8 @@ public sealed class ElectronService : IElectronService, IDisposable
                 Label = "Help",
                 Submenu = new MenuItem[] {
                     new MenuItem { Label = "About", Click = async () => {
-                       var date = await GetDateAndVersion();
-                        var options = new MessageBoxOptions($"\nLorvitor Medical \nLorvitor DB \nVersion {date.Version} \nDate: {date.Date}  \nElectron Net API {date.ElectronVersion} \nChromium {date.ChromeVersion}\nv8:{date.V8}  \nOS: {date.CurrentOS}");
+                       var releaseInfo = await GetDateAndVersion();
+                        var options = new MessageBoxOptions($"\nLorvitor Medical \nLorvitor DB \nVersion {releaseInfo.Version} \nDate: {releaseInfo.Date}  \nElectron Net API {releaseInfo.ElectronVersion} \nChromium {releaseInfo.ChromeVersion}\nv8:{releaseInfo.V8}  \nOS: {releaseInfo.CurrentOS}");
                         options.Title = "About";
                         await Electron.Dialog.ShowMessageBoxAsync(Electron.WindowManager.BrowserWindows.First(), options);
                     } },

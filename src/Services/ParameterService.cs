@@ -26,12 +26,12 @@ namespace Lorvitor.Datastore.Services
         private readonly IPathConstants _pathConstants;
         private IDbConstants _dbConstants;
 
-        public ParameterService(Entities.Context context, IRecordLogic prl, IConfiguration config,
+        public ParameterService(Entities.Context context, IRecordLogic recordLogic, IConfiguration config,
             IDBHelper dbhelper, IParameterValueLogic parameterValueLogic, IPathConstants pathConstants, IDbConstants dbConstants)
         {
             _connectionString = config.GetConnectionString("productionDB");
             _context = context;
-            _RecordLogic = prl;
+            _RecordLogic = recordLogic;
             _dbHelper = dbhelper;
             _parameterValueLogic = parameterValueLogic;
             _pathConstants = pathConstants;

@@ -168,9 +168,9 @@ namespace Lorvitor.Datastore.Services
 
                     for (int i = 0; i < selectedParameter.Count; i++)
                     {
-                        SQLProcedureParameterModel? thing = recWithSelmodel[rec].SQLProcedureParameterModels.SingleOrDefault(m => m.Id == selectedParameter[i].Id);
+                        SQLProcedureParameterModel? parameterValue = recWithSelmodel[rec].SQLProcedureParameterModels.SingleOrDefault(m => m.Id == selectedParameter[i].Id);
 
-                        if (thing == null)
+                        if (parameterValue == null)
                         {
                             // Columns are created only while reading the first record, so its
                             // values decide each column's type; a later record cannot add or
@@ -191,7 +191,7 @@ namespace Lorvitor.Datastore.Services
                             {
                                 // The column type comes from the unit type, so every later string
                                 // value must convert to it or Rows.Add throws.
-                                Type type = _parameterValueLogic.UnitType2Type((UnitType)thing.ParameterType);
+                                Type type = _parameterValueLogic.UnitType2Type((UnitType)parameterValue.ParameterType);
                                 DataColumn column = new DataColumn(selectedParameter[i].Name, type);
 
                                 
@@ -199,7 +199,7 @@ namespace Lorvitor.Datastore.Services
                                 dt.Columns.Add(column);
                             }
 
-                            string value = _parameterValueLogic.ConvertFromUnitToReadableString(thing.Value, (UnitType)thing.ParameterType);
+                            string value = _parameterValueLogic.ConvertFromUnitToReadableString(parameterValue.Value, (UnitType)parameterValue.ParameterType);
                            
                             list.Add(value);
                         }
@@ -344,9 +344,9 @@ namespace Lorvitor.Datastore.Services
             }
 
             // activeRecords must not be null here; a record with no id is treated as id 0.
-            List<RecordsWithSelectedParametersModel> dch = recordsFilteredItems.Where(m => activeRecords.Contains(m.RecordId ?? 0)).ToList();
+            List<RecordsWithSelectedParametersModel> activeRecordItems = recordsFilteredItems.Where(m => activeRecords.Contains(m.RecordId ?? 0)).ToList();
 
-            CreateRecordViewModel(viewModel, dch, paramViewModel, model);
+            CreateRecordViewModel(viewModel, activeRecordItems, paramViewModel, model);
 
             return viewModel;
         }
@@ -374,20 +374,20 @@ namespace Lorvitor.Datastore.Services
                         // The procedure names each value column after the parameter id, so every
                         // parameter in paramViewModel must have a column in the result set or the
                         // indexer throws.
-                        object? thingValue = reader[paramViewModel[b].Id.ToString()];
+                        object? cellValue = reader[paramViewModel[b].Id.ToString()];
 
                         // Database nulls become an empty string, so a missing value and an empty
                         // value look the same afterwards.
-                        string? thing1 = "";
+                        string? value = "";
 
-                        if (thingValue != null && thingValue != DBNull.Value)
+                        if (cellValue != null && cellValue != DBNull.Value)
                         {
 
-                            thing1 = thingValue.ToString();
+                            value = cellValue.ToString();
 
                         }
                         
-                        procedureList.Add(new SQLProcedureParameterModel() { Id = paramViewModel[b].Id, Value = thing1, ParameterType = paramViewModel[b].Type });
+                        procedureList.Add(new SQLProcedureParameterModel() { Id = paramViewModel[b].Id, Value = value, ParameterType = paramViewModel[b].Type });
                     }
 
                     // A RowCnt that is not an int, such as a bigint, reads as null and is stored

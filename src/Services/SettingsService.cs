@@ -125,7 +125,7 @@ namespace Lorvitor.Datastore.Services
 
             try
             {
-                model.GetDefaultParameters = _parameterService.GetDefaultParameters(true);
+                model.DefaultParameters = _parameterService.GetDefaultParameters(true);
             }
             catch (Exception e)
             {
@@ -138,7 +138,7 @@ namespace Lorvitor.Datastore.Services
             model.FirstRun = firstRun == "true";
             // An empty parameter list is an error only after the first run; a null list, left
             // behind when the call throws, does not add this flag.
-            if (model.GetDefaultParameters != null && model.GetDefaultParameters.Count == 0 && firstRun != "true")
+            if (model.DefaultParameters != null && model.DefaultParameters.Count == 0 && firstRun != "true")
             {
                 model.Error |= ProcessCheckErrorType.NoParametersFromNoxturnal;
             }

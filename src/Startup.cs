@@ -55,7 +55,7 @@ namespace Lorvitor.Datastore
 
             );
 
-            services.AddTransient<IParamerterTypeParser, ParamerterTypeParser>();
+            services.AddTransient<IParameterTypeParser, ParameterTypeParser>();
             services.AddScoped<IDBHelper, DBHelperMethods>();
             services.AddTransient<IApplicationLogic, ApplicationLogic>();
             services.AddTransient<IDBParameterHelper, DBParameterHelper>();

@@ -24,7 +24,7 @@ namespace Lorvitor.Datastore.Constants
         /// </summary>
         string DefaultData { get; }
 
-        string DoucumentsPath { get; }
+        string DocumentsPath { get; }
 
         /// <summary>
         /// C:\Users\UserName\AppData\Roaming\Lorvitor Medical\BelroNia

@@ -38,7 +38,7 @@ namespace Lorvitor.Datastore.Constants
         /// <summary>
         /// C:\Users\UserName\Documents
         /// </summary>
-        public string DoucumentsPath => System.Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+        public string DocumentsPath => System.Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
 
         /// <summary>
         /// C:\Users\UserName\AppData\Roaming\Lorvitor Medical\BelroNia

@@ -9,7 +9,7 @@ namespace Lorvitor.Datastore.Constants
         /// <summary>
         /// Must match the stored procedure name in the database exactly.
         /// </summary>
-        public static readonly string GET_MIN_AND_MAX_VALUEs_FOR_PARAMETER = "get_min_max_values_for_parameter";
+        public static readonly string GET_MIN_AND_MAX_VALUES_FOR_PARAMETER = "get_min_max_values_for_parameter";
 
     }
 }

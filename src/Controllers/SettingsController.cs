@@ -96,7 +96,7 @@ namespace Lorvitor.Datastore.Controllers
         /// Close process check window
         /// </summary>
         [HttpGet("CloaseProcessCheckWindow/")]
-        public void CloaseProcessCheckWindow()
+        public void CloseProcessCheckWindow()
         {
             try
             {

@@ -160,7 +160,7 @@ namespace Lorvitor.Datastore.DBHelper
             return tuples;
         }
 
-        public async Task ModifOrCreateParameters(List<Parameter> parameters, Context context)
+        public async Task ModifyOrCreateParameters(List<Parameter> parameters, Context context)
         {
             try
             {

@@ -13,7 +13,7 @@ namespace Lorvitor.Datastore.DBHelper
         /// <summary>
         /// Updates existing parameters or creates new ones, using the context that is passed in.
         /// </summary>
-        Task ModifOrCreateParameters(List<Parameter> parameters, Context context);
+        Task ModifyOrCreateParameters(List<Parameter> parameters, Context context);
 
         Task AddRangeOfParameters(List<Parameter> parameters, Context context);
 

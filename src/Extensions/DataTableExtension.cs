@@ -2,11 +2,11 @@ using System.Data;
 
 namespace Lorvitor.Datastore.Extensions {
     public static class DataTableExtension {
-        public static string SEPERATE_SYMBOL = ";";
+        public static string SEPARATE_SYMBOL = ";";
 
         /// <summary>
         /// Writes a header row of column names, then one line per row, fields joined by
-        /// SEPERATE_SYMBOL. Null cells become empty fields, so the field count stays equal to the
+        /// SEPARATE_SYMBOL. Null cells become empty fields, so the field count stays equal to the
         /// column count.
         /// </summary>
         public static void ToCSV(this DataTable dtDataTable, string strFilePath) {
@@ -16,7 +16,7 @@ namespace Lorvitor.Datastore.Extensions {
             for (int i = 0; i < dtDataTable.Columns.Count; i++) {
                 sw.Write(dtDataTable.Columns[i]);
                 if (i < dtDataTable.Columns.Count - 1) {
-                    sw.Write(SEPERATE_SYMBOL);
+                    sw.Write(SEPARATE_SYMBOL);
                 }
             }
             sw.Write(sw.NewLine);
@@ -26,7 +26,7 @@ namespace Lorvitor.Datastore.Extensions {
                         string value = drRow[i].ToString();
                         // Values holding a comma or the separator are quoted. A value holding a
                         // quote is written as is.
-                        if (value.Contains(',') || value.Contains(SEPERATE_SYMBOL)) {
+                        if (value.Contains(',') || value.Contains(SEPARATE_SYMBOL)) {
                             value = String.Format("\"{0}\"", value);
                             sw.Write(value);
                         } else {
@@ -34,7 +34,7 @@ namespace Lorvitor.Datastore.Extensions {
                         }
                     }
                     if (i < dtDataTable.Columns.Count - 1) {
-                        sw.Write(SEPERATE_SYMBOL);
+                        sw.Write(SEPARATE_SYMBOL);
                     }
                 }
                 sw.Write(sw.NewLine);

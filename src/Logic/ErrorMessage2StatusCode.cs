@@ -8,7 +8,7 @@ namespace Lorvitor.Datastore.Logic
     public class ErrorMessage2StatusCode : IErrorMessage2StatusCode
     {
 
-        readonly string Seperator = "|";
+        readonly string Separator = "|";
         /// <summary>
         /// Each entry lists the fragments that must appear, in order, in the first split segments.
         /// Keys are tried in insertion order, so 601 is checked before the looser 6010.
@@ -40,7 +40,7 @@ namespace Lorvitor.Datastore.Logic
         public int GetErrorCodeFromMessage(string errorMessage)
         {
 
-            string[] errorMessages = errorMessage.Split(Seperator);
+            string[] errorMessages = errorMessage.Split(Separator);
 
             foreach (var errorCode in ErrorSequence.Keys)
             {
@@ -64,7 +64,7 @@ namespace Lorvitor.Datastore.Logic
 
         public string ConvertErrorMessage(string errorMessage, string recordId)
         {
-            string[] errorMessages = errorMessage.Split(Seperator);
+            string[] errorMessages = errorMessage.Split(Separator);
 
             foreach (var errorCode in ErrorSequence.Keys)
             {

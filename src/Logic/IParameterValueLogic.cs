@@ -66,15 +66,15 @@ namespace Lorvitor.Datastore.Logic
         /// <param name="timeSpanValue"></param>
         /// <param name="type"></param>
         /// <returns></returns>
-        string ConverTimeSpanToNumber(string timeSpanValue, ParameterTypes type);
+        string ConvertTimeSpanToNumber(string timeSpanValue, ParameterTypes type);
 
         /// <summary>
-        /// Takes a timespan as a string and returns it with a custom seperator
+        /// Takes a timespan as a string and returns it with a custom separator
         /// </summary>
         /// <param name="timespan"></param>
-        /// <param name="seperator"></param>
+        /// <param name="separator"></param>
         /// <returns></returns>
-        string FormatTimeSpan(string timespan, char seperator);
+        string FormatTimeSpan(string timespan, char separator);
 
         string ConvertFromHMFormat(string duration);
 

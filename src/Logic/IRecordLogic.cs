@@ -25,7 +25,7 @@ namespace Lorvitor.Datastore.Logic
     public interface IRecordLogic : IDisposable
     {
 
-        event EventHandler<ProccessHandlerArgs> SendProcess;
+        event EventHandler<ProcessHandlerArgs> SendProcess;
         event EventHandler<MessageHandlerArgs> MessageHandler;
         event EventHandler<ExitHandlerArgs> ExitHandler;
 

@@ -5,7 +5,7 @@ namespace Lorvitor.Datastore.Logic
     /// <summary>
     /// Progress data passed to process handlers.
     /// </summary>
-    public class ProccessHandlerArgs
+    public class ProcessHandlerArgs
     {
         public string ParentId { get; set; }
         public bool IsProcess { get; set; }

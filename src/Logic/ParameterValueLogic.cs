@@ -16,12 +16,12 @@ namespace Lorvitor.Datastore.Logic
     public class ParameterValueLogic : IParameterValueLogic
     {
         private readonly IApplicationLogic _applicationLogic;
-        private readonly IParamerterTypeParser _paramerterTypeParser;
+        private readonly IParameterTypeParser _parameterTypeParser;
 
-        public ParameterValueLogic(IApplicationLogic applicationLogic,IParamerterTypeParser paramerterTypeParser)
+        public ParameterValueLogic(IApplicationLogic applicationLogic,IParameterTypeParser parameterTypeParser)
         {
             _applicationLogic = applicationLogic;
-            _paramerterTypeParser = paramerterTypeParser;
+            _parameterTypeParser = parameterTypeParser;
 
         }
         /// <summary>
@@ -40,7 +40,7 @@ namespace Lorvitor.Datastore.Logic
             {
                 if (TryTimeSpanPatterns(value, out type))
                 {
-                    model.Value = ConverTimeSpanToNumber(value, type);
+                    model.Value = ConvertTimeSpanToNumber(value, type);
                 }
                 else if (TryDateTimePatterns(value, out type))
                 {
@@ -60,7 +60,7 @@ namespace Lorvitor.Datastore.Logic
 
             }
 
-            model.Type = _paramerterTypeParser.ParseParameterTypeToUnitType(type);
+            model.Type = _parameterTypeParser.ParseParameterTypeToUnitType(type);
 
             return model;
         }
@@ -268,7 +268,7 @@ namespace Lorvitor.Datastore.Logic
         }
 
 
-        public string ConverTimeSpanToNumber(string timeSpanValue, ParameterTypes type)
+        public string ConvertTimeSpanToNumber(string timeSpanValue, ParameterTypes type)
         {
             try
             {
@@ -296,18 +296,18 @@ namespace Lorvitor.Datastore.Logic
             }
         }
 
-        public string FormatTimeSpan(string timespan, char seperator)
+        public string FormatTimeSpan(string timespan, char separator)
         {
-            string[] format = timespan.Split(seperator);
+            string[] format = timespan.Split(separator);
             string parsetimeSpan = "";
             if (format.Length == 2)
             {
                 // "12:30" is read as hours:minutes and padded to "12:30:00", giving 45000.
-                parsetimeSpan = $"{int.Parse(format[0]):00}" + seperator + $"{int.Parse(format[1]):00}" + seperator + "00";
+                parsetimeSpan = $"{int.Parse(format[0]):00}" + separator + $"{int.Parse(format[1]):00}" + separator + "00";
             }
             else if (format.Length == 3)
             {
-                parsetimeSpan = $"{int.Parse(format[0]):00}" + seperator + $"{int.Parse(format[1]):00}" + seperator + $"{int.Parse(format[2]):00}";
+                parsetimeSpan = $"{int.Parse(format[0]):00}" + separator + $"{int.Parse(format[1]):00}" + separator + $"{int.Parse(format[2]):00}";
             }
             else
             {
@@ -315,7 +315,7 @@ namespace Lorvitor.Datastore.Logic
             }
 
             // The hours are added apart, as "hh" stops at 23: "25:30" gives 91800.
-            return (TimeSpan.FromHours(int.Parse(format[0])) + TimeSpan.ParseExact(parsetimeSpan.Substring(parsetimeSpan.IndexOf(seperator) + 1), $"mm\\{seperator}ss", System.Globalization.CultureInfo.InvariantCulture)).TotalSeconds.ToString();
+            return (TimeSpan.FromHours(int.Parse(format[0])) + TimeSpan.ParseExact(parsetimeSpan.Substring(parsetimeSpan.IndexOf(separator) + 1), $"mm\\{separator}ss", System.Globalization.CultureInfo.InvariantCulture)).TotalSeconds.ToString();
         }
         public string ConvertFromHMFormat(string duration)
         {

@@ -20,7 +20,7 @@ namespace Lorvitor.Datastore.Logic
 {
 	public class RecordLogic : IRecordLogic, IDisposable
 	{
-		public event EventHandler<ProccessHandlerArgs> SendProcess;
+		public event EventHandler<ProcessHandlerArgs> SendProcess;
 		public event EventHandler<MessageHandlerArgs> MessageHandler;
 		public event EventHandler<ExitHandlerArgs> ExitHandler;
 		private readonly IServiceScopeFactory _services;
@@ -147,7 +147,7 @@ namespace Lorvitor.Datastore.Logic
 				if (recordStatus == null || recordStatus.RecordPath == null)
 				{
 					await StatusUpdate((int)datasetStatus.Status, datasetStatus.Id, datasetStatus.Success, datasetStatus.Failed, datasetStatus.ErrorMessage);
-					this.SendProcess(this, new ProccessHandlerArgs { ParentId = datasetStatus.Id, IsProcess = false, RecordId = null, Process = (int)datasetStatus.Status, RecordProgress = recordStatus.Status });
+					this.SendProcess(this, new ProcessHandlerArgs { ParentId = datasetStatus.Id, IsProcess = false, RecordId = null, Process = (int)datasetStatus.Status, RecordProgress = recordStatus.Status });
 					continue;
 				}
 				else
@@ -163,13 +163,13 @@ namespace Lorvitor.Datastore.Logic
 					// signals that the dataset is in progress.
 					if (datasetStatus.Status == DatasetProgress.InProgress && datasetStatus.Success == 0 && datasetStatus.Failed == 0)
 					{
-						this.SendProcess(this, new ProccessHandlerArgs { ParentId = datasetStatus.Id, IsProcess = true, RecordId = recordStatus.RecordId, Process = (int)datasetStatus.Status, RecordProgress = recordStatus.Status });
+						this.SendProcess(this, new ProcessHandlerArgs { ParentId = datasetStatus.Id, IsProcess = true, RecordId = recordStatus.RecordId, Process = (int)datasetStatus.Status, RecordProgress = recordStatus.Status });
 						continue;
 					}
 
 					if (datasetStatus.Status == DatasetProgress.Cancelled)
 					{
-						this.SendProcess(this, new ProccessHandlerArgs { ParentId = datasetStatus.Id, IsProcess = false, RecordId = recordStatus.RecordId, Process = (int)datasetStatus.Status, RecordProgress = recordStatus.Status });
+						this.SendProcess(this, new ProcessHandlerArgs { ParentId = datasetStatus.Id, IsProcess = false, RecordId = recordStatus.RecordId, Process = (int)datasetStatus.Status, RecordProgress = recordStatus.Status });
 						continue;
 					}
 
@@ -192,7 +192,7 @@ namespace Lorvitor.Datastore.Logic
 							{
 								await InsertOrUpdateParametersToDatabase(recordStatus.OutputPath, recordId, reportIdx);
 							}
-							this.SendProcess(this, new ProccessHandlerArgs { ParentId = datasetStatus.Id, IsProcess = true, RecordId = recordStatus.RecordId, Process = (int)datasetStatus.Status, RecordProgress = recordStatus.Status });
+							this.SendProcess(this, new ProcessHandlerArgs { ParentId = datasetStatus.Id, IsProcess = true, RecordId = recordStatus.RecordId, Process = (int)datasetStatus.Status, RecordProgress = recordStatus.Status });
 							Log.Information($"Finished To Db: " + datasetStatus.Id);
 						}
 					}
@@ -200,7 +200,7 @@ namespace Lorvitor.Datastore.Logic
 					if (recordStatus.Status == RecordProgress.Failed || (datasetStatus.Status == DatasetProgress.Failed && recordStatus.Status != RecordProgress.Finished))
 					{
 						int recordId = await InsertOrUpdateRecordToDatabase(recordStatus);
-						this.SendProcess(this, new ProccessHandlerArgs { ParentId = datasetStatus.Id, IsProcess = true, RecordId = recordStatus.RecordId, Process = (int)datasetStatus.Status, RecordProgress = recordStatus.Status });
+						this.SendProcess(this, new ProcessHandlerArgs { ParentId = datasetStatus.Id, IsProcess = true, RecordId = recordStatus.RecordId, Process = (int)datasetStatus.Status, RecordProgress = recordStatus.Status });
 						Log.Information($"Failed item To Db: " + datasetStatus.Id);
 					}
 
@@ -283,7 +283,7 @@ namespace Lorvitor.Datastore.Logic
 				}
 
 				//adds to RecordStatus list
-				_RecordStatusList.AddRange(_recordManager.AddDataSet(dataset, allRecord, (int)NoxturnalIntanceType.Process));
+				_RecordStatusList.AddRange(_recordManager.AddDataSet(dataset, allRecord, (int)NoxturnalInstanceType.Process));
 			}
 
 
@@ -406,7 +406,7 @@ namespace Lorvitor.Datastore.Logic
 
 			if (result)
 			{
-				ProccessHandlerArgs args = new ProccessHandlerArgs { ParentId = id, IsProcess = false };
+				ProcessHandlerArgs args = new ProcessHandlerArgs { ParentId = id, IsProcess = false };
 				SendProcess(this, args);
 				FinishDataset(id);
 				return true;
@@ -940,22 +940,22 @@ namespace Lorvitor.Datastore.Logic
 				}
 			}
 		}
-		private async Task<int> InsertOrUpdateRecordToDatabase(RecordStatus recordSatus)
+		private async Task<int> InsertOrUpdateRecordToDatabase(RecordStatus recordStatus)
 		{
 			using (var scope = _services.CreateScope())
 			{
-				if (recordSatus == null)
+				if (recordStatus == null)
 				{
 					throw new ArgumentNullException("entity");
 				}
 
-				var recordUniqueName = Path.GetFileName(recordSatus.RecordPath);
+				var recordUniqueName = Path.GetFileName(recordStatus.RecordPath);
 
 				// Additional reports get a suffix, e.g. "rec_2", so every night has a unique name;
 				// the first keeps the plain file name.
-				if (recordSatus.XMLReportNumber > 1)
+				if (recordStatus.XMLReportNumber > 1)
 				{
-					recordUniqueName = $"{Path.GetFileName(recordSatus.RecordPath)}_{recordSatus.XMLReportNumber}";
+					recordUniqueName = $"{Path.GetFileName(recordStatus.RecordPath)}_{recordStatus.XMLReportNumber}";
 				}
 
 				using (var recService = scope.ServiceProvider.GetRequiredService<IRecordService>())
@@ -963,22 +963,22 @@ namespace Lorvitor.Datastore.Logic
 					Record newRecord = new Record
 					{
 						RecordUniqueName = recordUniqueName,
-						DatasetId = Guid.Parse(recordSatus.ParentId),
-						FullPath = recordSatus.RecordPath,
+						DatasetId = Guid.Parse(recordStatus.ParentId),
+						FullPath = recordStatus.RecordPath,
 						LastUpdated = DateTime.Now,
 						IsSynced = true,
-						ErrorStatus = recordSatus.ErrorStatus,
+						ErrorStatus = recordStatus.ErrorStatus,
 					};
 
 					// A known RecordId (the first night's row) makes this an update of the existing
 					// row instead of an insert; a later night updates the row stored under its name.
-					if (recordSatus.XMLReportNumber > 1)
+					if (recordStatus.XMLReportNumber > 1)
 					{
 						newRecord.Id = recService.GetRecordsByDatasetId(newRecord.DatasetId).FirstOrDefault(m => m.FullPath == newRecord.FullPath && m.RecordUniqueName == recordUniqueName)?.Id ?? 0;
 					}
-					else if (recordSatus.RecordId.HasValue)
+					else if (recordStatus.RecordId.HasValue)
 					{
-						newRecord.Id = recordSatus.RecordId.Value;
+						newRecord.Id = recordStatus.RecordId.Value;
 					}
 
 					return await recService.UpdateOrCreateRecord(newRecord);
@@ -986,7 +986,7 @@ namespace Lorvitor.Datastore.Logic
 			}
 		}
 
-		private async Task InsertOrUpdateParametersToDatabase(string ouputPath, int recordId, int reportIdx)
+		private async Task InsertOrUpdateParametersToDatabase(string outputPath, int recordId, int reportIdx)
 		{
 
 			try
@@ -996,7 +996,7 @@ namespace Lorvitor.Datastore.Logic
 
 					List<ParameterViewModel> allParamViewModelsNotInDb = new List<ParameterViewModel>();
 					var paramServiceForReading = scope.ServiceProvider.GetRequiredService<IParameterService>();
-					XMLParameters xmlParams = paramServiceForReading.ReadParameters(ouputPath, reportIdx);
+					XMLParameters xmlParams = paramServiceForReading.ReadParameters(outputPath, reportIdx);
 					paramServiceForReading.XMLParametersToParameterViewModel(allParamViewModelsNotInDb, xmlParams);
 					//adds the new parameter to db
 					await paramServiceForReading.CreateParameter(allParamViewModelsNotInDb);

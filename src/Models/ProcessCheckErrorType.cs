@@ -9,14 +9,14 @@ namespace Lorvitor.Datastore.Models
         None = 0,
         ConnectionStringNotFound = 1,
         DatabaseConnectionError = 2,
-        HasNotPermissionToDatabasee = 4,
+        HasNotPermissionToDatabase = 4,
         PresetListError = 8,
         UserConfig = 16,
         CouldNotGetDefaultParameters = 32,
         NoParametersFromNoxturnal = 64,
         PresetListMissingDefault = 128,
         NoxturnalCLINotWorking = 256,
-        MimimumVersionNotFulfilled = 512,
+        MinimumVersionNotFulfilled = 512,
         UnknownError = 1024,
     }
 }

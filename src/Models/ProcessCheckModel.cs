@@ -99,7 +99,7 @@ namespace Lorvitor.Datastore.Models
                     {
                         return "Cannot connect to Database verify your database connection";
                     }
-                case ProcessCheckErrorType.HasNotPermissionToDatabasee:
+                case ProcessCheckErrorType.HasNotPermissionToDatabase:
                     {
                         return "User has not permission to the database";
                     }

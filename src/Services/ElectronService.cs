@@ -332,7 +332,7 @@ public sealed class ElectronService : IElectronService, IDisposable
                 {
                     Title = "Save To File",
                     Ext = exportModel.EXT,
-                    DefaultPath = _pathConstants.DoucumentsPath,
+                    DefaultPath = _pathConstants.DocumentsPath,
                 }, mainWindow);
                 exportModel.OutputPath = outputPath;
                 // save to path already returned.
@@ -572,7 +572,7 @@ public sealed class ElectronService : IElectronService, IDisposable
 
             // Events subscribes here on every call, so calling Events more than once would deliver
             // each progress event several times.
-            _RecordLogic.SendProcess += (object? sender, ProccessHandlerArgs args) =>
+            _RecordLogic.SendProcess += (object? sender, ProcessHandlerArgs args) =>
             {
                 var messageContext = new
                 {

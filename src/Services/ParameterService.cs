@@ -153,7 +153,7 @@ namespace Lorvitor.Datastore.Services
                     return;
                 }
 
-                await _dbHelper.ModifOrCreateParameters(entities, _context);
+                await _dbHelper.ModifyOrCreateParameters(entities, _context);
             }
             catch (Exception ex)
             {
@@ -318,15 +318,15 @@ namespace Lorvitor.Datastore.Services
             // the new value, missing ones are added, and everything is saved in one call.
             for (int i = 0; i < parameterValues.Count; i++)
             {
-                var exisitingParameter = _context.ParametersValues.SingleOrDefault(m =>
+                var existingValue = _context.ParametersValues.SingleOrDefault(m =>
                     m.ParameterId == parameterValues[i].ParameterId && m.RecordId == parameterValues[i].RecordId);
-                if (exisitingParameter == null)
+                if (existingValue == null)
                 {
                     _context.ParametersValues.Add(parameterValues[i]);
                     continue;
                 }
 
-                exisitingParameter.Value = parameterValues[i].Value;
+                existingValue.Value = parameterValues[i].Value;
 
             }
             await _context.SaveChangesAsync();

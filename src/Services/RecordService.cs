@@ -476,19 +476,19 @@ namespace Lorvitor.Datastore.Services
         {
             // Update copies only the listed fields onto the tracked entity; other fields on record
             // are not changed.
-            Record exsistingRecord = _context.Records.SingleOrDefault(m => m.Id == record.Id);
+            Record existingRecord = _context.Records.SingleOrDefault(m => m.Id == record.Id);
 
-            if (exsistingRecord == null)
+            if (existingRecord == null)
             {
                 _context.Records.Add(record);
             }
             else
             {
-                exsistingRecord.DatasetId = record.DatasetId;
-                exsistingRecord.FullPath = record.FullPath;
-                exsistingRecord.LastUpdated = record.LastUpdated;
-                exsistingRecord.IsSynced = record.IsSynced;
-                exsistingRecord.ErrorStatus = record.ErrorStatus;
+                existingRecord.DatasetId = record.DatasetId;
+                existingRecord.FullPath = record.FullPath;
+                existingRecord.LastUpdated = record.LastUpdated;
+                existingRecord.IsSynced = record.IsSynced;
+                existingRecord.ErrorStatus = record.ErrorStatus;
             }
 
             await _context.SaveChangesAsync();
@@ -502,7 +502,7 @@ namespace Lorvitor.Datastore.Services
         {
             MinMaxViewModel minmaxModel = new MinMaxViewModel(id);
 
-            using BuildSqlProcedureHelper helper = new BuildSqlProcedureHelper(Procedures.GET_MIN_AND_MAX_VALUEs_FOR_PARAMETER, _context);
+            using BuildSqlProcedureHelper helper = new BuildSqlProcedureHelper(Procedures.GET_MIN_AND_MAX_VALUES_FOR_PARAMETER, _context);
 
             _dBParameterHelper.MINMAXProcedureParameter(helper, id);
 

@@ -21,7 +21,7 @@ namespace Lorvitor.Datastore.Services
     /// <summary>
     /// How the analysis tool is run for a record.
     /// </summary>
-    public enum NoxturnalIntanceType
+    public enum NoxturnalInstanceType
     {
         Process = 0,
     }

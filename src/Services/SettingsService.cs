@@ -114,9 +114,9 @@ namespace Lorvitor.Datastore.Services
 
             if (viewModel.ConnectionStatus != "Connection Success") model.Error |= ProcessCheckErrorType.DatabaseConnectionError;
             // Sets the permission flag when the user cannot both read and write and is not an admin.
-            if (!((viewModel.HasReadPermission ?? false) && (viewModel.HasWritePermission ?? false)) && !(viewModel.IsAdmin ?? false)) model.Error |= ProcessCheckErrorType.HasNotPermissionToDatabasee;
+            if (!((viewModel.HasReadPermission ?? false) && (viewModel.HasWritePermission ?? false)) && !(viewModel.IsAdmin ?? false)) model.Error |= ProcessCheckErrorType.HasNotPermissionToDatabase;
             // An empty server name counts as a permission problem, while a null one does not.
-            if (viewModel.ServerName != null && viewModel.ServerName.Length == 0) model.Error |= ProcessCheckErrorType.HasNotPermissionToDatabasee;
+            if (viewModel.ServerName != null && viewModel.ServerName.Length == 0) model.Error |= ProcessCheckErrorType.HasNotPermissionToDatabase;
             model.Database = viewModel;
 
 
@@ -177,7 +177,7 @@ namespace Lorvitor.Datastore.Services
                 else
                 {
                     model.NoxturnalVersion = $"(The minimum required version of Noxturnal is not satisfied: {version} < {_noxturnalCmdConstants.MinimumRequiredVersion})";
-                    model.Error |= ProcessCheckErrorType.MimimumVersionNotFulfilled;
+                    model.Error |= ProcessCheckErrorType.MinimumVersionNotFulfilled;
                 }
 
 

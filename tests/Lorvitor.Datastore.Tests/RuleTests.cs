@@ -33,7 +33,7 @@ namespace Lorvitor.Datastore.Tests
         [InlineData("", null, UnitType.NONE)]
         public void ConvertToUnitFromRaw_ConvertsEachKind(string raw, string value, UnitType type)
         {
-            var logic = new ParameterValueLogic(null, new ParamerterTypeParser());
+            var logic = new ParameterValueLogic(null, new ParameterTypeParser());
 
             var result = logic.ConvertToUnitFromRaw(raw);
 

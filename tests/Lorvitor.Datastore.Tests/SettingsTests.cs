@@ -56,7 +56,7 @@ namespace Lorvitor.Datastore.Tests
         }
 
         [Fact]
-        public async Task Settings_CloaseProcessCheckWindow_ClosesTheProcessCheckWindow()
+        public async Task Settings_CloseProcessCheckWindow_ClosesTheProcessCheckWindow()
         {
             await ((ElectronService)_app.Host.Services.GetRequiredService<IElectronService>()).ProcessCheck();
             var id = Electron.WindowManager.BrowserWindows.Max(m => m.Id);

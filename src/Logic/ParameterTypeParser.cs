@@ -8,7 +8,7 @@ namespace Lorvitor.Datastore.Logic
     /// <summary>
     /// Groups the detailed parse patterns into the coarser unit types that get stored.
     /// </summary>
-    public class ParamerterTypeParser : IParamerterTypeParser
+    public class ParameterTypeParser : IParameterTypeParser
     {
         public UnitType ParseParameterTypeToUnitType(ParameterTypes type)
         {

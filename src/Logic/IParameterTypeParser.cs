@@ -2,7 +2,7 @@ using Lorvitor.Datastore.Types;
 
 namespace Lorvitor.Datastore.Logic
 {
-    public interface IParamerterTypeParser
+    public interface IParameterTypeParser
     {
         /// <summary>
         /// Maps a parsed parameter type onto the unit used for display.

@@ -25,7 +25,6 @@ namespace Lorvitor.Datastore.Controllers
 
         public IActionResult Index()
         {
-            // Has no HTTP attribute, so how it is reached depends on routing not shown here.
             return View();
         }
 

@@ -2,9 +2,6 @@ using Serilog;
 
 namespace Lorvitor.Datastore.Logic
 {
-    /// <summary>
-    /// Empty; the implementation contributes no members.
-    /// </summary>
     public class Logic : ILogic
     {
     }
